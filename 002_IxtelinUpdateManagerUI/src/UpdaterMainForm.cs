@@ -304,6 +304,10 @@ namespace Ixtelin.UpdateManagerUI
             }
             else
             {
+                if (theWindow.WindowLocation == UpdaterLocation.BottomRight)
+                {
+                    PositionAndSizeWindow();
+                }
                 theWindow.Show();
                 // With bActivate false the window appears without being given focus or raised
                 // above others.
