@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Ixtelin.Storage;
-using Ixtelin.Storage.Data;
 
 
 namespace Ixtelin.GameScanner

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 
-using StorageInfoPairList = System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<Ixtelin.Storage.Data.StorageInfo, Ixtelin.Storage.Data.StorageInfoPair>>;
 using Ixtelin.Storage;
-using Ixtelin.Storage.Data;
 
 
 namespace Ixtelin.GameScanner

@@ -7,7 +7,6 @@ using Microsoft.Win32;
 using Ixtelin.Storage;
 using log4net;
 using System.Management;
-using RzCommon;
 using System.Security.Cryptography;
 using Newtonsoft.Json;
 

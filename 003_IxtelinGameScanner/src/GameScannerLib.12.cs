@@ -916,12 +916,12 @@ namespace Ixtelin.GameScanner
             string methodName = System.Reflection.MethodBase.GetCurrentMethod().Name;
             GS_LogMessage(methodName, "+", (int)Constants.eLogVerbosity.DEFAULT);
             // The notification goes out only when a handler is attached and a user is named.
-            if (ad != null)
+            if (GS_UserGameListXMLUpdatedNotifyEx != null)
             {
                 if (userID != null)
                 {
                     GS_LogMessage(methodName, String.Format("Calling GS_UserGameListXMLUpdatedNotifyEx() with userID: {0}", userID), (int)Constants.eLogVerbosity.DEFAULT);
-                    ad(null, new GSGameSignatureListEventArgs(userID, loadedUGLList));
+                    GS_UserGameListXMLUpdatedNotifyEx(null, new GSGameSignatureListEventArgs(userID, loadedUGLList));
                 }
                 else
                     GS_LogMessage(methodName, "Skipping call to GS_UserGameListXMLUpdatedNotifyEx() since user is [null].", (int)Constants.eLogVerbosity.DEFAULT);
@@ -938,14 +938,14 @@ namespace Ixtelin.GameScanner
             string methodName = System.Reflection.MethodBase.GetCurrentMethod().Name;
             GS_LogMessage(methodName, "+", (int)Constants.eLogVerbosity.DEFAULT);
 
-            if (ae != null)
+            if (GS_SettingsListUpdateNotifyEx != null)
             {
                 GS_LogMessage(methodName, String.Format("Calling GS_SettingsListUpdateNotifyEx() with userID: {0}", 
                     userID == null ? String.Empty : userID), (int)Constants.eLogVerbosity.DEFAULT);
 
                 // The handler gets null as the sender. The userID may be null here, unlike the
                 // game-list notify.
-                ae(null, new GSGameSettingsItemEventArgs(userID, gsi));
+                GS_SettingsListUpdateNotifyEx(null, new GSGameSettingsItemEventArgs(userID, gsi));
             }
 
             GS_LogMessage(methodName, "-", (int)Constants.eLogVerbosity.DEFAULT);
@@ -1057,10 +1057,10 @@ namespace Ixtelin.GameScanner
                     }
                 }
 
-                if (notifySignature != null && w != null)
+                if (notifySignature != null && GS_GameStartNotify != null)
                 {
                     GS_LogMessage("GameStartedNotify", "Signaling game started: " + notifySignature.DisplayName, (int)Constants.eLogVerbosity.DEFAULT);
-                    w(notifySignature, EventArgs.Empty);
+                    GS_GameStartNotify(notifySignature, EventArgs.Empty);
                 }
                 else
                 {
@@ -1129,10 +1129,10 @@ namespace Ixtelin.GameScanner
                 }
 
                 // The event is raised with the signature as the sender.
-                if (signature != null && x != null)
+                if (signature != null && GS_GameStopNotify != null)
                 {
                     GS_LogMessage("GameStoppedNotify", "Signaling game stopped: " + signature.DisplayName, (int)Constants.eLogVerbosity.DEFAULT);
-                    x(signature, EventArgs.Empty);
+                    GS_GameStopNotify(signature, EventArgs.Empty);
                 }
                 else
                 {

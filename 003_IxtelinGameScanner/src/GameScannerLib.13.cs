@@ -53,7 +53,7 @@ namespace Ixtelin.GameScanner
                         // Signal launch notification for every user profile
                         foreach (string storageKey in perUserSpecs.Keys)
                         {
-                            if (ab != null)
+                            if (GS_LOLStartNotify != null)
                             {
                                 GS_LogMessage("GameStartedWithPIDNotify", "Signal  GS_LOLStartNotify");
                                 GS_SignalLoLStarted(gamePath, storageKey, pid);
@@ -63,7 +63,7 @@ namespace Ixtelin.GameScanner
                     else
                     {
                         // Signal launch notification for provided user profile
-                        if (ab != null)
+                        if (GS_LOLStartNotify != null)
                         {
                             GS_LogMessage("GameStartedWithPIDNotify", "Signal  GS_LOLStartNotify");
                             GS_SignalLoLStarted(gamePath, userID, pid);
@@ -120,9 +120,9 @@ namespace Ixtelin.GameScanner
                     }
                 }
 
-                // Last-played is only written when the started handler y is set. The time is taken
+                // Last-played is only written when GS_GameStartWithPIDNotify has a handler. The time is taken
                 // once, so every account gets the same value.
-                if (gameSignature != null && y != null)
+                if (gameSignature != null && GS_GameStartWithPIDNotify != null)
                 {
                     GameSignatureWithPid signatureWithPid = new GameSignatureWithPid();
                     signatureWithPid.signature = gameSignature;
@@ -130,7 +130,7 @@ namespace Ixtelin.GameScanner
 
                     GS_LogMessage("GameStartedWithPIDNotify", String.Format("Signaling game started: {0}, pid={1}",
                                                                             gameSignature.DisplayName, pid));
-                    y(signatureWithPid, EventArgs.Empty);
+                    GS_GameStartWithPIDNotify(signatureWithPid, EventArgs.Empty);
 
                     GameInfo gameInfo = new GameInfo();
                     {
@@ -197,7 +197,7 @@ namespace Ixtelin.GameScanner
                         // Signal stop notification for every user profile
                         foreach (string storageKey in perUserSpecs.Keys)
                         {
-                            if (ac != null)
+                            if (GS_LOLStopNotify != null)
                             {
                                 GS_LogMessage("GameStartedWithPIDNotify", "Signal  GS_SignalLoLStopped");
                                 GS_SignalLoLStopped(gamePath, storageKey, pid);
@@ -207,7 +207,7 @@ namespace Ixtelin.GameScanner
                     else
                     {
                         // Signal stop notification for provided user profile
-                        if (ac != null)
+                        if (GS_LOLStopNotify != null)
                         {
                             GS_LogMessage("GameStartedWithPIDNotify", "Signal  GS_SignalLoLStopped");
                             GS_SignalLoLStopped(gamePath, userID, pid);
@@ -237,9 +237,9 @@ namespace Ixtelin.GameScanner
                     gameSignature = GS_GetGameSignature(pGuid, userID, gamePath);
                 }
 
-                // The stopped handler z only fires when a signature is known. An unknown path is
+                // GS_GameStopWithPIDNotify only fires when a signature is known. An unknown path is
                 // logged and ignored.
-                if (gameSignature != null && z != null)
+                if (gameSignature != null && GS_GameStopWithPIDNotify != null)
                 {
                     GameSignatureWithPid signatureWithPid = new GameSignatureWithPid();
                     signatureWithPid.signature = gameSignature;
@@ -247,7 +247,7 @@ namespace Ixtelin.GameScanner
 
                     GS_LogMessage("GameStoppedWithPIDNotify", String.Format("Signaling game stopped: {0}, pid={1}",
                                                                             gameSignature.DisplayName, pid));
-                    z(signatureWithPid, EventArgs.Empty);
+                    GS_GameStopWithPIDNotify(signatureWithPid, EventArgs.Empty);
                 }
                 else
                 {
@@ -364,9 +364,9 @@ namespace Ixtelin.GameScanner
                 GS_LogMessage("ChildStartNotify", string.Format("Child started, pid={0}, path={1}",
                                                             pid, path == null ? string.Empty : path));
 
-                // The child-process event is only built when handler aa is set. The null checks
+                // The child-process event is only built when GS_ChildStartNotify has a handler. The null checks
                 // keep the event fields non-null for the handler.
-                if (aa != null)
+                if (GS_ChildStartNotify != null)
                 {
                     ChildStartPathPid pidPathObj = new ChildStartPathPid();
                     {
@@ -377,7 +377,7 @@ namespace Ixtelin.GameScanner
                     }
 
                     GS_LogMessage("GS_ChildStartNotify", "Signaling child started: " + pidPathObj.path);
-                    aa(pidPathObj, EventArgs.Empty);
+                    GS_ChildStartNotify(pidPathObj, EventArgs.Empty);
                 }
                 GS_LogMessage("ChildStartNotify", string.Format("Exited."));
             }

@@ -14,8 +14,6 @@ using Ixtelin;
 using Ixtelin.Storage;
 using System.Collections.Generic;
 
-using Ecm.GameList;
-using RzCommon;
 using Ixtelin.GameScanner;
 using System.Management;
 
@@ -651,10 +649,10 @@ namespace Ixtelin.GameScanner
                         _LocalGameList.Add(gsUplay);
 
                         // send out signal if there is a new game found
-                        if (n != null)
+                        if (GS_GameFoundNotify != null)
                         {
                             GS_LogMessage("HandleDetectUplayGames", "Game Found Notification (uplay): " + gsUplay.DisplayName, Exceptions.DEBUG);
-                            n(gsUplay, EventArgs.Empty);
+                            GS_GameFoundNotify(gsUplay, EventArgs.Empty);
                         }
                     }
                 }
@@ -732,33 +730,33 @@ namespace Ixtelin.GameScanner
 
         /// <summary>
         /// Lock-free subscribe: Combine builds a new delegate from the snapshot, and
-        /// CompareExchange stores it only if af still holds that snapshot. Otherwise the loop
+        /// CompareExchange stores it only if getCurGameInfoDelegate still holds that snapshot. Otherwise the loop
         /// retries with the newer value, so two concurrent subscribers cannot overwrite each other.
         /// </summary>
         public event GetCurrentRunningGameCompleteDelegate GS_GetCurrentRunningGameComplete
         {
             add
             {
-                GetCurrentRunningGameCompleteDelegate current = af;
+                GetCurrentRunningGameCompleteDelegate current = getCurGameInfoDelegate;
                 GetCurrentRunningGameCompleteDelegate previous;
                 do
                 {
                     previous = current;
                     GetCurrentRunningGameCompleteDelegate combined = (GetCurrentRunningGameCompleteDelegate)Delegate.Combine(previous, value);
-                    current = Interlocked.CompareExchange(ref af, combined, previous);
+                    current = Interlocked.CompareExchange(ref getCurGameInfoDelegate, combined, previous);
                 } while (current != previous);
             }
             remove
             {
                 // Unsubscribe uses the same compare-and-swap retry as add, so a concurrent add or
                 // remove is never lost.
-                GetCurrentRunningGameCompleteDelegate current = af;
+                GetCurrentRunningGameCompleteDelegate current = getCurGameInfoDelegate;
                 GetCurrentRunningGameCompleteDelegate previous;
                 do
                 {
                     previous = current;
                     GetCurrentRunningGameCompleteDelegate reduced = (GetCurrentRunningGameCompleteDelegate)Delegate.Remove(previous, value);
-                    current = Interlocked.CompareExchange(ref af, reduced, previous);
+                    current = Interlocked.CompareExchange(ref getCurGameInfoDelegate, reduced, previous);
                 } while (current != previous);
             }
         }
@@ -808,9 +806,9 @@ namespace Ixtelin.GameScanner
                         // This runs even when the scan threw. results is then the empty list from
                         // the catch, so subscribers always get a non-null list.
                         GS_LogMessage(mn, string.Format("GS_GetCurrentRunningGames is compeletd with {0} games", results.Count), Exceptions.DEBUG);
-                        if (af != null)
+                        if (getCurGameInfoDelegate != null)
                         {
-                            af(results);
+                            getCurGameInfoDelegate(results);
                         }
                         getGameInProgress = false;
                     }
@@ -1103,7 +1101,7 @@ namespace Ixtelin.GameScanner
             }
         }
 
-        private GameSignatureList LoadGameList(GameListType gameListType, string userID)
+        private static GameSignatureList LoadGameList(GameListType gameListType, string userID)
         {
             // restore LGL per project folder for the user
             userGameListSpec.ProjectFolder = GS_GetCurrentProjectFolderPerUser(userID);

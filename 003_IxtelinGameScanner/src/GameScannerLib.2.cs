@@ -621,10 +621,10 @@ namespace Ixtelin.GameScanner
                         //
                         // New Game found notification
                         //
-                        if (n != null)
+                        if (GS_GameFoundNotify != null)
                         {
                             GS_LogMessage("GS_Scanner", "Found Notification (GameUX): " + gsig.DisplayName);
-                            n(gsig, EventArgs.Empty);
+                            GS_GameFoundNotify(gsig, EventArgs.Empty);
                         }
                     }
                 }
@@ -872,10 +872,10 @@ namespace Ixtelin.GameScanner
                         //
                         // New Game found notification
                         //
-                        if (n != null)
+                        if (GS_GameFoundNotify != null)
                         {
                             GS_LogMessage("GS_Scanner", "Found Notification (steam): " + gs.DisplayName);
-                            n(gs, EventArgs.Empty);
+                            GS_GameFoundNotify(gs, EventArgs.Empty);
                         }
                     }
                 }

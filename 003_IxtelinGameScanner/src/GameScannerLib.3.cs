@@ -4,17 +4,12 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 using System.Drawing;
-using RzCommon;
 using Ixtelin.GameScanner;
-using RzStorage.data.MDM;
 using System.Linq;
-using RzStorage.Serializer.MDM;
 using Microsoft.Win32;
 using log4net;
 using System.Runtime.ExceptionServices;
 using System.Security.Permissions;
-using SteamLibrary;
-using RzStorage;
 
 namespace Ixtelin.GameScanner
 {
@@ -34,7 +29,7 @@ public partial class GameScannerLib
     System.DateTime CurrentDateTime,
     ref bool gameSettingsChanged)
   {
-    List<SteamShortcut> steamShortcuts = this.GetSteamShortcuts(steamPath, (string) null);
+    List<SteamShortcut> steamShortcuts = this.GetSteamShortcuts(steamPath, (log4net.ILog) null);
     if (steamShortcuts == null)
       return;
     foreach (SteamShortcut steamShortcut in steamShortcuts)
@@ -63,7 +58,7 @@ public partial class GameScannerLib
           string upper2 = steamShortcut.ExePath.ToUpper();
           foreach (GameSignature gameSignature in gameSignatureList)
           {
-            string defaultFolder6432 = this.GetDefaultFolder6432(gameSignature);
+            string defaultFolder6432 = GetDefaultFolder6432(gameSignature);
             string str1 = string.Empty;
             string[] strArray1 = (string[]) null;
             if (!string.IsNullOrEmpty(gameSignature.AlternativeExe))
@@ -71,7 +66,7 @@ public partial class GameScannerLib
             string[] strArray2 = (string[]) null;
             if (!string.IsNullOrEmpty(gameSignature.LaunchHelper))
             {
-              this.GS_LogMessage("GS_Scanner", "gs.LaunchHelper = " + gameSignature.LaunchHelper, LogLevel.Info);
+              GS_LogMessage("GS_Scanner", "gs.LaunchHelper = " + gameSignature.LaunchHelper, LogLevel.Info);
               char[] chArray = new char[1]{ '|' };
               string[] strArray3 = gameSignature.LaunchHelper.Split(chArray);
               // Helpers named in LaunchHelperExcludables are removed before matching, and both
@@ -85,14 +80,14 @@ public partial class GameScannerLib
               foreach (string str3 in strArray2)
               {
                 str2 = str3;
-                if (this.AdjustLaunchHelper(ref str2, steamShortcut.ExePath, true) && steamShortcut.ExePath.ToLower().Contains(str2.ToLower()))
+                if (AdjustLaunchHelper(ref str2, steamShortcut.ExePath, true) && steamShortcut.ExePath.ToLower().Contains(str2.ToLower()))
                 {
-                  this.GS_LogMessage("GS_Scanner", "adjustedLaunchHelper = " + str2, LogLevel.Info);
+                  GS_LogMessage("GS_Scanner", "adjustedLaunchHelper = " + str2, LogLevel.Info);
                   break;
                 }
               }
             }
-            string[] components = this.GetComponents(this.GetDefaultFolderExe6432(gameSignature));
+            string[] components = GetComponents(GetDefaultFolderExe6432(gameSignature));
             string str4 = gameSignature.DefaultExe;
             // If the shortcut's file name differs from DefaultExe, an AlternativeExe with the same
             // name is used in its place. The first alternative that matches wins.
@@ -105,7 +100,7 @@ public partial class GameScannerLib
                   if (upper1 == str5.ToUpper())
                   {
                     str4 = str5;
-                    this.GS_LogMessage("GS_Scanner", "exeName = " + str4, LogLevel.Info);
+                    GS_LogMessage("GS_Scanner", "exeName = " + str4, LogLevel.Info);
                     break;
                   }
                 }
@@ -122,18 +117,18 @@ public partial class GameScannerLib
                   // A '*' in the folder is a wildcard that GetAdjustedFolderName resolves.
                   // Otherwise the directory part of the default exe path is used. A failure here
                   // only clears the candidate, so the next component is tried.
-                  path2 = Path.Combine(startIndex != -1 ? this.GetAdjustedFolderName(path1) : Path.GetDirectoryName(path1), str4);
+                  path2 = Path.Combine(startIndex != -1 ? GetAdjustedFolderName(path1) : Path.GetDirectoryName(path1), str4);
                 }
                 catch (Exception ex)
                 {
                   path2 = (string) null;
-                  this.GS_LogMessage("GS_Scanner", "Getting adjustDefaultFolderExe threw an exception - defaultFolderExe = " + path1 + "\nException = " + ex.Message, LogLevel.Info);
+                  GS_LogMessage("GS_Scanner", "Getting adjustDefaultFolderExe threw an exception - defaultFolderExe = " + path1 + "\nException = " + ex.Message, LogLevel.Info);
                 }
               }
               if (!string.IsNullOrEmpty(path2))
               {
                 str1 = GSUtilsObj.ExpandPath(path2);
-                if (this.AdjustedPathContains(upper2, str1.ToUpper()))
+                if (AdjustedPathContains(upper2, str1.ToUpper()))
                   break;
               }
             }
@@ -144,13 +139,13 @@ public partial class GameScannerLib
             }
             catch (Exception ex)
             {
-              this.GS_LogMessage("GS_Scanner", "Path.GetDirectoryName threw an exception - LaunchExe = " + steamShortcut.ExePath + "\nException = " + ex.Message, LogLevel.Info);
+              GS_LogMessage("GS_Scanner", "Path.GetDirectoryName threw an exception - LaunchExe = " + steamShortcut.ExePath + "\nException = " + ex.Message, LogLevel.Info);
             }
             string input = string.Empty;
             if (!string.IsNullOrEmpty(defaultFolder6432))
             {
               input = GSUtilsObj.ExpandPath(defaultFolder6432);
-              input = this.GetAdjustedVariablePath(input);
+              input = GetAdjustedVariablePath(input);
             }
             string str7 = (string) null;
             // DefaultExe, DefaultExe32 and DefaultExe64 are tried in turn under the expanded
@@ -183,13 +178,13 @@ public partial class GameScannerLib
             if (str4 != null && defaultFolder6432 != null && str4 != string.Empty && defaultFolder6432 != string.Empty)
             {
               string str8 = GSUtilsObj.ExpandPath(defaultFolder6432);
-              string input1 = this.GetAdjustedVariablePath(str8);
+              string input1 = GetAdjustedVariablePath(str8);
               bool flag5 = flag3;
               // Matching tests are tried from strictest to loosest: the exact path, then the file
               // name together with the folder, then the folder with the Program Files variable
               // stripped, then the relative path, then the launch helper.
               if (!flag5)
-                flag5 = Path.GetFileName(steamShortcut.ExePath).ToUpper() == str4.ToUpper() && upper2.Contains(input1.ToUpper()) && this.AdjustedPathContains(upper2, str1.ToUpper());
+                flag5 = Path.GetFileName(steamShortcut.ExePath).ToUpper() == str4.ToUpper() && upper2.Contains(input1.ToUpper()) && AdjustedPathContains(upper2, str1.ToUpper());
               if (!flag5)
               {
                 // "%ProgramFiles%" is exactly 14 characters, so Remove(0, 14) strips the variable
@@ -197,22 +192,22 @@ public partial class GameScannerLib
                 // "\Game\game.exe", which can match a shortcut under either the 32-bit or the
                 // 64-bit Program Files folder.
                 string str10 = !defaultFolder6432.StartsWith("%ProgramFiles%") ? string.Format("{0}{1}", (object) defaultFolder6432, (object) str4) : string.Format("{0}{1}", (object) defaultFolder6432.Remove(0, 14), (object) str4);
-                string input2 = this.GetAdjustedVariablePath(str10);
+                string input2 = GetAdjustedVariablePath(str10);
                 flag5 = upper2.Contains(input2.ToUpper());
               }
               // The rules below run for every master-list signature, so a later signature can
               // overwrite what an earlier match copied in.
               if (!flag5)
-                flag5 = this.AdjustedPathContains(upper2, str1.ToUpper());
+                flag5 = AdjustedPathContains(upper2, str1.ToUpper());
               if (!flag5 && !string.IsNullOrEmpty(str2))
                 flag5 = upper2.ToLower().Contains(str2.ToLower());
               if (flag5)
               {
-                this.GS_LogMessage("GS_Scanner", "Matched signature found in master list, assign render option", LogLevel.Info);
+                GS_LogMessage("GS_Scanner", "Matched signature found in master list, assign render option", LogLevel.Info);
                 signature1.CopySignature(gameSignature);
                 if (!string.IsNullOrEmpty(gameSignature.LaunchHelper))
                 {
-                  this.GS_LogMessage("GS_Scanner", " set LaunchHelper, signature.LaunchHelper = " + gameSignature.LaunchHelper, LogLevel.Info);
+                  GS_LogMessage("GS_Scanner", " set LaunchHelper, signature.LaunchHelper = " + gameSignature.LaunchHelper, LogLevel.Info);
                   char[] chArray = new char[1]{ '|' };
                   string[] strArray3 = gameSignature.LaunchHelper.Split(chArray);
                   string str11 = string.Empty;
@@ -230,7 +225,7 @@ public partial class GameScannerLib
                     else
                     {
                       string adjustedLaunchHelper = path;
-                      if (this.AdjustLaunchHelper(ref adjustedLaunchHelper, signature1.LaunchExe, true))
+                      if (AdjustLaunchHelper(ref adjustedLaunchHelper, signature1.LaunchExe, true))
                       {
                         if (str11 != string.Empty)
                           str11 += "|";
@@ -241,11 +236,11 @@ public partial class GameScannerLib
                   signature1.LaunchHelper = str11;
                 }
                 else
-                  this.GS_LogMessage("GS_Scanner", " set LaunchHelper, signature.LaunchHelper is empty", LogLevel.Info);
+                  GS_LogMessage("GS_Scanner", " set LaunchHelper, signature.LaunchHelper is empty", LogLevel.Info);
                 if (gameSignature.SourceEx == GameSignature.GameSourceEx.STEAM && gameSignature.DefaultSteamID != null)
                 {
                   signature1.LaunchUrl = "steam://rungameid/" + gameSignature.DefaultSteamID;
-                  this.GS_LogMessage("GS_Scanner", "signature.LaunchUrl = " + signature1.LaunchUrl, LogLevel.Info);
+                  GS_LogMessage("GS_Scanner", "signature.LaunchUrl = " + signature1.LaunchUrl, LogLevel.Info);
                 }
                 else
                   signature1.LaunchUrl = gameSignature.LaunchUrl;
@@ -262,21 +257,21 @@ public partial class GameScannerLib
         {
           // The icon file is named by the EntryGUID. A failed or missing icon is logged and leaves
           // DisplayIconPath unset; it does not stop the entry from being added.
-          string path = this.ExtractIconFromExe(signature1.LaunchExe, signature1.EntryGUID.ToString());
+          string path = ExtractIconFromExe(signature1.LaunchExe, signature1.EntryGUID.ToString());
           if (File.Exists(path))
           {
             signature1.DisplayIconPath = path;
           }
           else
           {
-            this.GS_LogMessage("GS_Scanner", "No Icon is created", LogLevel.Info);
+            GS_LogMessage("GS_Scanner", "No Icon is created", LogLevel.Info);
           }
         }
         catch
         {
-          this.GS_LogMessage("GS_Scanner", "Icon extract failed", LogLevel.Info);
+          GS_LogMessage("GS_Scanner", "Icon extract failed", LogLevel.Info);
         }
-        signature1.MachineID = this.GS_MID;
+        signature1.MachineID = GS_MID;
         GameInfo info = new GameInfo();
         info.INFO_DisplayName = signature1.DisplayName;
         info.INFO_EntryGUID = signature1.EntryGUID;
@@ -285,16 +280,16 @@ public partial class GameScannerLib
         // A default DateTime means no earlier interaction was found, and in that case the time of
         // this scan is used.
         DateTime time = new DateTime();
-        DateTime interactTimeEx = this.GS_GET_InteractTimeEx(PreviousLGL, info);
+        DateTime interactTimeEx = GS_GET_InteractTimeEx(PreviousLGL, info);
         signature1.LastInteractTime = !(interactTimeEx == time) ? interactTimeEx : CurrentDateTime;
         if (signature1.LaunchExe != null && signature1.LaunchExe != string.Empty)
-          this.UpdateDefaultFolderExe(signature1.LaunchExe, signature1);
+          UpdateDefaultFolderExe(signature1.LaunchExe, signature1);
         // GS_GetCorrectExe may swap LaunchExe. The settings lookup below then uses the corrected
         // exe.
-        string correctExe = this.GS_GetCorrectExe(signature1);
+        string correctExe = GS_GetCorrectExe(signature1);
         if (!string.IsNullOrEmpty(correctExe) && !string.IsNullOrEmpty(signature1.LaunchExe) && signature1.LaunchExe != correctExe)
         {
-          this.GS_LogMessage("GS_Scanner", "Current exe: " + signature1.LaunchExe + " | Suggested exe: " + correctExe, LogLevel.Info);
+          GS_LogMessage("GS_Scanner", "Current exe: " + signature1.LaunchExe + " | Suggested exe: " + correctExe, LogLevel.Info);
           signature1.LaunchExe = correctExe;
         }
         GameInfo gameInfo = new GameInfo();
@@ -302,7 +297,7 @@ public partial class GameScannerLib
         gameInfo.INFO_EntryGUID = signature1.EntryGUID;
         gameInfo.INFO_GameID = signature1.GameID;
         gameInfo.INFO_LaunchExe = signature1.LaunchExe;
-        GameSettings gameSettings2 = this.GS_SETTINGS_GetGameSettings(gameInfo, userID);
+        GameSettings gameSettings2 = GS_SETTINGS_GetGameSettings(gameInfo, userID);
         // Existing settings are re-keyed to this EntryGUID. A signature without the overlay also
         // forces the stored overlay state off.
         if (gameSettings2 != null)
@@ -311,9 +306,9 @@ public partial class GameScannerLib
           if (!signature1.OverlayEnabled)
           {
             gameSettings2.ATT_IsOverlayON = false;
-            this.GS_SETTINGS_SetGameSettings(GameSignature.GameAttribute.OVERLAY_STATE, gameSettings2, false, userID);
+            GS_SETTINGS_SetGameSettings(GameSignature.GameAttribute.OVERLAY_STATE, gameSettings2, false, userID);
           }
-          this.GS_SETTINGS_SetGameSettings(GameSignature.GameAttribute.ENTRY_GUID, gameSettings2, false, userID);
+          GS_SETTINGS_SetGameSettings(GameSignature.GameAttribute.ENTRY_GUID, gameSettings2, false, userID);
           gameSettingsChanged = true;
           _LocalGameList.Add(signature1);
         }
@@ -329,16 +324,16 @@ public partial class GameScannerLib
           gameSettings3.INFO_EntryGUID = signature1.EntryGUID;
           gameSettings3.INFO_GameID = signature1.GameID;
           gameSettings3.INFO_LaunchExe = signature1.LaunchExe;
-          this.GS_SETTINGS_SetGameSettings(GameSignature.GameAttribute.ALL, gameSettings3, false, userID);
+          GS_SETTINGS_SetGameSettings(GameSignature.GameAttribute.ALL, gameSettings3, false, userID);
           gameSettingsChanged = true;
           _LocalGameList.Add(signature1);
         }
         // Listeners are told after the entry is in _LocalGameList. Nobody is told about shortcuts
         // that were already known.
-        if (this.n != null)
+        if (this.GS_GameFoundNotify != null)
         {
-          this.GS_LogMessage("GS_Scanner", "Found Notification: " + signature1.DisplayName, LogLevel.Info);
-          this.n((object) signature1, EventArgs.Empty);
+          GS_LogMessage("GS_Scanner", "Found Notification: " + signature1.DisplayName, LogLevel.Info);
+          this.GS_GameFoundNotify((object) signature1, EventArgs.Empty);
         }
       }
     }
@@ -381,7 +376,7 @@ public partial class GameScannerLib
     }
     if (steamAppInfo != null && steamAppInfo.Count > 0)
     {
-      this.GS_LogMessage("GS_Scanner", string.Format("steamAppInfo count after GetSteamAppInfo is {0}", (object) steamAppInfo.Count), LogLevel.Info);
+      GS_LogMessage("GS_Scanner", string.Format("steamAppInfo count after GetSteamAppInfo is {0}", (object) steamAppInfo.Count), LogLevel.Info);
       foreach (Tuple<string, List<SteamAppManifest>> tuple in steamAppInfo)
       {
         foreach (SteamAppManifest appManifest in tuple.Item2)
@@ -473,7 +468,7 @@ public partial class GameScannerLib
               {
                 flag3 = true;
                 gameSignature1 = uglSteamDictionary[key];
-                this.GS_LogMessage("GS_Scanner", string.Format("Steam Game in UGL needs LaunchExe fix: {0}", (object) gameSignature1.DisplayName), LogLevel.Info);
+                GS_LogMessage("GS_Scanner", string.Format("Steam Game in UGL needs LaunchExe fix: {0}", (object) gameSignature1.DisplayName), LogLevel.Info);
               }
             }
             // A new signature is built only when the store id is in neither the local list nor the
@@ -489,7 +484,7 @@ public partial class GameScannerLib
               gameSignature2.DetectingMethod = GameSignature.DetectMethod.STEAM_ID;
               gameSignature2.DisplayName = str3;
               gameSignature2.LaunchUrl = "steam://rungameid/" + key;
-              gameSignature2.MachineID = this.GS_MID;
+              gameSignature2.MachineID = GS_MID;
               bool flag4 = false;
               // A master-list entry copies in its known settings. An app that is not in the master
               // list gets the overlay enabled but switched off by default.
@@ -512,7 +507,7 @@ public partial class GameScannerLib
               info.INFO_LaunchExe = gameSignature2.LaunchExe;
               info.INFO_GameID = gameSignature2.GameID;
               DateTime time = new DateTime();
-              DateTime interactTimeEx = this.GS_GET_InteractTimeEx(PreviousLGL, info);
+              DateTime interactTimeEx = GS_GET_InteractTimeEx(PreviousLGL, info);
               gameSignature2.LastInteractTime = !(interactTimeEx == time) ? interactTimeEx : CurrentDateTime;
               SteamAppInfo appInfo1 = steamCmdProcessor.GetAppInfo(key, true);
               if (appInfo1 != null)
@@ -535,19 +530,19 @@ public partial class GameScannerLib
                       }
                       catch (Exception ex)
                       {
-                        this.GS_LogMessage("GS_Scanner", string.Format("Canonizing path failed so using it as is: {0} - {1}", (object) path1, (object) ex.Message), LogLevel.Info);
+                        GS_LogMessage("GS_Scanner", string.Format("Canonizing path failed so using it as is: {0} - {1}", (object) path1, (object) ex.Message), LogLevel.Info);
                       }
                     }
                     if (File.Exists(path1))
                     {
-                      this.GS_LogMessage("GS_Scanner", string.Format("Setting LaunchExe for Steam Game ({0}): {1}", (object) gameSignature2.DisplayName, (object) path1), LogLevel.Info);
+                      GS_LogMessage("GS_Scanner", string.Format("Setting LaunchExe for Steam Game ({0}): {1}", (object) gameSignature2.DisplayName, (object) path1), LogLevel.Info);
                       gameSignature2.LaunchExe = path1;
                       if (gameSignature2.LaunchExe != null && gameSignature2.LaunchExe != string.Empty)
-                        this.UpdateDefaultFolderExe(gameSignature2.LaunchExe, gameSignature2);
+                        UpdateDefaultFolderExe(gameSignature2.LaunchExe, gameSignature2);
                     }
                     else
                     {
-                      this.GS_LogMessage("GS_Scanner", string.Format("LaunchExe for Steam Game does not exist ({0}): {1}", (object) gameSignature2.DisplayName, (object) path1), LogLevel.Info);
+                      GS_LogMessage("GS_Scanner", string.Format("LaunchExe for Steam Game does not exist ({0}): {1}", (object) gameSignature2.DisplayName, (object) path1), LogLevel.Info);
                       // "continue" moves on to the next manifest. An app is added only when its
                       // launch exe exists on disk.
                       continue;
@@ -555,13 +550,13 @@ public partial class GameScannerLib
                   }
                   catch (Exception ex)
                   {
-                    this.GS_LogMessage("GS_Scanner", string.Format("Exception extracting LaunchExe for Steam Game ({0}): {1}", (object) gameSignature2.DisplayName, (object) ex.Message), LogLevel.Info);
+                    GS_LogMessage("GS_Scanner", string.Format("Exception extracting LaunchExe for Steam Game ({0}): {1}", (object) gameSignature2.DisplayName, (object) ex.Message), LogLevel.Info);
                     continue;
                   }
                 }
                 else
                 {
-                  this.GS_LogMessage("GS_Scanner", string.Format("No Launch Data for Steam Game: {0}", (object) gameSignature2.DisplayName), LogLevel.Info);
+                  GS_LogMessage("GS_Scanner", string.Format("No Launch Data for Steam Game: {0}", (object) gameSignature2.DisplayName), LogLevel.Info);
                   continue;
                 }
                 GameInfo gameInfo = new GameInfo();
@@ -569,23 +564,23 @@ public partial class GameScannerLib
                 gameInfo.INFO_EntryGUID = gameSignature2.EntryGUID;
                 gameInfo.INFO_GameID = gameSignature2.GameID;
                 gameInfo.INFO_LaunchExe = gameSignature2.LaunchExe;
-                this.GS_LogMessage("Scanner", "Checking path " + gameSignature2.DisplayIconPath + " for icon", LogLevel.Info);
+                GS_LogMessage("Scanner", "Checking path " + gameSignature2.DisplayIconPath + " for icon", LogLevel.Info);
                 if (string.IsNullOrEmpty(gameSignature2.DisplayIconPath) || !File.Exists(gameSignature2.DisplayIconPath))
                 {
                   try
                   {
-                    string iconPath = this.ExtractIconFromExe(gameSignature2.LaunchExe, gameSignature2.EntryGUID.ToString());
+                    string iconPath = ExtractIconFromExe(gameSignature2.LaunchExe, gameSignature2.EntryGUID.ToString());
                     if (File.Exists(iconPath))
                       gameSignature2.DisplayIconPath = iconPath;
                     else
-                      this.GS_LogMessage("GS_Scanner", "No Icon is created", LogLevel.Info);
+                      GS_LogMessage("GS_Scanner", "No Icon is created", LogLevel.Info);
                   }
                   catch
                   {
-                    this.GS_LogMessage("GS_Scanner", "Icon extract failed", LogLevel.Info);
+                    GS_LogMessage("GS_Scanner", "Icon extract failed", LogLevel.Info);
                   }
                 }
-                GameSettings gameSettings2 = this.GS_SETTINGS_GetGameSettings(gameInfo, userID);
+                GameSettings gameSettings2 = GS_SETTINGS_GetGameSettings(gameInfo, userID);
                 if (gameSettings2 != null)
                 {
                   // When the settings were found under another GUID and the master list matched,
@@ -594,7 +589,7 @@ public partial class GameScannerLib
                   if (flag4 && gameSignature2.EntryGUID != gameSettings2.INFO_EntryGUID)
                   {
                     gameSettings2.INFO_EntryGUID = gameSignature2.EntryGUID;
-                    this.GS_SETTINGS_SetGameSettings(GameSignature.GameAttribute.ALL, gameSettings2, false, userID);
+                    GS_SETTINGS_SetGameSettings(GameSignature.GameAttribute.ALL, gameSettings2, false, userID);
                     gameSettingsChanged = true;
                   }
                   else
@@ -617,16 +612,16 @@ public partial class GameScannerLib
                   gameSettings3.INFO_EntryGUID = gameSignature2.EntryGUID;
                   gameSettings3.INFO_GameID = gameSignature2.GameID;
                   gameSettings3.INFO_LaunchExe = gameSignature2.LaunchExe;
-                  this.GS_SETTINGS_SetGameSettings(GameSignature.GameAttribute.ALL, gameSettings3, false, userID);
+                  GS_SETTINGS_SetGameSettings(GameSignature.GameAttribute.ALL, gameSettings3, false, userID);
                   gameSettingsChanged = true;
                 }
                 // The new signature is added before listeners are told, so a handler sees it
                 // already in _LocalGameList.
                 _LocalGameList.Add(gameSignature2);
-                if (this.n != null)
+                if (this.GS_GameFoundNotify != null)
                 {
-                  this.GS_LogMessage("GS_Scanner", "Found Notification (steam): " + gameSignature2.DisplayName, LogLevel.Info);
-                  this.n((object) gameSignature2, EventArgs.Empty);
+                  GS_LogMessage("GS_Scanner", "Found Notification (steam): " + gameSignature2.DisplayName, LogLevel.Info);
+                  this.GS_GameFoundNotify((object) gameSignature2, EventArgs.Empty);
                 }
               }
             }
@@ -650,7 +645,7 @@ public partial class GameScannerLib
                       }
                       catch (Exception ex)
                       {
-                        this.GS_LogMessage("GS_Scanner", string.Format("Canonizing path failed so using it as is: {0} - {1}", (object) path1, (object) ex.Message), LogLevel.Info);
+                        GS_LogMessage("GS_Scanner", string.Format("Canonizing path failed so using it as is: {0} - {1}", (object) path1, (object) ex.Message), LogLevel.Info);
                       }
                     }
                     if (File.Exists(path1))
@@ -660,11 +655,11 @@ public partial class GameScannerLib
                       // gameSettingsChanged.
                       if (flag3)
                         saveUgl = true;
-                      this.GS_LogMessage("GS_Scanner", string.Format("Setting LaunchExe for Steam Game ({0}): {1}", (object) gameSignature1.DisplayName, (object) path1), LogLevel.Info);
+                      GS_LogMessage("GS_Scanner", string.Format("Setting LaunchExe for Steam Game ({0}): {1}", (object) gameSignature1.DisplayName, (object) path1), LogLevel.Info);
                       gameSignature1.LaunchExe = path1;
                       if (gameSignature1.LaunchExe != null && gameSignature1.LaunchExe != string.Empty)
-                        this.UpdateDefaultFolderExe(gameSignature1.LaunchExe, gameSignature1);
-                      GameSettings gameSettings2 = this.GS_SETTINGS_GetGameSettings(new GameInfo()
+                        UpdateDefaultFolderExe(gameSignature1.LaunchExe, gameSignature1);
+                      GameSettings gameSettings2 = GS_SETTINGS_GetGameSettings(new GameInfo()
                       {
                         INFO_DisplayName = gameSignature1.DisplayName,
                         INFO_EntryGUID = gameSignature1.EntryGUID,
@@ -674,36 +669,36 @@ public partial class GameScannerLib
                       if (gameSettings2 != null)
                       {
                         gameSettings2.INFO_LaunchExe = gameSignature1.LaunchExe;
-                        this.GS_SETTINGS_SetGameSettings(GameSignature.GameAttribute.ALL, gameSettings2, false, userID);
+                        GS_SETTINGS_SetGameSettings(GameSignature.GameAttribute.ALL, gameSettings2, false, userID);
                         gameSettingsChanged = true;
                       }
                       else
-                        this.GS_LogMessage("GS_Scanner", string.Format("Signature in UGL does not have a GameSettings: {0}", (object) gameSignature1.DisplayName), LogLevel.Info);
+                        GS_LogMessage("GS_Scanner", string.Format("Signature in UGL does not have a GameSettings: {0}", (object) gameSignature1.DisplayName), LogLevel.Info);
                     }
                     else
-                      this.GS_LogMessage("GS_Scanner", string.Format("LaunchExe for Steam Game does not exist ({0}): {1}", (object) gameSignature1.DisplayName, (object) path1), LogLevel.Info);
+                      GS_LogMessage("GS_Scanner", string.Format("LaunchExe for Steam Game does not exist ({0}): {1}", (object) gameSignature1.DisplayName, (object) path1), LogLevel.Info);
                   }
                   catch (Exception ex)
                   {
-                    this.GS_LogMessage("GS_Scanner", string.Format("Exception extracting LaunchExe for Steam Game ({0}): {1}", (object) gameSignature1.DisplayName, (object) ex.Message), LogLevel.Info);
+                    GS_LogMessage("GS_Scanner", string.Format("Exception extracting LaunchExe for Steam Game ({0}): {1}", (object) gameSignature1.DisplayName, (object) ex.Message), LogLevel.Info);
                   }
                 }
                 else
-                  this.GS_LogMessage("GS_Scanner", string.Format("No Launch Data for Steam Game: {0}", (object) gameSignature1.DisplayName), LogLevel.Info);
-                this.GS_LogMessage("Scanner", "Checking path " + gameSignature1.DisplayIconPath + " for icon", LogLevel.Info);
+                  GS_LogMessage("GS_Scanner", string.Format("No Launch Data for Steam Game: {0}", (object) gameSignature1.DisplayName), LogLevel.Info);
+                GS_LogMessage("Scanner", "Checking path " + gameSignature1.DisplayIconPath + " for icon", LogLevel.Info);
                 if (string.IsNullOrEmpty(gameSignature1.DisplayIconPath) || !File.Exists(gameSignature1.DisplayIconPath))
                 {
                   try
                   {
-                    string iconPath = this.ExtractIconFromExe(gameSignature1.LaunchExe, gameSignature1.EntryGUID.ToString());
+                    string iconPath = ExtractIconFromExe(gameSignature1.LaunchExe, gameSignature1.EntryGUID.ToString());
                     if (File.Exists(iconPath))
                       gameSignature1.DisplayIconPath = iconPath;
                     else
-                      this.GS_LogMessage("GS_Scanner", "No Icon is created", LogLevel.Info);
+                      GS_LogMessage("GS_Scanner", "No Icon is created", LogLevel.Info);
                   }
                   catch
                   {
-                    this.GS_LogMessage("GS_Scanner", "Icon extract failed", LogLevel.Info);
+                    GS_LogMessage("GS_Scanner", "Icon extract failed", LogLevel.Info);
                   }
                 }
               }
@@ -714,7 +709,7 @@ public partial class GameScannerLib
     }
     else
     {
-      this.GS_LogMessage("GS_Scanner", "There is no SteamAppManifest!", LogLevel.Info);
+      GS_LogMessage("GS_Scanner", "There is no SteamAppManifest!", LogLevel.Info);
       // The processor is closed on both paths, so no session stays open when no manifests were
       // found.
       steamCmdProcessor.Close();

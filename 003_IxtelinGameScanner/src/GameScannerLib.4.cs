@@ -10,10 +10,8 @@ using System.Runtime.InteropServices;
 
 using Ixtelin.Storage;
 using System.Reflection;
-using RzCommon;
 using System.Management;
 using Ixtelin.Emily.Common;
-using Ixtelin.Emily.Detection;
 using System.Drawing.Imaging;
 
 
@@ -23,13 +21,13 @@ namespace Ixtelin.GameScanner
     {
         public static event EventHandler GS_LauncherStartNotify
         {
-            add { j += value; }
-            remove { j -= value; }
+            add { launcherStartHandler += value; }
+            remove { launcherStartHandler -= value; }
         }
         public static event EventHandler GS_LauncherStopNotify
         {
-            add { k += value; }
-            remove { k -= value; }
+            add { launcherStopHandler += value; }
+            remove { launcherStopHandler -= value; }
         }
 
 
@@ -424,10 +422,10 @@ namespace Ixtelin.GameScanner
                                     // Handlers that read the list will then see the new game.
                                     _LocalGameList.Add(newSig);
 
-                                    if (n != null)
+                                    if (GS_GameFoundNotify != null)
                                     {
                                         GS_LogMessage("GS_Scanner", "Game Found Notification (BattleNet): " + newSig.DisplayName, LogLevel.INFO);
-                                        n(newSig, EventArgs.Empty);
+                                        GS_GameFoundNotify(newSig, EventArgs.Empty);
                                     }
                                 }
                             }
@@ -662,13 +660,13 @@ namespace Ixtelin.GameScanner
                 // Listeners get the signature together with the path as reported, wrapped in
                 // GameSignatureWithPath. If no signature was found or no one is listening, only a
                 // log line is written.
-                if (sigToSignal != null && j != null)
+                if (sigToSignal != null && launcherStartHandler != null)
                 {
                     GS_LogMessage("LauncherStartedNotify", "Signaling game launcher started: " + sigToSignal.DisplayName, LogLevel.INFO);
                     GameSignatureWithPath sigWithPath = new GameSignatureWithPath();
                     sigWithPath.signature = sigToSignal;
                     sigWithPath.path = exePath;
-                    j(sigWithPath, EventArgs.Empty);
+                    launcherStartHandler(sigWithPath, EventArgs.Empty);
                 }
                 else
                 {
@@ -688,7 +686,7 @@ namespace Ixtelin.GameScanner
 
         /// <summary>
         /// This mirrors LauncherStartedNotify. It also adds unknown games, but it raises the stop
-        /// event k.
+        /// event GS_LauncherStopNotify.
         /// </summary>
         private static void LauncherStoppedNotify(Guid gameGuid, IntPtr exePathPtr, int exePathLength, string userID)
         {
@@ -753,13 +751,13 @@ namespace Ixtelin.GameScanner
 
                 // The stop event is raised only when a signature exists and listeners are
                 // attached.
-                if (sigToSignal != null && k != null)
+                if (sigToSignal != null && launcherStopHandler != null)
                 {
                     GS_LogMessage("LauncherStoppedNotify", "Signaling game launcher started: " + sigToSignal.DisplayName, LogLevel.INFO);
                     GameSignatureWithPath sigWithPath = new GameSignatureWithPath();
                     sigWithPath.signature = sigToSignal;
                     sigWithPath.path = exePath;
-                    k(sigWithPath, EventArgs.Empty);
+                    launcherStopHandler(sigWithPath, EventArgs.Empty);
                 }
                 else
                 {

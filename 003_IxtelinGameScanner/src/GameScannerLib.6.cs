@@ -594,7 +594,7 @@ public partial class GameScannerLib
                         GS_LogMessage("GS_MergeFilePerUser", "Merged: " + g.LaunchExe);
                     }
                     currentGSL.Save(currentGSLID, currentGSLSpec);
-                    this.SignalGameDetected();
+                    SignalGameDetected();
                 }
                 // Deletion is independent of whether anything was added, so an old list made only
                 // of duplicates is still removed when requested.
@@ -690,7 +690,7 @@ public partial class GameScannerLib
                                 GS_LogMessage("GS_MergeUserGameList", "Merged: " + g.LaunchExe);
                             }
                             newUGL.Save(newUGLId, newUGLSpec);
-                            this.SignalGameDetected();
+                            SignalGameDetected();
                         }
 
                         // The old all-user file is always deleted after the merge, even when no
@@ -726,7 +726,7 @@ public partial class GameScannerLib
         /// The level parameter is ignored; every message is logged at debug level, and only when a
         /// logger exists.
         /// </summary>
-        static void GS_LogMessage(string module, string msg, byte level = 0)
+        static void GS_LogMessage(string module, string msg, uint level = 0)
         {
             if (_logger != null)
             {

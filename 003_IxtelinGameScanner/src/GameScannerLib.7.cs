@@ -875,7 +875,7 @@ namespace Ixtelin.GameScanner
 
         /// <summary>
         /// The return code and the callbacks tell the caller what happened. With no MGL, or an
-        /// empty one, any registered m and l handlers are called at once with the current
+        /// empty one, any registered GS_ScanFinishNotifyEx and GS_ScanFinishNotify handlers are called at once with the current
         /// _LocalGameList and ScanCompleted set to false, so listeners still get a result.
         /// </summary>
         public GameScannerErrorCode GS_StartScan(string userID)
@@ -884,16 +884,16 @@ namespace Ixtelin.GameScanner
             {
                 GS_LogMessage("GS_StartScan", "GS_MASTER_LIST_NOT_FOUND", (int)GameScannerLogLevel.GS_INFO);
 
-                if (m != null)
+                if (GS_ScanFinishNotifyEx != null)
                 {
                     ScannedGameSignatureList args = new ScannedGameSignatureList();
                     args.ScanCompleted = false;
                     args.GameSignatureList = _LocalGameList;
-                    m(args, EventArgs.Empty);
+                    GS_ScanFinishNotifyEx(args, EventArgs.Empty);
                 }
-                if (l != null)
+                if (GS_ScanFinishNotify != null)
                 {
-                    l(_LocalGameList, EventArgs.Empty);
+                    GS_ScanFinishNotify(_LocalGameList, EventArgs.Empty);
                 }
 
                 return GameScannerErrorCode.GS_MASTER_LIST_NOT_FOUND;
@@ -902,17 +902,17 @@ namespace Ixtelin.GameScanner
             {
                 GS_LogMessage("GS_StartScan", "GS_MASTER_LIST_EMPTY", (int)GameScannerLogLevel.GS_INFO);
 
-                if (m != null)
+                if (GS_ScanFinishNotifyEx != null)
                 {
                     ScannedGameSignatureList args = new ScannedGameSignatureList();
                     args.ScanCompleted = false;
                     args.GameSignatureList = _LocalGameList;
-                    m(args, EventArgs.Empty);
+                    GS_ScanFinishNotifyEx(args, EventArgs.Empty);
                 }
 
-                if (l != null)
+                if (GS_ScanFinishNotify != null)
                 {
-                    l(_LocalGameList, EventArgs.Empty);
+                    GS_ScanFinishNotify(_LocalGameList, EventArgs.Empty);
                 }
 
                 return GameScannerErrorCode.GS_MASTER_LIST_EMPTY;
@@ -963,16 +963,16 @@ namespace Ixtelin.GameScanner
                 // had already exited before clearing it.
                 _Scanning_In_Progress = false;
 
-                if (m != null)
+                if (GS_ScanFinishNotifyEx != null)
                 {
                     ScannedGameSignatureList args = new ScannedGameSignatureList();
                     args.ScanCompleted = false;
                     args.GameSignatureList = _LocalGameList;
-                    m(args, EventArgs.Empty);
+                    GS_ScanFinishNotifyEx(args, EventArgs.Empty);
                 }
-                if (l != null)
+                if (GS_ScanFinishNotify != null)
                 {
-                    l(_LocalGameList, EventArgs.Empty);
+                    GS_ScanFinishNotify(_LocalGameList, EventArgs.Empty);
                 }
 
                 GS_LogMessage("GS_StopScan", "GS_StopScan - GS_SUCCESS", (int)GameScannerLogLevel.GS_INFO);

@@ -6,7 +6,6 @@ using System.Xml.Serialization;
 using System.IO;
 using System.ComponentModel;
 using System.Management;
-using RzCommon;
 
 using System.Linq;
 using System.Linq.Expressions;
@@ -18,7 +17,6 @@ using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using Ixtelin.Storage;
 using Newtonsoft.Json;
-using Ixtelin.Emily.Common.Win32;
 
 namespace Ixtelin.GameScanner
 {
@@ -117,18 +115,18 @@ namespace Ixtelin.GameScanner
             finally
             {
                 
-                if (m != null)
+                if (GS_ScanFinishNotifyEx != null)
                 {
                     ScannedGameSignatureList returnObj = new ScannedGameSignatureList();
                     returnObj.ScanCompleted = scanCompleted;
                     returnObj.GameSignatureList = _LocalGameList;
                     GS_LogMessage("GS_Scanner", String.Format("Sending GS_ScanFinishNotifyEx event. ScanComplete={0} with {1} games", scanCompleted, _LocalGameList == null ? 0 : _LocalGameList.Count));
-                    m(returnObj, EventArgs.Empty);
+                    GS_ScanFinishNotifyEx(returnObj, EventArgs.Empty);
                 }
-                if (l != null)
+                if (GS_ScanFinishNotify != null)
                 {
                     GS_LogMessage("GS_Scanner", String.Format("Sending GS_ScanFinishNotify event with {0} games", _LocalGameList == null ? 0 : _LocalGameList.Count));
-                    l(_LocalGameList, EventArgs.Empty);
+                    GS_ScanFinishNotify(_LocalGameList, EventArgs.Empty);
                 }
                 // The flag is cleared only after both events are raised. Listeners therefore still
                 // see a scan in progress while they handle the events.
@@ -792,10 +790,10 @@ namespace Ixtelin.GameScanner
                      
 
                             // notify listeners about the found game
-                            if (this.n != null)
+                            if (this.GS_GameFoundNotify != null)
                             {
                                 GS_LogMessage("GS_Scanner", "Found Notification: " + sig.DisplayName);
-                                this.n(sig, EventArgs.Empty);
+                                this.GS_GameFoundNotify(sig, EventArgs.Empty);
                             }
 
 

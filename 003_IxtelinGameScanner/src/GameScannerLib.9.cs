@@ -269,10 +269,10 @@ namespace Ixtelin.GameScanner
 
                 myGameList.SignatureList = _LocalGameList;
                 myGameList.Save(machFilename, localGameListSpec);
-                if (p != null)
+                if (GS_LocalGameListXMLUpdatedNotify != null)
                 {
                     GS_LogMessage("GS_Scanner", "Update LocalGameList Storage", GSLogVerboseLevel.INFO);
-                    p(_LocalGameList, EventArgs.Empty);
+                    GS_LocalGameListXMLUpdatedNotify(_LocalGameList, EventArgs.Empty);
                 }
                 PM_RefreshGameList(PM_GameListChanged_T.LocalGameListChanged, GS_UtilGetXMLFilename(GameListType.LOCAL_LIST, true, null));
             }
@@ -321,9 +321,9 @@ namespace Ixtelin.GameScanner
                     signature.MachineID = GS_MID;
                     signature.LastInteractTime = dtHistory;
                     _LocalGameList.Add(signature);
-                    if (o != null)
+                    if (GS_LocalGameListUpdatedNotify != null)
                     {
-                        o(_LocalGameList, EventArgs.Empty);
+                        GS_LocalGameListUpdatedNotify(_LocalGameList, EventArgs.Empty);
                     }
                 }
                 else
@@ -405,7 +405,7 @@ namespace Ixtelin.GameScanner
         // name + exe file name exists in the blacklist
         // name exists in the blacklist
 
-        private bool GS_IsBlacklisted(String name, String exe)
+        private bool GS_IsBlacklisted(String name, String exe = null)
         {
             if (_MasterGameList != null)
             {

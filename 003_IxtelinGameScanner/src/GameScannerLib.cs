@@ -25,8 +25,8 @@ namespace Ixtelin.GameScanner
 	{
 		#region Event Handler
 
-		private static EventHandler gsLaunchPathsHandler;
-		private static EventHandler lolCheckingUpdateHandler;
+		private static EventHandler launcherStartHandler;
+		private static EventHandler launcherStopHandler;
 		private EventHandler lolUpdateAuthResultHandler;
 		private EventHandler lolUpdateNoNewsHandler;
 		private EventHandler gsAuthPathsHandler;
@@ -99,7 +99,7 @@ namespace Ixtelin.GameScanner
 		private static StorageSpecification gameSettingsListSpec =
 					new StorageSpecification("Ixtelin",
 					"GameScanner",
-					$"GameSettingsList_{System.Security.Principal.WindowsIdentity.GetCurrent().User.Translate(typeof(System.Security.Principal.NTAccount)).ToString().Replace("\\", "_")}.xml",
+					$"GameSettingsList_{System.Security.Principal.WindowsIdentity.GetCurrent().Name.Replace("\\", "_")}.xml",
 					"1.0.0.0");
 
 		private static StorageSpecification gameHistoryListSpec =

@@ -10,21 +10,11 @@ using System.Management;
 using System.ComponentModel;
 using System.Collections.Generic;
 using System.Reflection;
-using Ixtelin.Emily;
 using Ixtelin.Emily.Common;
 
-using Ixtelin.Emily.Common.IO;
-using Ixtelin.Emily.Common.Mapper;
-using Ixtelin.Emily.Common.Network;
-using Ixtelin.Emily.Common.Security;
-using Ixtelin.Emily.Common.Stats;
-using Ixtelin.Emily.Common.Thread;
-using Ixtelin.Emily.Common.Util;
-using Ixtelin.Emily.Common.Web;
 
 using Newtonsoft.Json;
 using Ixtelin.Storage;
-using Ixtelin.Emily.Common.Process;
 
 namespace Ixtelin.GameScanner
 {
@@ -261,7 +251,7 @@ namespace Ixtelin.GameScanner
         /// signalled. Returns true and adds exactly one game to result on the first match. Returns
         /// false when path is empty or missing, when the list is null, or when nothing matches.
         /// </summary>
-        private bool GetCurrentRunningGamesFromMGL(string path, ref List<GameSignature> result, string userID, GameSignatureList gameList)
+        private static bool GetCurrentRunningGamesFromMGL(string path, ref List<GameSignature> result, string userID, GameSignatureList gameList)
         {
             if (string.IsNullOrEmpty(path) || !File.Exists(path))
             {

@@ -16,7 +16,7 @@ namespace Ixtelin.GameScanner
     {
         private readonly ILog logger;
 
-        public JsonSerializer(ILog logger)
+        public JsonSerializer(ILog logger = null)
         {
             this.logger = logger;
         }

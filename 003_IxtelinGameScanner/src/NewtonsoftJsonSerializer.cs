@@ -17,7 +17,7 @@ namespace Ixtelin.GameScanner
     {
         private readonly ILog logger;
 
-        public NewtonsoftJsonSerializer(ILog logger)
+        public NewtonsoftJsonSerializer(ILog logger = null)
         {
             this.logger = logger;
         }
