@@ -15,7 +15,6 @@ namespace ScannerExample
         static int Main(string[] args)
         {
             string userID = args.Length > 0 ? args[0] : "example";
-            log4net.Config.BasicConfigurator.Configure();
             var scanner = new GameScannerLib(Storage_Project.BACK);
             var finished = new ManualResetEvent(false);
             scanner.GS_ScanFinishNotify += (sender, e) => finished.Set();

@@ -69,7 +69,8 @@ namespace Ixtelin.GameScanner
         /// </summary>
         public GameScannerErrorCode GS_RemoveGameInUserGameList(GameSignature signature)
         {
-            GameSignatureList userGameList = GetPerUserGameList(null);
+            string userID = _AppManager.uniqueIDLast;
+            GameSignatureList userGameList = GetPerUserGameList(userID);
             if (userGameList == null)
             {
                 return GameScannerErrorCode.GS_USER_LIST_NOT_FOUND;
@@ -80,29 +81,34 @@ namespace Ixtelin.GameScanner
             {
                 return GameScannerErrorCode.GS_USER_LIST_ITEM_NOT_FOUND;
             }
-            SetPerUserGameList(null, userGameList);
-            Handle_UserGameListXMLUpdatedNotify(userGameList, _AppManager.uniqueIDLast);
-            return GameScannerErrorCode.GS_SUCCESS;
-        }
-
-        public GameScannerErrorCode GS_ClearUserGameList()
-        {
-            if (string.IsNullOrEmpty(_AppManager.uniqueIDLast))
-            {
-                return GameScannerErrorCode.GS_USER_LIST_NOT_FOUND;
-            }
-            GameSignatureList userGameList = new GameSignatureList();
-            SetPerUserGameList(null, userGameList);
-            Handle_UserGameListXMLUpdatedNotify(userGameList, _AppManager.uniqueIDLast);
+            SetPerUserGameList(userID, userGameList);
+            Handle_UserGameListXMLUpdatedNotify(userGameList, userID);
             return GameScannerErrorCode.GS_SUCCESS;
         }
 
         /// <summary>
-        /// The user's game list entry with this GUID, else the one that launches exePath.
+        /// Empties the last user's game list.
+        /// </summary>
+        public GameScannerErrorCode GS_ClearUserGameList()
+        {
+            string userID = _AppManager.uniqueIDLast;
+            if (string.IsNullOrEmpty(userID))
+            {
+                return GameScannerErrorCode.GS_USER_LIST_NOT_FOUND;
+            }
+            GameSignatureList userGameList = new GameSignatureList();
+            SetPerUserGameList(userID, userGameList);
+            Handle_UserGameListXMLUpdatedNotify(userGameList, userID);
+            return GameScannerErrorCode.GS_SUCCESS;
+        }
+
+        /// <summary>
+        /// The user's game list entry with this GUID, else the one that launches exePath. The list
+        /// is read from its file, which games detected at their start are written to directly.
         /// </summary>
         public static GameSignature GS_GetGameSignature(Guid entryGuid, string userID, string exePath)
         {
-            GameSignatureList userGameList = GetPerUserGameList(userID);
+            GameSignatureList userGameList = LoadGameList(GameListType.USER_LIST, userID);
             if (userGameList == null)
             {
                 return null;

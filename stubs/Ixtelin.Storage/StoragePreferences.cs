@@ -8,7 +8,7 @@ namespace Ixtelin.Storage
         NAGA_LEVIATHAN
     }
 
-    /// <summary>ALL_USERS and All_User store for every user of the machine; the others for the current user.</summary>
+    /// <summary>Per_User stores in the current user's own folder; the others for every user of the machine.</summary>
     public enum Storage_UserPreference
     {
         STANDARD,

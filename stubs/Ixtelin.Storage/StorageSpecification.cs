@@ -37,7 +37,7 @@ namespace Ixtelin.Storage
 
         public bool ForAllUsers
         {
-            get { return UserPreference == Storage_UserPreference.ALL_USERS || UserPreference == Storage_UserPreference.All_User; }
+            get { return UserPreference != Storage_UserPreference.Per_User; }
         }
 
         /// <summary>

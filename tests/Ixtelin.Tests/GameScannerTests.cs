@@ -7,6 +7,7 @@ using static Ixtelin.GameScanner.GameScannerLib;
 
 namespace Ixtelin.Tests
 {
+    [Collection("GameScanner")]
     public class GameScannerTests
     {
         [Fact]
@@ -40,7 +41,7 @@ namespace Ixtelin.Tests
             Assert.Equal("My game", GS_GET_Alias(game, user));
             Assert.Equal(GameAttributeState.NOT_FOUND, GS_GET_HWBoostState(game, user + "other"));
 
-            string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ixtelin");
+            string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Ixtelin");
             string file = Directory.GetFiles(root, "GameSettingsList_*.xml", SearchOption.AllDirectories).Single(f => f.Contains(user));
             Assert.Contains("My game", File.ReadAllText(file));
         }
