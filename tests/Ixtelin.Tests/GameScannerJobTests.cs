@@ -222,7 +222,7 @@ namespace Ixtelin.Tests
             {
                 Assert.Equal(GameScannerErrorCode.GS_UPDATE_DISABLED, machine.Scanner.GS_DisableUpdate());
                 GS_MasterGameListXMLUpdatedNotify -= onUpdate;
-                machine.WriteMasterGameList(new List<GameSignature>(), "1.0");
+                machine.WriteMasterGameList(machine.MasterGames, "1.0");
             }
             Assert.Equal(GameScannerErrorCode.GS_FAILED, machine.Scanner.GS_DisableUpdate());
         }

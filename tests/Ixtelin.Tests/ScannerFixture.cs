@@ -22,6 +22,7 @@ namespace Ixtelin.Tests
         public readonly string SteamAppId = new Random().Next(100000, 999999).ToString();
         public readonly Guid Alpha = Guid.NewGuid(), Beta = Guid.NewGuid(), Gamma = Guid.NewGuid();
         public readonly GameScannerLib Scanner;
+        public readonly List<GameSignature> MasterGames;
         private readonly string key;
         private readonly Guid gammaProduct;
 
@@ -71,7 +72,7 @@ namespace Ixtelin.Tests
                 "\0shortcuts\0\0" + "0\0\u0002\u0001AppName\0Epsilon\0\u0001exe\0\"" + Path.Combine(Games, "Epsilon", "Epsilon.exe") +
                 "\"\0\u0001StartDir\0\"" + Path.Combine(Games, "Epsilon") + "\"\0\u0008\u0008", Encoding.UTF8);
 
-            WriteMasterGameList(new List<GameSignature>
+            MasterGames = new List<GameSignature>
             {
                 new GameSignature { DisplayName = "Alpha", EntryGUID = Alpha, DefaultExe = "Alpha.exe", DefaultExe64 = "Alpha64.exe",
                     DefaultFolder = Path.Combine(Games, "Alpha"), DefaultFolderExe = @"\Alpha\Alpha.exe" },
@@ -80,7 +81,8 @@ namespace Ixtelin.Tests
                     RegistryKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\IxtelinTest\" + key, RegistryPathKeyName = "InstallPath" },
                 new GameSignature { DisplayName = "Gamma", EntryGUID = Gamma, GameGUID = gammaProduct, DefaultExe = "Gamma.exe",
                     DefaultFolder = Games + @"\Gamma\", DefaultFolderExe = @"\Gamma\Gamma.exe" },
-            }, "1.0");
+            };
+            WriteMasterGameList(MasterGames, "1.0");
             File.WriteAllText("GameScanner.cfg", "<GameScannerConfig><MasterGameListPath>" + MasterGameListPath + "</MasterGameListPath></GameScannerConfig>");
 
             Scanner = new GameScannerLib(Storage_Project.BACK);
