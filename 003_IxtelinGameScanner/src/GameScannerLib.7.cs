@@ -875,8 +875,9 @@ namespace Ixtelin.GameScanner
 
         /// <summary>
         /// The return code and the callbacks tell the caller what happened. With no MGL, or an
-        /// empty one, any registered GS_ScanFinishNotifyEx and GS_ScanFinishNotify handlers are called at once with the current
-        /// _LocalGameList and ScanCompleted set to false, so listeners still get a result.
+        /// empty one, any registered GS_ScanFinishNotifyEx and GS_ScanFinishNotify handlers are
+        /// called at once with the current _LocalGameList and ScanCompleted set to false, so
+        /// listeners still get a result.
         /// </summary>
         public GameScannerErrorCode GS_StartScan(string userID)
         {
