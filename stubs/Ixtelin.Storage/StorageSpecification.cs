@@ -13,12 +13,11 @@ namespace Ixtelin.Storage
         {
         }
 
+        /// <summary>The file name and version are the caller's own; the folder is the company's product folder.</summary>
         public StorageSpecification(string company, string product, string fileName, string version)
         {
             this.company = company;
             this.product = product;
-            FileName = fileName;
-            Version = version;
         }
 
         public Storage_UserPreference UserPreference { get; set; }
@@ -31,11 +30,7 @@ namespace Ixtelin.Storage
 
         public Storage_SavePreference SavePreference { get; set; }
 
-        public string FileName { get; private set; }
-
-        public string Version { get; private set; }
-
-        public bool ForAllUsers
+        private bool ForAllUsers
         {
             get { return UserPreference != Storage_UserPreference.Per_User; }
         }

@@ -6,7 +6,7 @@ namespace Ixtelin.WPF.Library.MVVM.Threading
 {
     public static class DispatcherHelper
     {
-        public static Dispatcher UIDispatcher { get; private set; }
+        private static Dispatcher UIDispatcher { get; set; }
 
         /// <summary>Called on the UI thread: its dispatcher takes the later Invoke calls.</summary>
         public static void Initialize()
