@@ -126,13 +126,20 @@ namespace Ixtelin.GameScanner
         public static GameSignature GS_AddDetectedGameEx(string exePath, string userID)
         {
             GS_LogMessage("GS_AddDetectedGameEx", "Passed in exePath = |" + exePath + "|", LogLevel.INFO);
-            GameSignatureList masterGameList;
-            lock (storageLock)
-            {
-                masterGameList = (GameSignatureList)GSUtilsObj.DeserializeObject(GS_MasterGameListPath, typeof(GameSignatureList));
-            }
+            GameSignatureList masterGameList = LoadMasterGameListFile();
             List<GameSignature> result = new List<GameSignature>();
             return GetCurrentRunningGamesFromMGL(exePath, ref result, userID, masterGameList) ? result[0] : null;
+        }
+
+        /// <summary>
+        /// The master game list as its file holds it now; null when there is none.
+        /// </summary>
+        private static GameSignatureList LoadMasterGameListFile()
+        {
+            lock (storageLock)
+            {
+                return (GameSignatureList)GSUtilsObj.DeserializeObject(GS_MasterGameListPath, typeof(GameSignatureList));
+            }
         }
 
         /// <summary>
@@ -140,11 +147,7 @@ namespace Ixtelin.GameScanner
         /// </summary>
         public static void GS_UpdateBlacklist(GameSignature signature, string userID)
         {
-            GameSignatureList masterGameList;
-            lock (storageLock)
-            {
-                masterGameList = (GameSignatureList)GSUtilsObj.DeserializeObject(GS_MasterGameListPath, typeof(GameSignatureList));
-            }
+            GameSignatureList masterGameList = LoadMasterGameListFile();
             GameSignature master = masterGameList?.SignatureList?.FirstOrDefault(g => g.EntryGUID == signature.EntryGUID);
             GameSignatureList userGameList = GetPerUserGameList(userID);
             if (master == null || userGameList == null || master.BlackListOption == signature.BlackListOption)
@@ -271,11 +274,7 @@ namespace Ixtelin.GameScanner
                 {
                     return;
                 }
-                GameSignatureList masterGameList;
-                lock (storageLock)
-                {
-                    masterGameList = (GameSignatureList)GSUtilsObj.DeserializeObject(GS_MasterGameListPath, typeof(GameSignatureList));
-                }
+                GameSignatureList masterGameList = LoadMasterGameListFile();
                 if (masterGameList == null || masterGameList.SignatureList == null)
                 {
                     return;
