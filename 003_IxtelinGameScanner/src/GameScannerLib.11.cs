@@ -608,7 +608,7 @@ namespace Ixtelin.GameScanner
                             if (gameInfo.INFO_EntryGUID == sig.EntryGUID || (gameInfo.INFO_LaunchExe == sig.LaunchExe && !String.IsNullOrEmpty(gameInfo.INFO_LaunchExe)))
                             {
                                 sig.LastInteractTime = dateTime;
-                                signatureList.SignatureList = _LocalGameList;
+                                _LocalGameList = signatureList.SignatureList;
                                 signatureList.Save(fileName, localGameListSpec);
                                 bFound = true;
                                 break;

@@ -67,7 +67,7 @@ namespace Ixtelin.GameScanner
                     }
                 }
             }
-            return baseFolder;
+            return latestFolder;
         }
 
         /// <summary>

@@ -180,9 +180,7 @@ namespace Ixtelin.GameScanner
             {
                 if (this.logger != null)
                 {
-                    // The format has a {2} placeholder but only two arguments, so this call itself
-                    // throws FormatException instead of returning.
-                    this.logger.ErrorFormat("Error serializing data using JSON serializer: {0}\r\nType: {1}\r\n{2}", exception.Message, typeof(TType));
+                    this.logger.ErrorFormat("Error serializing data using JSON serializer: {0}\r\nType: {1}\r\n{2}", exception.Message, typeof(TType), exception.StackTrace);
                 }
 
                 result = string.Empty;

@@ -189,9 +189,7 @@ namespace Ixtelin.GameScanner
             {
                 if (this.logger != null)
                 {
-                    // Two arguments for three placeholders, so reaching this logging line throws
-                    // FormatException.
-                    this.logger.ErrorFormat("Error serializing data using JSON serializer: {0}\r\nType: {1}\r\n{2}", exception.Message, typeof(TType));
+                    this.logger.ErrorFormat("Error serializing data using JSON serializer: {0}\r\nType: {1}\r\n{2}", exception.Message, typeof(TType), exception.StackTrace);
                 }
 
                 return string.Empty;

@@ -88,6 +88,13 @@ namespace Ixtelin.Tests
             Assert.Contains("Alpha", found);
             Assert.True(File.Exists(games["Alpha"].DisplayIconPath));
 
+            // A time set on a game of the local list is what the getter and the list's file give.
+            var alpha = new GameInfo { INFO_EntryGUID = machine.Alpha };
+            var played = new DateTime(2020, 1, 2, 3, 4, 5);
+            Assert.Equal(GameScannerErrorCode.GS_SUCCESS, GS_SET_InteractTime(alpha, played, machine.User));
+            Assert.Equal(played, GS_GET_InteractTime(alpha, machine.User));
+            Assert.Equal(played, machine.Scanner.GS_LoadLocalGameList("LocalGameList").Single(g => g.EntryGUID == machine.Alpha).LastInteractTime);
+
             Assert.Equal(GameScannerErrorCode.GS_SUCCESS, GS_SaveLocalGameList("Saved"));
             Assert.Equal(games.Keys.OrderBy(n => n), machine.Scanner.GS_LoadLocalGameList("Saved").Select(g => g.DisplayName).OrderBy(n => n));
         }
@@ -116,6 +123,31 @@ namespace Ixtelin.Tests
             machine.Scanner.DoUserGameListCorrection();
             Assert.Null(GS_SETTINGS_GetGameSettings(orphan, machine.User));
             Assert.Equal("28", Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Ixtelin\Services\GSS", "UserGSLCorrection", ""));
+        }
+
+        [Fact]
+        public void LaunchHelperOfLoLLeadsToTheNewestRelease()
+        {
+            Guid lol = new Guid("28BA5B27-1D1A-41F7-B532-019EC04B78BC");
+            string launcher = Path.Combine(machine.Games, "LoL");
+            string releases = Path.Combine(launcher, "RADS", "solutions", "lol_game_client_sln", "releases");
+            ScannerFixture.WritePe(Path.Combine(launcher, "lol.launcher.exe"), false);
+            ScannerFixture.WritePe(Path.Combine(releases, "0.0.1.2", "deploy", "League of Legends.exe"), false);
+            Thread.Sleep(100);
+            ScannerFixture.WritePe(Path.Combine(releases, "0.0.1.5", "deploy", "League of Legends.exe"), false);
+            // The launcher's game is looked up in the master list at its default place.
+            string defaultList = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Ixtelin", "GameScanner", "MasterGameList.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(defaultList));
+            machine.WriteMasterGameList(new List<GameSignature> { new GameSignature { DisplayName = "LoL", EntryGUID = lol, DefaultExe = "lol.launcher.exe" } }, "1.0", defaultList);
+            try
+            {
+                GameSignature game = GS_AddDetectedGameWithGameGuid(Path.Combine(launcher, "lol.launcher.exe"), lol, "user" + Guid.NewGuid().ToString("N"));
+                Assert.Equal(Path.Combine(releases, "0.0.1.5", "deploy", "League of Legends.exe"), game.LaunchExe.Replace('\\', '/'));
+            }
+            finally
+            {
+                File.Delete(defaultList);
+            }
         }
 
         [Fact]

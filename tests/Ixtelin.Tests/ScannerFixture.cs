@@ -101,10 +101,10 @@ namespace Ixtelin.Tests
             }
         }
 
-        public void WriteMasterGameList(List<GameSignature> games, string version)
+        public void WriteMasterGameList(List<GameSignature> games, string version, string path = null)
         {
             var list = new GameSignatureList { Info = new GameListInfo { Version = version }, SignatureList = games };
-            using (XmlWriter writer = XmlWriter.Create(MasterGameListPath))
+            using (XmlWriter writer = XmlWriter.Create(path ?? MasterGameListPath))
             {
                 new DataContractSerializer(typeof(GameSignatureList)).WriteObject(writer, list);
             }
