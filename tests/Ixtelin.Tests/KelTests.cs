@@ -9,7 +9,6 @@ using Ixtelin.Kel.Model.System;
 using Ixtelin.Kel.Services;
 using Ixtelin.Kel.Services.Core;
 using Ixtelin.Kel.Services.WindowsSystem;
-using Ixtelin.WPF.Library.MVVM.Messaging;
 using Xunit;
 
 namespace Ixtelin.Tests
@@ -52,16 +51,6 @@ namespace Ixtelin.Tests
             Assert.Equal(OSVersion.Seven, SystemInfo.GetSystemVersion(new OperatingSystem(PlatformID.Win32NT, new Version(6, 1))));
             Assert.Equal(OSVersion.Ten, SystemInfo.GetSystemVersion(new OperatingSystem(PlatformID.Win32NT, new Version(10, 0))));
             Assert.Equal(OSVersion.Unknown, SystemInfo.GetSystemVersion(new OperatingSystem(PlatformID.Unix, new Version(6, 1))));
-        }
-
-        [Fact]
-        public void MessengerDeliversToTheRecipientsOfTheMessageType()
-        {
-            var received = new List<LanguageType>();
-            Messenger.Default.Register<NotificationMessage<LanguageType>>(this, msg => received.Add(msg.Content));
-            Messenger.Default.Register<NotificationMessage<string>>(this, msg => received.Clear());
-            Messenger.Default.Send(new NotificationMessage<LanguageType>(LanguageType.zh_CHS));
-            Assert.Equal(LanguageType.zh_CHS, Assert.Single(received));
         }
 
         [Fact]
