@@ -38,6 +38,7 @@ namespace Ixtelin.Kel.GUI
         private ExceptionHandleWindow _exceptionHandleWindow;
 
         private int _isHandingExceptionFlag;
+        private static int _isShuttingDownFlag;
         private bool _isStartWithWindows;
         private static bool _userExit;
 
@@ -71,7 +72,11 @@ namespace Ixtelin.Kel.GUI
         {
             base.OnStartup(e);
             InitializeComponent();
-            CheckCoreConfigFile();
+            // A missing core config file ends the start here, after the shutdown it requested.
+            if (!CheckCoreConfigFile())
+            {
+                return;
+            }
             this.ForceLatestIEVersionStandardMode();
             try
             {
@@ -152,6 +157,12 @@ namespace Ixtelin.Kel.GUI
         /// </summary>
         public async static void ShutdownApp()
         {
+            /// A second call, such as the crash handler's after the report window's, does nothing.
+            if (Interlocked.Exchange(ref _isShuttingDownFlag, 1) == 1)
+            {
+                return;
+            }
+
             /// hack: Set App._userExit true to allow mainWindow closed. Otherwise couldn't close main
             App._userExit = true;
 
@@ -159,16 +170,27 @@ namespace Ixtelin.Kel.GUI
             if (ServiceLocator.GameBoostService.CheckIsBoosted())
             {
                 // The restore shows its progress dialog on the main window, so it runs before the
-                // window is hidden.
-                await App.StartRestoreAsync();
+                // window is hidden. A failed restore is logged, and the shutdown goes on.
+                try
+                {
+                    await App.StartRestoreAsync();
+                }
+                catch (Exception ex)
+                {
+                    Singleton<Log4netLogger>.Instance.LogError(ex.ToString());
+                }
             }
 
             // The window and tray icon disappear at once, while the saves and logout below keep
-            // running.
+            // running. There is no main window yet when the start failed before creating it.
             DispatcherHelper.Invoke(() =>
             {
-                App.Current.MainWindow.Hide();
-                (Application.Current.MainWindow as MainWindow).appNotifyIcon.Visible = false;
+                MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
+                if (mainWindow != null)
+                {
+                    mainWindow.Hide();
+                    mainWindow.appNotifyIcon.Visible = false;
+                }
             });
 
             /// Try catch all operations for quitting app
@@ -197,7 +219,7 @@ namespace Ixtelin.Kel.GUI
 
                 /// Handle offline mode or logout
                 var accountService = ServiceLocator.AccountService;
-                if (appConfig.AutoSignIn)
+                if (appConfig != null && appConfig.AutoSignIn)
                 {
                     /// switch to offline mode so that change patrol state to false
                     await accountService.SwitchToOfflineMode();
@@ -431,8 +453,8 @@ namespace Ixtelin.Kel.GUI
         {
             InitExceptionHandleWindow(e.ExceptionObject as Exception, null);
 
-            // The runtime ends the process after this handler returns. Here ShutdownApp runs again
-            // after the one started when the dialog closes.
+            // The runtime ends the process after this handler returns. ShutdownApp has already been
+            // started when the dialog closed, so this call returns at once.
             if (e.IsTerminating)
             {
                 ShutdownApp();
@@ -472,7 +494,7 @@ namespace Ixtelin.Kel.GUI
 
         #endregion private event handler
 
-        private void CheckCoreConfigFile()
+        private bool CheckCoreConfigFile()
         {
             string tipMessage = UtilityHelper.GetStringResources("LoseCoreConfigFileTip");
             string caption = UtilityHelper.GetStringResources("InformationTitle");
@@ -519,15 +541,16 @@ namespace Ixtelin.Kel.GUI
                 {
                     MessageBox.Show(tipMessage, caption, MessageBoxButton.OK, MessageBoxImage.Error);
                     Application.Current.Shutdown();
-                    return;
+                    return false;
                 }
             }
             else
             {
                 MessageBox.Show(tipMessage, caption, MessageBoxButton.OK, MessageBoxImage.Error);
                 Application.Current.Shutdown();
-                return;
+                return false;
             }
+            return true;
         }
 
         /// <summary>

@@ -207,16 +207,24 @@ namespace Ixtelin.UpdateManagerUI
         }
 
         /// <summary>
-        /// Runs on every close and dereferences RUMWindow with no null check, so a window built
-        /// with a null ui throws here.
+        /// Runs on every close and takes back every handler that Initialize subscribed; a window
+        /// built with a null ui has none.
         /// </summary>
         void theWindow_FormClosing(object sender, FormClosingEventArgs e)
         {
+            if (RUMWindow == null)
+            {
+                return;
+            }
             RUMWindow.ShowEventHandler -= doShowWindow;
             RUMWindow.HideEventHandler -= doHideWindow;
+            RUMWindow.CloseEventHandler -= doCloseWindow;
             RUMWindow.SetStatusEventHandler -= doSetStatus;
             RUMWindow.SetProgressEventHandler -= doSetProgress;
+            RUMWindow.SetProgressInfoEventHandler -= doSetProgressInfo;
             RUMWindow.SetProgressWaitingEventHandler -= doSetProgressWaiting;
+            RUMWindow.SetDownloadProgressEventHandler -= doSetDownloadProgress;
+            RUMWindow.SetDownloadProgressWaitingEventHandler -= doSetDownloadProgressWaiting;
             
         }
 

@@ -179,8 +179,10 @@ namespace Ixtelin.GameScanner
                 using (FileStream stream = new FileStream(file, FileMode.Open, FileAccess.Read))
                 {
                     // The bitmap is converted while its stream is still open, as GDI+ requires.
-                    Bitmap sourceBitmap = new Bitmap(stream);
-                    icon = this.iconFromBitmap(sourceBitmap);
+                    using (Bitmap sourceBitmap = new Bitmap(stream))
+                    {
+                        icon = this.iconFromBitmap(sourceBitmap);
+                    }
                 }
             }
             catch (Exception ex)

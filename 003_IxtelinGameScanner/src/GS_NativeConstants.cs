@@ -26,11 +26,11 @@ namespace Ixtelin.GameScanner
         [StructLayout(LayoutKind.Sequential)]
         public struct COPYDATASTRUCT
         {
-            [MarshalAs(UnmanagedType.I4)] // 4 bytes each (32)
-            public uint dwData;
+            [MarshalAs(UnmanagedType.SysUInt)] // 4 or 8 bytes (size of IntPtr, as ULONG_PTR)
+            public UIntPtr dwData;
 
-            [MarshalAs(UnmanagedType.I2)] // 2 bytes each (16)
-            public ushort cbData;
+            [MarshalAs(UnmanagedType.U4)] // 4 bytes each (32)
+            public uint cbData;
 
             [MarshalAs(UnmanagedType.SysInt)] // 8 bytes each (64) (size of IntPtr)
             public IntPtr lpData;

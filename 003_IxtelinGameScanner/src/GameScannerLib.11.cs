@@ -306,23 +306,23 @@ namespace Ixtelin.GameScanner
             newGameLastPlayedInfo.GameInfo = gameInfo;
             newGameLastPlayedInfo.LastPlayedDateTime = dateTime;
 
-            // This sets the shared default spec's folder for this user before the per-user spec is
-            // looked up, so the fallback below already points at the right folder.
-            gameHistoryListSpec.ProjectFolder = GS_GetCurrentProjectFolderPerUser(userID);
-
-            // A null spec means no per-user storage applies. The shared history spec is used
-            // instead.
-            StorageSpecification spec = GetPerUserSpec(userID);
-            if (spec == null)
-            {
-                spec = gameHistoryListSpec; // default
-            }
-
             GameLastPlayedList gameLastPlayedList = null;
             // Load, modify and save happen under one storageLock. Two concurrent callers then
             // cannot both load the same list and overwrite each other's new entry.
             lock (storageLock)
             {
+                // This sets the shared default spec's folder for this user before the per-user
+                // spec is looked up, so the fallback below already points at the right folder.
+                gameHistoryListSpec.ProjectFolder = GS_GetCurrentProjectFolderPerUser(userID);
+
+                // A null spec means no per-user storage applies. The shared history spec is used
+                // instead.
+                StorageSpecification spec = GetPerUserSpec(userID);
+                if (spec == null)
+                {
+                    spec = gameHistoryListSpec; // default
+                }
+
                 gameLastPlayedList = GameLastPlayedList.Load(fileName, spec);
                 if (gameLastPlayedList != null && gameLastPlayedList.LastPlayedList != null)
                 {
@@ -381,18 +381,19 @@ namespace Ixtelin.GameScanner
             string mId = GSUtilsObj.CreateMID();
             string fileName = "GameHistoryList_" + mId;
 
-            gameHistoryListSpec.ProjectFolder = GS_GetCurrentProjectFolderPerUser(userID);
-
-            StorageSpecification spec = GetPerUserSpec(userID);
-            if (spec == null)
-            {
-                spec = gameHistoryListSpec; // default
-            }
-
             GameLastPlayedList gameLastPlayedList = null;
-            // Only the load is locked. The returned object is used after the lock is released.
+            // Only the choice of folder and the load are locked. The returned object is used after
+            // the lock is released.
             lock (storageLock)
             {
+                gameHistoryListSpec.ProjectFolder = GS_GetCurrentProjectFolderPerUser(userID);
+
+                StorageSpecification spec = GetPerUserSpec(userID);
+                if (spec == null)
+                {
+                    spec = gameHistoryListSpec; // default
+                }
+
                 gameLastPlayedList = GameLastPlayedList.Load(fileName, spec);
             }
 
@@ -588,13 +589,13 @@ namespace Ixtelin.GameScanner
                 }
             }
 
-            // The per-user list is loaded before the lock is taken, then changed and stored inside
-            // it.
-            GameSignatureList perUserList = GetPerUserGameList(userID);
+            // The per-user list is loaded, changed and stored inside the lock.
+            GameSignatureList perUserList = null;
             GameSignatureList signatureList = null;
 
             lock (storageLock)
             {
+                perUserList = GetPerUserGameList(userID);
                 signatureList = GameSignatureList.Load(fileName, localGameListSpec);
                 if (signatureList != null)
                 {
@@ -602,10 +603,10 @@ namespace Ixtelin.GameScanner
                     {
                         foreach (GameSignature sig in signatureList.SignatureList)
                         {
-                            // Unlike the getter, matching here uses only the entry GUID or a
-                            // non-empty launch exe. A game known only by its display name is
+                            // Unlike the getter, matching here uses only a non-empty entry GUID
+                            // or a non-empty launch exe. A game known only by its display name is
                             // therefore reported as not found.
-                            if (gameInfo.INFO_EntryGUID == sig.EntryGUID || (gameInfo.INFO_LaunchExe == sig.LaunchExe && !String.IsNullOrEmpty(gameInfo.INFO_LaunchExe)))
+                            if ((gameInfo.INFO_EntryGUID != emptyGuid && gameInfo.INFO_EntryGUID == sig.EntryGUID) || (gameInfo.INFO_LaunchExe == sig.LaunchExe && !String.IsNullOrEmpty(gameInfo.INFO_LaunchExe)))
                             {
                                 sig.LastInteractTime = dateTime;
                                 _LocalGameList = signatureList.SignatureList;
@@ -623,7 +624,7 @@ namespace Ixtelin.GameScanner
                 {
                     foreach (GameSignature sig in perUserList.SignatureList)
                     {
-                        if (gameInfo.INFO_EntryGUID == sig.EntryGUID || (gameInfo.INFO_LaunchExe == sig.LaunchExe && !String.IsNullOrEmpty(gameInfo.INFO_LaunchExe)))
+                        if ((gameInfo.INFO_EntryGUID != emptyGuid && gameInfo.INFO_EntryGUID == sig.EntryGUID) || (gameInfo.INFO_LaunchExe == sig.LaunchExe && !String.IsNullOrEmpty(gameInfo.INFO_LaunchExe)))
                         {
                             sig.LastInteractTime = dateTime;
                             SetPerUserGameList(userID, perUserList);
@@ -660,9 +661,9 @@ namespace Ixtelin.GameScanner
             {
                 DateTime LocalNow = DateTime.Now.ToLocalTime();
                 // The file name is the local time in month, day, year, then a 12-hour clock down
-                // to milliseconds. Each queued file is therefore named by the moment it was
-                // queued, and two writes with the same clock reading get the same name.
-                string fileName = string.Format("{0:MMddyyyy_hhmmssfff}", LocalNow);
+                // to milliseconds, and a new GUID, so two writes with the same clock reading still
+                // get their own files.
+                string fileName = string.Format("{0:MMddyyyy_hhmmssfff}_{1:N}", LocalNow, Guid.NewGuid());
                 String fullPathFileName = Path.Combine(IGL_DEFAULT_PATH, fileName + ".xml");
 
                 ImportGameInfo ig = new ImportGameInfo();

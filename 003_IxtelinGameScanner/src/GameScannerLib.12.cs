@@ -365,13 +365,13 @@ namespace Ixtelin.GameScanner
                         signature.EntryGUID = perUserSettingsObj.INFO_EntryGUID;
                     }
 
-                    // If the overlay is enabled on the signature but off in the user's settings,
-                    // turn the setting on
-                    if (signature.OverlayEnabled && !perUserSettingsObj.ATT_IsOverlayON)
+                    // If the overlay is disabled on the signature but on in the user's settings,
+                    // turn the setting off
+                    if (!signature.OverlayEnabled && perUserSettingsObj.ATT_IsOverlayON)
                     {
-                        // This branch only turns the setting on and never off. A user who had the
-                        // overlay off gets it switched back on when the signature has it enabled.
-                        perUserSettingsObj.ATT_IsOverlayON = true;
+                        // This branch only turns the setting off and never on, so a user who had
+                        // the overlay off keeps that choice.
+                        perUserSettingsObj.ATT_IsOverlayON = false;
                         perUserSettingsModified = true;
                     }
 
@@ -453,13 +453,13 @@ namespace Ixtelin.GameScanner
                 "Game to remove = " + ExePath,
                 (int)Constants.eLogVerbosity.DEFAULT);
 
-            // The file name has millisecond resolution only. Two requests made within the same
-            // millisecond produce the same path.
+            // The file name has millisecond resolution, and a new GUID keeps two requests made
+            // within the same millisecond apart.
             DateTime dtm = System.DateTime.Now.ToLocalTime();
 
-            // use the timestamp (to the millisecond) as the file name
-            string fileName = string.Format("{0:MMddyyyy_hhmmssfff}",
-                                            dtm);
+            // use the timestamp (to the millisecond) and a new GUID as the file name
+            string fileName = string.Format("{0:MMddyyyy_hhmmssfff}_{1:N}",
+                                            dtm, Guid.NewGuid());
             string fullPath = Path.Combine(IGL_DEFAULT_PATH, fileName + ".xml");
 
             // request removal of the exe from the user game list
@@ -504,9 +504,9 @@ namespace Ixtelin.GameScanner
 
             DateTime dtm = System.DateTime.Now.ToLocalTime();
 
-            // use the timestamp (to the millisecond) as the file name
-            string fileName = string.Format("{0:MMddyyyy_hhmmssfff}",
-                                            dtm);
+            // use the timestamp (to the millisecond) and a new GUID as the file name
+            string fileName = string.Format("{0:MMddyyyy_hhmmssfff}_{1:N}",
+                                            dtm, Guid.NewGuid());
             string fullPath = Path.Combine(IGL_DEFAULT_PATH, fileName + ".xml");
 
             // request clearing the whole user game list
@@ -553,9 +553,9 @@ namespace Ixtelin.GameScanner
 
             DateTime dtm = System.DateTime.Now.ToLocalTime();
 
-            // use the timestamp (to the millisecond) as the file name
-            string fileName = string.Format("{0:MMddyyyy_hhmmssfff}",
-                                            dtm);
+            // use the timestamp (to the millisecond) and a new GUID as the file name
+            string fileName = string.Format("{0:MMddyyyy_hhmmssfff}_{1:N}",
+                                            dtm, Guid.NewGuid());
             string fullPath = Path.Combine(IGL_DEFAULT_PATH, fileName + ".xml");
 
             // request the overlay state change for the exe
@@ -657,10 +657,10 @@ namespace Ixtelin.GameScanner
                 {
                     GameExtendedInfo tmpGei = geiList.ExtInfoList[i];
 
-                    if (tmpGei._GameID != null)
+                    if (!String.IsNullOrEmpty(tmpGei._GameID))
                     {
-                        // Each entry is tested on GameID first and then on EntryGUID. The first
-                        // entry in list order that matches either one is returned.
+                        // Each entry is tested on a non-empty GameID first and then on EntryGUID.
+                        // The first entry in list order that matches either one is returned.
                         if (tmpGei._GameID == gameID)
                         {
                             gsFileFound = true;
@@ -728,16 +728,19 @@ namespace Ixtelin.GameScanner
         {
             // A null or empty alias leaves the alias unchanged. The overlay state is always
             // written. A null launch string skips the update, but an empty string clears it.
+            GameScannerErrorCode aliasErrorCode = GameScannerErrorCode.GS_SUCCESS;
             if (newAlias != null && newAlias != String.Empty)
-                GS_SET_Alias(gameInfo, newAlias, userID);
+                aliasErrorCode = GS_SET_Alias(gameInfo, newAlias, userID);
 
-            GS_SET_OverlayState(gameInfo, newOverlayState, userID);
+            GameScannerErrorCode overlayErrorCode = GS_SET_OverlayState(gameInfo, newOverlayState, userID);
 
+            GameScannerErrorCode launchErrorCode = GameScannerErrorCode.GS_SUCCESS;
             if (newLaunchParams != null)
-                GS_SET_UserLaunchParameters(gameInfo, newLaunchParams, userID);
+                launchErrorCode = GS_SET_UserLaunchParameters(gameInfo, newLaunchParams, userID);
 
-            // Always returns success. Results from the three setters are not checked.
-            return GameScannerErrorCode.GS_SUCCESS;
+            // The first failure of the three setters is returned.
+            return aliasErrorCode != GameScannerErrorCode.GS_SUCCESS ? aliasErrorCode :
+                overlayErrorCode != GameScannerErrorCode.GS_SUCCESS ? overlayErrorCode : launchErrorCode;
         }
 
         public static GameScannerErrorCode GS_SET_UserLaunchParameters(GameInfo gameInfo, String newLaunchParams)
@@ -837,51 +840,51 @@ namespace Ixtelin.GameScanner
                 }
             }
 
-            // The user list is loaded outside storageLock, and it is saved outside the lock as
-            // well.
-            GameSignatureList gul = GetPerUserGameList(userID);
+            // The user list and the local list are loaded, changed and saved under storageLock.
+            GameSignatureList gul = null;
             GameSignatureList localGameList = null;
 
             lock (storageLock)
             { 
+                gul = GetPerUserGameList(userID);
                 localGameList = GameSignatureList.Load(newName, localGameListSpec);
-            }
 
-            if (localGameList != null)
-            {
-                // The loop walks _LocalGameList, not the list just loaded. A match then saves
-                // _LocalGameList under the loaded list's name.
-                foreach (GameSignature tmpSig in _LocalGameList)
+                if (localGameList != null)
                 {
-                    // A match needs either equal EntryGUIDs, or an equal non-empty LaunchExe
-                    // compared case-sensitively. The local list is tried first, and the user list
-                    // is searched only if the local list had no match.
-                    if ((gameInfo.INFO_EntryGUID == tmpSig.EntryGUID) || 
-                        ((gameInfo.INFO_LaunchExe == tmpSig.LaunchExe) && (!String.IsNullOrEmpty(gameInfo.INFO_LaunchExe))))
+                    // The loop walks _LocalGameList, not the list just loaded. A match then saves
+                    // _LocalGameList under the loaded list's name.
+                    foreach (GameSignature tmpSig in _LocalGameList)
                     {
-                        tmpSig.LaunchParams = newLaunchParams;
-                        localGameList.SignatureList = _LocalGameList;
-                        localGameList.Save(newName, localGameListSpec);
-                        foundMatch = true;
-                        break;
-                    }
-                }
-            }
-
-            if (gul != null)
-            {
-                if (!foundMatch)
-                {
-                    foreach (GameSignature tmpSig in gul.SignatureList)
-                    {
-                        if ((gameInfo.INFO_EntryGUID == tmpSig.EntryGUID) || 
+                        // A match needs either equal non-empty EntryGUIDs, or an equal non-empty
+                        // LaunchExe compared case-sensitively. The local list is tried first, and
+                        // the user list is searched only if the local list had no match.
+                        if ((gameInfo.INFO_EntryGUID != invalidGuid && gameInfo.INFO_EntryGUID == tmpSig.EntryGUID) || 
                             ((gameInfo.INFO_LaunchExe == tmpSig.LaunchExe) && (!String.IsNullOrEmpty(gameInfo.INFO_LaunchExe))))
                         {
                             tmpSig.LaunchParams = newLaunchParams;
-                            SetPerUserGameList(userID, gul);
+                            localGameList.SignatureList = _LocalGameList;
+                            localGameList.Save(newName, localGameListSpec);
                             foundMatch = true;
                             break;
-                        }    
+                        }
+                    }
+                }
+
+                if (gul != null)
+                {
+                    if (!foundMatch)
+                    {
+                        foreach (GameSignature tmpSig in gul.SignatureList)
+                        {
+                            if ((gameInfo.INFO_EntryGUID != invalidGuid && gameInfo.INFO_EntryGUID == tmpSig.EntryGUID) || 
+                                ((gameInfo.INFO_LaunchExe == tmpSig.LaunchExe) && (!String.IsNullOrEmpty(gameInfo.INFO_LaunchExe))))
+                            {
+                                tmpSig.LaunchParams = newLaunchParams;
+                                SetPerUserGameList(userID, gul);
+                                foundMatch = true;
+                                break;
+                            }    
+                        }
                     }
                 }
             }

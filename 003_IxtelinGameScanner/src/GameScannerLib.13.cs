@@ -42,6 +42,13 @@ namespace Ixtelin.GameScanner
                 var pid = startEventData.gamePID;
 
                 GS_LogMessage("GameStartedWithPIDNotify", "Game Started: " + gamePath);
+                // The profiles are copied under storageLock, which guards perUserSpecs, so a
+                // profile removed meanwhile cannot break the loops below.
+                List<string> profiles;
+                lock (storageLock)
+                {
+                    profiles = new List<string>(perUserSpecs.Keys);
+                }
                 // A start event with an empty GUID is not matched against game signatures. It is
                 // only passed on through GS_SignalLoLStarted, once per user profile (or for the
                 // given user), and then the method returns. No last-played time is recorded for
@@ -51,7 +58,7 @@ namespace Ixtelin.GameScanner
                     if (userID == null)
                     {
                         // Signal launch notification for every user profile
-                        foreach (string storageKey in perUserSpecs.Keys)
+                        foreach (string storageKey in profiles)
                         {
                             if (GS_LOLStartNotify != null)
                             {
@@ -86,7 +93,7 @@ namespace Ixtelin.GameScanner
                 if (userID == null)
                 {
                     // Iterate the signature (GUID and path) for all accounts
-                    foreach (string storageKey in perUserSpecs.Keys)
+                    foreach (string storageKey in profiles)
                     {
                         gsObj = GS_GetGameSignature(pGuid, storageKey, gamePath);
 
@@ -144,9 +151,9 @@ namespace Ixtelin.GameScanner
 
                     // The last-played time is set for every known account, even when a single
                     // userID was given.
-                    foreach (string account in perUserSpecs.Keys)
+                    foreach (string account in profiles)
                     {
-                        GS_LogMessage("GameStartedWithPIDNotify", String.Format("Set last played time for user {0} and game {1}", account, gsObj.DisplayName));
+                        GS_LogMessage("GameStartedWithPIDNotify", String.Format("Set last played time for user {0} and game {1}", account, gameSignature.DisplayName));
                         GS_SET_LastPlayedGame(gameInfo, LastPlayed, account);
                     }
                 }
@@ -640,7 +647,7 @@ namespace Ixtelin.GameScanner
                 // both in memory list
                 perUserSettings[storageKey] = settingList;
                 // and saved to the setting file
-                SavePerUserGameSettingListToSettingFile(userID, settingList);
+                SavePerUserGameSettingListToSettingFile(storageKey, settingList);
             }
             finally
             {
@@ -746,8 +753,8 @@ namespace Ixtelin.GameScanner
                 {
                     // The loop walks over a copy, because a match is removed from SettingsList
                     // inside it. A match is tried by entry GUID (both non-empty), then by launch
-                    // exe without case, then by exact game ID. The first rule that hits in list
-                    // order wins.
+                    // exe without case, then by exact non-empty game ID. The first rule that hits
+                    // in list order wins.
                     GameSettings[] copyGS = new GameSettings[gsl.SettingsList.Count];
                     gsl.SettingsList.CopyTo(copyGS);
                     foreach (GameSettings savedSettingsItem in copyGS)
@@ -769,7 +776,7 @@ namespace Ixtelin.GameScanner
                             break;
                         }
 
-                        if (savedSettingsItem.INFO_GameID != null && newSettings.INFO_GameID != null && savedSettingsItem.INFO_GameID == newSettings.INFO_GameID)
+                        if (savedSettingsItem.INFO_GameID != null && newSettings.INFO_GameID != null && savedSettingsItem.INFO_GameID == newSettings.INFO_GameID && savedSettingsItem.INFO_GameID != String.Empty)
                         {
                             bFoundSomething = true;
                             foundOrNewGS = savedSettingsItem;

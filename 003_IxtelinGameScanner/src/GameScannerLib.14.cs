@@ -53,7 +53,7 @@ namespace Ixtelin.GameScanner
                     {
                         // The first stored entry that matches on any key wins, and for each entry
                         // the keys are tried in the order GUID, launch exe, game ID. An empty GUID
-                        // never matches, and exe names are compared ignoring case.
+                        // or game ID never matches, and exe names are compared ignoring case.
                         foreach (GameSettings store in myLoadedGSLList.SettingsList)
                         {
                             if (store.INFO_EntryGUID != null && gameInfo.INFO_EntryGUID != null)
@@ -79,7 +79,7 @@ namespace Ixtelin.GameScanner
 
                             if (store.INFO_GameID != null && gameInfo.INFO_GameID != null)
                             {
-                                if (store.INFO_GameID == gameInfo.INFO_GameID)
+                                if (store.INFO_GameID == gameInfo.INFO_GameID && store.INFO_GameID != string.Empty)
                                 {
                                     result = true;
                                     gset = store;
@@ -206,7 +206,7 @@ namespace Ixtelin.GameScanner
                     {
                         if (store.INFO_GameID != null && gameInfo.INFO_GameID != null)
                         {
-                            if (store.INFO_GameID == gameInfo.INFO_GameID)
+                            if (store.INFO_GameID == gameInfo.INFO_GameID && store.INFO_GameID != string.Empty)
                             {
                                 result = true;
 
@@ -543,16 +543,17 @@ namespace Ixtelin.GameScanner
             {
                 foreach (GameSettings gs in myLoadedGSLList.SettingsList)
                 {
-                    // Dictionary.Add throws on a duplicate entry GUID; the exception ends the
-                    // whole correction run in the caller's catch.
-                    myLoadedGSLMap.Add(gs.INFO_EntryGUID, gs);
+                    // For a duplicate entry GUID the first entry is kept, as the settings
+                    // lookups find it first.
+                    if (!myLoadedGSLMap.ContainsKey(gs.INFO_EntryGUID))
+                        myLoadedGSLMap.Add(gs.INFO_EntryGUID, gs);
                 }
             }
 
             // Remove outdated entry
             {
                 // The rebuilt list keeps only settings whose GUID is in the local or user game
-                // list. A GUID found in both lists is added twice.
+                // list. A GUID found in both lists is added once.
                 GameSettingsList newSettingsList = new GameSettingsList();
                 newSettingsList.SettingsList = new List<GameSettings>();
 
@@ -570,7 +571,7 @@ namespace Ixtelin.GameScanner
                 {
                     foreach (GameSignature gs in myLoadedUGLList.SignatureList)
                     {
-                        if (myLoadedGSLMap.ContainsKey(gs.EntryGUID))
+                        if (myLoadedGSLMap.ContainsKey(gs.EntryGUID) && !newSettingsList.SettingsList.Contains(myLoadedGSLMap[gs.EntryGUID]))
                         {
                             newSettingsList.SettingsList.Add(myLoadedGSLMap[gs.EntryGUID]);
                         }
@@ -678,7 +679,9 @@ namespace Ixtelin.GameScanner
             }
             catch (Exception e)
             {
+                // The flag is not set, so the correction is tried again at the next start.
                 _logger.Error(e, "Exception in DoUserGameListCorrection");
+                return;
             }
             // Flag check point. Set the registry value to set that correction is performed successfully.
             try
@@ -782,7 +785,9 @@ namespace Ixtelin.GameScanner
             }
             catch (Exception e)
             {
+                // The flag is not set, so the correction is tried again at the next start.
                 _logger.Error(e, "Exception in DoUserGameListLOLCorrection");
+                return;
             }
             // Flag check point. Set the registry value to set that correction is performed successfully.
             try

@@ -372,9 +372,9 @@ namespace Ixtelin.GameScanner
                 // Uplay writes its install entries under the 32-bit registry view, so the 32-bit
                 // view is opened explicitly; a 64-bit process would otherwise read the
                 // redirected-away 64-bit view.
-                RegistryKey key32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+                using RegistryKey key32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
 
-                RegistryKey uplayKeys = key32.OpenSubKey(uplayKeyPath);
+                using RegistryKey uplayKeys = key32.OpenSubKey(uplayKeyPath);
 
                 if(null != uplayKeys)
                 {
@@ -393,11 +393,15 @@ namespace Ixtelin.GameScanner
 
                         if (null != subKey)
                         {
-                            // A subkey without InstallDir adds an empty string to the list.
-                            // Callers index into each entry, and an empty one throws.
+                            // A subkey without InstallDir adds nothing to the list, because
+                            // callers index into each entry.
                             uplayDir = subKey.GetValue("InstallDir", string.Empty).ToString();
+                            subKey.Close();
 
-                            uplayGameInstallationFolders.Add(uplayDir);
+                            if (!string.IsNullOrEmpty(uplayDir))
+                            {
+                                uplayGameInstallationFolders.Add(uplayDir);
+                            }
 
                             GS_LogMessage("GetUplayGamesInstallationFolders", uplayDir, Exceptions.DEBUG);
                         }                       
@@ -441,7 +445,7 @@ namespace Ixtelin.GameScanner
                 {
                     // Uplay titles installed through Steam are left to Steam detection and skipped
                     // here.
-                    if (dir.ToLower().IndexOf("\\steamapps\\common\\") >= 0)
+                    if (dir.Replace('/', '\\').ToLower().IndexOf("\\steamapps\\common\\") >= 0)
                     {
                         //this is a steam game
                         continue;
@@ -687,7 +691,7 @@ namespace Ixtelin.GameScanner
 
             foreach (string dir in uplayInstallationDirs)
             {
-                if (dir.ToLower().IndexOf("\\steamapps\\common\\") >= 0)
+                if (dir.Replace('/', '\\').ToLower().IndexOf("\\steamapps\\common\\") >= 0)
                 {
                     //this is a steam game
                     continue;
@@ -784,6 +788,8 @@ namespace Ixtelin.GameScanner
             {
                 return GameScannerErrorCode.GS_GETGAME_IN_PROGRESS;
             }
+            // Set before the thread starts, so a second call made meanwhile is refused too.
+            getGameInProgress = true;
 
             Thread t = new Thread(
                 delegate()
@@ -806,10 +812,7 @@ namespace Ixtelin.GameScanner
                         // This runs even when the scan threw. results is then the empty list from
                         // the catch, so subscribers always get a non-null list.
                         GS_LogMessage(mn, string.Format("GS_GetCurrentRunningGames is compeletd with {0} games", results.Count), Exceptions.DEBUG);
-                        if (getCurGameInfoDelegate != null)
-                        {
-                            getCurGameInfoDelegate(results);
-                        }
+                        getCurGameInfoDelegate?.Invoke(results);
                         getGameInProgress = false;
                     }
                 }
@@ -872,8 +875,9 @@ namespace Ixtelin.GameScanner
 
             try
             {
-                ManagementClass managementClass = new ManagementClass("Win32_Process");
-                foreach (ManagementObject managementObject in managementClass.GetInstances())
+                using ManagementClass managementClass = new ManagementClass("Win32_Process");
+                using ManagementObjectCollection managementObjects = managementClass.GetInstances();
+                foreach (ManagementObject managementObject in managementObjects)
                 {
                     string pExecutablePath = managementObject["ExecutablePath"] as string;
                     string pCommandLine = managementObject["CommandLine"] as string;
@@ -915,6 +919,7 @@ namespace Ixtelin.GameScanner
 
                         processPaths.Add(processPath);
                     }
+                    managementObject.Dispose();
                 }
             }
             catch (Exception ex)

@@ -69,10 +69,14 @@ namespace Ixtelin.GameScanner
                                 {
                                     // A PNG is loaded as a bitmap and converted to an icon through
                                     // an HICON, so the saved .ico comes from image data rather
-                                    // than from an executable resource.
-                                    Bitmap bitmap = (Bitmap)Image.FromFile(iconExe);
-                                    Icon icon = Icon.FromHandle(bitmap.GetHicon());
-                                    icon.Save(iconFile);
+                                    // than from an executable resource. The bitmap and the HICON
+                                    // are released once the icon is saved.
+                                    using (Bitmap bitmap = (Bitmap)Image.FromFile(iconExe))
+                                    {
+                                        Icon icon = Icon.FromHandle(bitmap.GetHicon());
+                                        icon.Save(iconFile);
+                                        ExtractIconFromFile.DestroyIcon(icon.Handle);
+                                    }
                                 }
                             }
 
@@ -98,9 +102,9 @@ namespace Ixtelin.GameScanner
                 try
                 {
 
-                    // Order of this list is the order icons are tried: helpers that pass the
-                    // checks come first, then the launch exe, and the first file that yields an
-                    // icon wins.
+                    // Order of this list is the order icons are tried: the launch exe comes
+                    // first, then the helpers that pass the checks, and the first file that yields
+                    // an icon wins.
                     List<string> exelist = new List<string>();
                     if (!String.IsNullOrEmpty(gs.LaunchHelper))
                     {
@@ -142,10 +146,8 @@ namespace Ixtelin.GameScanner
                         // in this case, we just skip that
                         if (File.Exists(gs.LaunchExe))
                         {
-                            // Appended after the helpers, so it is tried last even though the
-                            // comment above says first; reordering this list changes which icon a
-                            // game gets.
-                            exelist.Add(gs.LaunchExe);
+                            // Put before the helpers, so it is tried first.
+                            exelist.Insert(0, gs.LaunchExe);
                         }
                     }
 

@@ -17,9 +17,9 @@ public partial class GameScannerLib
 {
   /// <summary>
   /// This adds user shortcuts from the store client that are not yet in the local list or the UGL.
-  /// Matching is by exe path with case ignored. Each new entry is matched against every master-list
-  /// signature. A match copies that signature's settings in; a signature that does not match marks
-  /// the overlay as on but off by default.
+  /// Matching is by exe path with case ignored. Each new entry is matched against the master-list
+  /// signatures in turn. A match copies that signature's settings in and ends the search; a
+  /// signature that does not match marks the overlay as on but off by default.
   /// </summary>
   private void HandleScanSteamShortCut(
     string userID,
@@ -195,8 +195,8 @@ public partial class GameScannerLib
                 string input2 = GetAdjustedVariablePath(str10);
                 flag5 = upper2.Contains(input2.ToUpper());
               }
-              // The rules below run for every master-list signature, so a later signature can
-              // overwrite what an earlier match copied in.
+              // The first master-list signature that matches is taken, and the search stops
+              // there.
               if (!flag5)
                 flag5 = AdjustedPathContains(upper2, str1.ToUpper());
               if (!flag5 && !string.IsNullOrEmpty(str2))
@@ -244,6 +244,7 @@ public partial class GameScannerLib
                 }
                 else
                   signature1.LaunchUrl = gameSignature.LaunchUrl;
+                break;
               }
               else
               {

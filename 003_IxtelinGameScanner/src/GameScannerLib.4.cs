@@ -811,9 +811,11 @@ namespace Ixtelin.GameScanner
             }
 
             char[] charsToTrim = { '\\', '?' };
-            // Leading '\' and '?' are trimmed, so a native long-path prefix "\\?\C:\x.exe" becomes
-            // "C:\x.exe". This happens only after the File.Exists check above.
-            exePath = exePath.TrimStart(charsToTrim);
+            // Leading '\' and '?' are trimmed from a native long-path prefix, so "\\?\C:\x.exe"
+            // becomes "C:\x.exe"; a network path keeps its leading "\\". This happens only after
+            // the File.Exists check above.
+            if (exePath.StartsWith(@"\\?\"))
+                exePath = exePath.TrimStart(charsToTrim);
             string exePathUpperCase = exePath.ToUpper();
             string fileName = Path.GetFileName(exePathUpperCase);
 

@@ -31,99 +31,106 @@ public partial class GameScannerLib
                         // an overlapping run, so each one is checked again before it is read.
                         if (File.Exists(xmlFile))
                         {
-                            GameScannerErrorCode errCode = GameScannerErrorCode.GS_FAILED;
-                            ImportGameInfo info = (ImportGameInfo)GSUtilsObj.DeserializeObject(xmlFile, typeof(ImportGameInfo));
-                            string path = info.GameInfo.INFO_LaunchExe;
-                            GameSignature gSig = new GameSignature();
-                            GameInfo gInfo = new GameInfo();
-
-                            // CLEAR_ALL carries no executable, so the parent-folder lookup is
-                            // skipped for it; every other action needs a launch path.
-                            if (info.Action != ImportGameInfo.ActionType.CLEAR_ALL)
+                            try
                             {
-                                string parentFolderName = Directory.GetParent(path).Name;
-                                // The display name is the executable's folder plus its file name,
-                                // so C:\Games\Foo\foo.exe becomes "Foo\foo.exe".
-                                gSig.DisplayName = parentFolderName + @"\" + Path.GetFileName(path);
-                                try
+                                GameScannerErrorCode errCode = GameScannerErrorCode.GS_FAILED;
+                                ImportGameInfo info = (ImportGameInfo)GSUtilsObj.DeserializeObject(xmlFile, typeof(ImportGameInfo));
+                                string path = info.GameInfo.INFO_LaunchExe;
+                                GameSignature gSig = new GameSignature();
+                                GameInfo gInfo = new GameInfo();
+
+                                // CLEAR_ALL carries no executable, so the parent-folder lookup is
+                                // skipped for it; every other action needs a launch path.
+                                if (info.Action != ImportGameInfo.ActionType.CLEAR_ALL)
                                 {
-                                    // GetFullPath normalises the path so matching against stored
-                                    // entries is consistent; if it throws, the raw path is kept
-                                    // rather than dropping the command.
-                                    gSig.LaunchExe = Path.GetFullPath(path);
-                                }
-                                catch (Exception)
-                                {
-                                    GS_LogMessage("Import", string.Format("Exception in GetFullPath for {0}", path));
-                                    gSig.LaunchExe = path;
-                                }
-                                gSig.Source = GameSignature.GameSource.DIRECT;
-                                gSig.SourceEx = GameSignature.GameSourceEx.DIRECT;
-                                gSig.DetectingMethod = GameSignature.DetectMethod.MANUAL;
-                                // Games added through import start with the overlay enabled unless
-                                // a later OVL_OFF command turns it off.
-                                gSig.OverlayEnabled = true;                             // Default to true to be compatible with the original API
-                                gSig.OverlayDefault = GameSignature.OverlayDefaultSetting.TRUE; //  Default to true to be compatible with the original API
-                            }
-
-
-                            switch (info.Action)
-                            {
-                                case ImportGameInfo.ActionType.ADD:
-                                    // Add to User Game List
-                                    errCode = this.GS_AddGame2UserGameList(gSig);
-                                    GS_LogMessage("Import", "ADD - " + info.GameInfo.INFO_LaunchExe + " -> " + errCode);
-                                    break;
-
-                                case ImportGameInfo.ActionType.REMOVE:
-                                    // Remove from User Game List
-                                    errCode = this.GS_RemoveGameInUserGameList(gSig);
-                                    GS_LogMessage("Import", "REMOVE - " + info.GameInfo.INFO_LaunchExe + " -> " + errCode);
-                                    break;
-
-                                case ImportGameInfo.ActionType.CLEAR_ALL:
-                                    // Clear User Game List
-                                    errCode = this.GS_ClearUserGameList();
-                                    GS_LogMessage("Import", "CLEAR_ALL -> " + errCode);
-                                    break;
-
-                                case ImportGameInfo.ActionType.OVL_ON:
-                                    // Set Overlay Enable
+                                    string parentFolderName = Directory.GetParent(path).Name;
+                                    // The display name is the executable's folder plus its file name,
+                                    // so C:\Games\Foo\foo.exe becomes "Foo\foo.exe".
+                                    gSig.DisplayName = parentFolderName + @"\" + Path.GetFileName(path);
                                     try
                                     {
-                                        gInfo.INFO_LaunchExe = Path.GetFullPath(path);
+                                        // GetFullPath normalises the path so matching against stored
+                                        // entries is consistent; if it throws, the raw path is kept
+                                        // rather than dropping the command.
+                                        gSig.LaunchExe = Path.GetFullPath(path);
                                     }
                                     catch (Exception)
                                     {
-                                        gInfo.INFO_LaunchExe = path;
                                         GS_LogMessage("Import", string.Format("Exception in GetFullPath for {0}", path));
+                                        gSig.LaunchExe = path;
                                     }
-                                    errCode = this.GS_SET_OverlayState(gInfo, true);
-                                    GS_LogMessage("Import", "OVL STATE ON " + errCode);
-                                    break;
+                                    gSig.Source = GameSignature.GameSource.DIRECT;
+                                    gSig.SourceEx = GameSignature.GameSourceEx.DIRECT;
+                                    gSig.DetectingMethod = GameSignature.DetectMethod.MANUAL;
+                                    // Games added through import start with the overlay enabled unless
+                                    // a later OVL_OFF command turns it off.
+                                    gSig.OverlayEnabled = true;                             // Default to true to be compatible with the original API
+                                    gSig.OverlayDefault = GameSignature.OverlayDefaultSetting.TRUE; //  Default to true to be compatible with the original API
+                                }
 
-                                case ImportGameInfo.ActionType.OVL_OFF:
-                                    // Set Overlay Disable
-                                    try
-                                    {
-                                        gInfo.INFO_LaunchExe = Path.GetFullPath(path);
-                                    }
-                                    catch (Exception)
-                                    {
-                                        gInfo.INFO_LaunchExe = path;
-                                        GS_LogMessage("Import", string.Format("Exception in GetFullPath for {0}", path));
-                                    }
-                                    errCode = this.GS_SET_OverlayState(gInfo, false);
-                                    GS_LogMessage("Import", "OVL STATE OFF " + errCode);
-                                    break;
 
-                                default:
-                                    break;
+                                switch (info.Action)
+                                {
+                                    case ImportGameInfo.ActionType.ADD:
+                                        // Add to User Game List
+                                        errCode = this.GS_AddGame2UserGameList(gSig);
+                                        GS_LogMessage("Import", "ADD - " + info.GameInfo.INFO_LaunchExe + " -> " + errCode);
+                                        break;
+
+                                    case ImportGameInfo.ActionType.REMOVE:
+                                        // Remove from User Game List
+                                        errCode = this.GS_RemoveGameInUserGameList(gSig);
+                                        GS_LogMessage("Import", "REMOVE - " + info.GameInfo.INFO_LaunchExe + " -> " + errCode);
+                                        break;
+
+                                    case ImportGameInfo.ActionType.CLEAR_ALL:
+                                        // Clear User Game List
+                                        errCode = this.GS_ClearUserGameList();
+                                        GS_LogMessage("Import", "CLEAR_ALL -> " + errCode);
+                                        break;
+
+                                    case ImportGameInfo.ActionType.OVL_ON:
+                                        // Set Overlay Enable
+                                        try
+                                        {
+                                            gInfo.INFO_LaunchExe = Path.GetFullPath(path);
+                                        }
+                                        catch (Exception)
+                                        {
+                                            gInfo.INFO_LaunchExe = path;
+                                            GS_LogMessage("Import", string.Format("Exception in GetFullPath for {0}", path));
+                                        }
+                                        errCode = this.GS_SET_OverlayState(gInfo, true);
+                                        GS_LogMessage("Import", "OVL STATE ON " + errCode);
+                                        break;
+
+                                    case ImportGameInfo.ActionType.OVL_OFF:
+                                        // Set Overlay Disable
+                                        try
+                                        {
+                                            gInfo.INFO_LaunchExe = Path.GetFullPath(path);
+                                        }
+                                        catch (Exception)
+                                        {
+                                            gInfo.INFO_LaunchExe = path;
+                                            GS_LogMessage("Import", string.Format("Exception in GetFullPath for {0}", path));
+                                        }
+                                        errCode = this.GS_SET_OverlayState(gInfo, false);
+                                        GS_LogMessage("Import", "OVL STATE OFF " + errCode);
+                                        break;
+
+                                    default:
+                                        break;
+                                }
                             }
-                            // The command file is deleted whatever the returned error code, so a
-                            // failed command is not retried. If anything above throws, the outer
-                            // catch stops the loop and this file and all later ones stay in the
-                            // folder.
+                            catch (Exception ex)
+                            {
+                                // A command that cannot be read or carried out is logged and
+                                // dropped, so the files after it are still handled.
+                                _logger.Error(ex, "Exception in OnImportChanged_Notification");
+                            }
+                            // The command file is deleted whatever the returned error code, and
+                            // also when the command threw, so a failed command is not retried.
                             File.Delete(xmlFile);
 
                         }
@@ -364,7 +371,7 @@ public partial class GameScannerLib
 
             // When the old file already sits in the current folder, the call succeeds without
             // merging and without deleting anything.
-            if (!string.IsNullOrEmpty(oldGSLFolder) && (oldGSLFolder.ToUpper() != currentGSLSpec.FolderName.ToUpper()))
+            if (!string.IsNullOrEmpty(oldGSLFolder) && (oldGSLFolder.ToUpper() != GSUtilsObj.ExpandPath(currentGSLSpec.FolderName).ToUpper()))
             {
                 if ((currentGSL != null) && (oldGSL != null))
                 {
@@ -558,7 +565,7 @@ public partial class GameScannerLib
 
             // Comparing folders ignoring case stops a folder from being merged into itself and
             // then deleted.
-            if ((string.IsNullOrEmpty(oldGSLFolder) == false) && (oldGSLFolder.ToUpper() != currentGSLSpec.FolderName.ToUpper()))
+            if ((string.IsNullOrEmpty(oldGSLFolder) == false) && (oldGSLFolder.ToUpper() != GSUtilsObj.ExpandPath(currentGSLSpec.FolderName).ToUpper()))
             {
                 GS_LogMessage("GS_MergeFilePerUser", "Old Path = " + oldGSLFolder);
                 GS_LogMessage("GS_MergeFilePerUser", "New Path = " + currentGSLSpec.FolderName);

@@ -682,16 +682,18 @@ namespace Ixtelin.GameScanner
             {
                 try
                 {
-                    RegistryKey key = Registry.Users.OpenSubKey(sid);
-                    if (key != null)
+                    using (RegistryKey key = Registry.Users.OpenSubKey(sid))
                     {
-                        _GS_SID = sid;
-                        GS_LogMessage("GS_ConfigSetSID", "sid (valid): " + sid, (int)GameScannerLogLevel.GS_INFO);
-                    }
-                    else
-                    {
-                        GS_LogMessage("GS_ConfigSetSID", "sid (not valid): " + sid, (int)GameScannerLogLevel.GS_INFO);
-                        return GameScannerErrorCode.GS_BAD_INFO;
+                        if (key != null)
+                        {
+                            _GS_SID = sid;
+                            GS_LogMessage("GS_ConfigSetSID", "sid (valid): " + sid, (int)GameScannerLogLevel.GS_INFO);
+                        }
+                        else
+                        {
+                            GS_LogMessage("GS_ConfigSetSID", "sid (not valid): " + sid, (int)GameScannerLogLevel.GS_INFO);
+                            return GameScannerErrorCode.GS_BAD_INFO;
+                        }
                     }
                 }
                 catch (Exception e)
@@ -928,6 +930,9 @@ namespace Ixtelin.GameScanner
                     // It is a background thread, so a running scan does not keep the process
                     // alive.
                     _ScanningThread.IsBackground = true;
+                    // Set here as well as by the scanner thread, so a second request made before
+                    // that thread runs is refused too.
+                    _Scanning_In_Progress = true;
                     // userID is handed to GS_Scanner as the thread's start parameter.
                     _ScanningThread.Start(userID);
                     // The loop spins until the new scanner thread reports IsAlive, so the caller

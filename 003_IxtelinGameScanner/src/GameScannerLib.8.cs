@@ -244,8 +244,8 @@ namespace Ixtelin.GameScanner
             try
             {
                 string UninstallsRegkeyNT6432 = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
-                RegistryKey rkUninstallsNT6432 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-                rkUninstallsNT6432 = rkUninstallsNT6432.OpenSubKey(UninstallsRegkeyNT6432);
+                using RegistryKey rkUninstallsBase = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+                using RegistryKey rkUninstallsNT6432 = rkUninstallsBase.OpenSubKey(UninstallsRegkeyNT6432);
                 if (rkUninstallsNT6432 != null)
                 {
                     string[] keys = rkUninstallsNT6432.GetSubKeyNames();
@@ -313,8 +313,8 @@ namespace Ixtelin.GameScanner
             {
                 string gameUXRegKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\GameUX\Games\";
 
-                RegistryKey gameUXKeyNT6432 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                gameUXKeyNT6432 = gameUXKeyNT6432.OpenSubKey(gameUXRegKey);
+                using RegistryKey gameUXBaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                using RegistryKey gameUXKeyNT6432 = gameUXBaseKey.OpenSubKey(gameUXRegKey);
                 if (gameUXKeyNT6432 != null)
                 {
                     GS_LogMessage("GS_Scanner", "GameUXKey is valid - Total subkeys = " + gameUXKeyNT6432.SubKeyCount);
@@ -323,8 +323,8 @@ namespace Ixtelin.GameScanner
                     {
                         bool skip = false;
 
-                        RegistryKey gameUXKeyNT6432_1 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                        RegistryKey gameGUIDKey = gameUXKeyNT6432_1.OpenSubKey(gameUXRegKey + gameInfoKey);
+                        using RegistryKey gameUXKeyNT6432_1 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                        using RegistryKey gameGUIDKey = gameUXKeyNT6432_1.OpenSubKey(gameUXRegKey + gameInfoKey);
                         if (gameGUIDKey != null)
                         {
                             string applicationId = gameGUIDKey.GetValue("ApplicationId", string.Empty).ToString().Trim('{', '}');
@@ -423,16 +423,16 @@ namespace Ixtelin.GameScanner
 
                 string originGameRegKey = @"SOFTWARE\Origin Games\";
 
-                RegistryKey OriginGameKeyNT6432 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-                OriginGameKeyNT6432 = OriginGameKeyNT6432.OpenSubKey(originGameRegKey);
+                using RegistryKey OriginBaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+                using RegistryKey OriginGameKeyNT6432 = OriginBaseKey.OpenSubKey(originGameRegKey);
                 if (OriginGameKeyNT6432 != null)
                 {
                     GS_LogMessage("GS_Scanner", "gameOriginKey is valid - Total subkeys = " + OriginGameKeyNT6432.SubKeyCount);
                     string[] gameInfoKeyNT6432 = OriginGameKeyNT6432.GetSubKeyNames();
                     foreach (string gameInfoKey in gameInfoKeyNT6432)
                     {
-                        RegistryKey originGameKeyNT6432_1 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-                        RegistryKey originGameKey = originGameKeyNT6432_1.OpenSubKey(originGameRegKey + gameInfoKey);
+                        using RegistryKey originGameKeyNT6432_1 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+                        using RegistryKey originGameKey = originGameKeyNT6432_1.OpenSubKey(originGameRegKey + gameInfoKey);
                         if (originGameKey != null)
                         {
                             string gameName = originGameKey.GetValue("DisplayName", string.Empty).ToString();
@@ -639,12 +639,12 @@ namespace Ixtelin.GameScanner
 								try
 								{
 									File.Copy(iconFile, iconFilePath, true);
+									sig.DisplayIconPath = iconFilePath;
 								}
 								catch
 								{
 									GS_LogMessage("GS_Scanner", "Error copy icon = " + System.IO.Path.GetFileName(iconFilePath));
 								}
-								sig.DisplayIconPath = iconFilePath;
 								GS_LogMessage("GS_Scanner", sig.DisplayName + " icon = " + System.IO.Path.GetFileName(iconFilePath));
 
 							}

@@ -53,7 +53,7 @@ namespace Ixtelin.GameScanner
                     string convertedString;
                     try
                     {
-                        using (FileStream fs = new FileStream(file, FileMode.Open))
+                        using (FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read))
                         {
                             using (TextReader tr = new StreamReader(fs))
                             {
@@ -62,7 +62,11 @@ namespace Ixtelin.GameScanner
                             }
                         }
                     }
-                    catch (Exception) { convertedString = null; }
+                    catch (Exception ex)
+                    {
+                        GS_LogMessage("GS_Scanner", String.Format("Failed to read {0}: {1}", file, ex.Message), GSLogVerboseLevel.INFO);
+                        convertedString = null;
+                    }
                     var appManifest = jsonSerializer.DeserializeString<SteamAppManifest>(convertedString);
 
 
@@ -312,9 +316,9 @@ namespace Ixtelin.GameScanner
         private GameScannerErrorCode GS_AddGame2LocalGameList(GameSignature signature)
         {
             DateTime dtHistory = DateTime.Now;
-            GameScannerErrorCode errorCode = GameSignatureExists(_LocalGameList, signature);
             lock (storageLock)
             {
+                GameScannerErrorCode errorCode = GameSignatureExists(_LocalGameList, signature);
                 if (errorCode == GameScannerErrorCode.GS_LOCAL_LIST_ITEM_NOT_FOUND || errorCode == GameScannerErrorCode.GS_LOCAL_LIST_EMPTY)
                 {
                     GS_LogMessage("GS_AddGame2LocalGameList", "Game signature added to LocalGameList", GSLogVerboseLevel.INFO);

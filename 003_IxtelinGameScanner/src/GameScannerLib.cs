@@ -216,8 +216,12 @@ namespace Ixtelin.GameScanner
 					}
 
 					var modifyPathValue = "Value_Not_Found";
-					// Reading the SID hive is not wrapped in try, unlike the other reads.
-					if ( !string.IsNullOrEmpty(_GS_SID) && !string.IsNullOrEmpty(modifyRegKey) ) modifyPathValue = (string)Registry.GetValue(modifyRegKey, gs.RegistryPathKeyName, "Value_Not_Found");
+					// Reading the SID hive is not wrapped in try, unlike the other reads. A multi-string
+					// value gives its first string, as the read above does.
+					if ( !string.IsNullOrEmpty(_GS_SID) && !string.IsNullOrEmpty(modifyRegKey) ) {
+						var modifyValue = Registry.GetValue(modifyRegKey, gs.RegistryPathKeyName, "Value_Not_Found");
+						modifyPathValue = modifyValue is string[] modifyValues ? modifyValues.FirstOrDefault() : (string)modifyValue;
+					}
 					string keyPathValue_Modified = "Value_Not_Found";
 					// The value from the key as given wins over the SID hive value. The chosen
 					// path is expanded before any file checks.
@@ -362,7 +366,7 @@ namespace Ixtelin.GameScanner
 						var checkPaths = keyPathValue.Split(separator);
 						if ( checkPaths.Count() > 0 ) {
 							foreach ( var checkPath in checkPaths )
-								if ( File.Exists(checkPath) && checkPath.ToUpper().Contains(gs.DefaultExe.ToUpper()) ) {
+								if ( File.Exists(checkPath) && !string.IsNullOrEmpty(gs.DefaultExe) && checkPath.ToUpper().Contains(gs.DefaultExe.ToUpper()) ) {
 									ret = true;
 									gs.DetectingMethod = GameSignature.DetectMethod.REGISTRY;
 									validPath = checkPath;
@@ -388,12 +392,12 @@ namespace Ixtelin.GameScanner
 							var steamindex = defaultFolder6432.ToUpper().IndexOf("STEAMAPPS", StringComparison.Ordinal);
 							if ( steamindex != -1 ) {
 								char[] separator = { '\\' };
-								// steamindex - 1 keeps the backslash before "steamapps". For
+								// The part from "steamapps" on is put after a backslash. For
 								// example, steamPath "D:\Steam" with defaultFolder6432 "C:\Program
 								// Files\Steam\steamapps\common\Game" gives
 								// "D:\Steam\steamapps\common\Game\" plus DefaultExe.
-								var steamPathValue = steamPath +
-										defaultFolder6432.Remove(0, steamindex - 1).TrimEnd(separator) +
+								var steamPathValue = steamPath + "\\" +
+										defaultFolder6432.Remove(0, steamindex).TrimEnd(separator) +
 										"\\" + gs.DefaultExe.TrimStart(separator);
 								if ( File.Exists(steamPathValue) ) {
 									ret = true;

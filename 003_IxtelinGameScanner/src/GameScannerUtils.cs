@@ -39,8 +39,8 @@ namespace Ixtelin.GameScanner
 
         public void RegistryKey_GetSubKeyName(string key)
         {
-            RegistryKey hKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-            hKey = hKey.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\GameUX\\Games");
+            using RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+            using RegistryKey hKey = baseKey.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\GameUX\\Games");
             if (hKey != null)
             {
                 hKey.GetSubKeyNames();
@@ -184,16 +184,17 @@ namespace Ixtelin.GameScanner
                 {
                     return path;
                 }
-                // Later folders are parsed with no four-part check, so a name with fewer parts
-                // throws IndexOutOfRange.
+                // Later folders whose names are not four numbers are skipped.
                 for (int i = index + 1; i < directories.Length; i++)
                 {
                     path = Path.GetFileName(directories[i]);
                     strArray = path.Split(new char[] { '.' });
-                    int major = Convert.ToInt16(strArray[0]);
-                    int minor = Convert.ToInt16(strArray[1]);
-                    int build = Convert.ToInt16(strArray[2]);
-                    int revision = Convert.ToInt16(strArray[3]);
+                    short major, minor, build, revision;
+                    if (strArray.Length != 4 || !short.TryParse(strArray[0], out major) || !short.TryParse(strArray[1], out minor) ||
+                        !short.TryParse(strArray[2], out build) || !short.TryParse(strArray[3], out revision))
+                    {
+                        continue;
+                    }
                     if (!((major <= maxMajor) && ((major != maxMajor) || ((minor <= maxMinor) && ((minor != maxMinor) || ((build <= maxBuild) && ((build != maxBuild) || (revision <= maxRevision))))))))
                     {
                         maxMajor = major;
@@ -270,8 +271,8 @@ namespace Ixtelin.GameScanner
         {
             try
             {
-                // Creates the target folder if needed. All errors, including I/O and serialization
-                // errors, are swallowed, so callers cannot tell whether the write succeeded.
+                // Creates the target folder if needed. I/O and serialization errors are passed on
+                // to the caller, which reports the write as failed.
                 if (!Directory.Exists(Path.GetDirectoryName(filename)))
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(filename));
@@ -289,6 +290,7 @@ namespace Ixtelin.GameScanner
             }
             catch (Exception)
             {
+                throw;
             }
         }
 

@@ -656,7 +656,7 @@ namespace Ixtelin.GameScanner
             GameInfoRIG = otherSignature.GameInfoRIG;
             GameRenders = otherSignature.GameRenders;
             HWBoostEnabled = otherSignature.HWBoostEnabled;
-            GameRenders = otherSignature.GameRenders;
+            DefaultSteamID = otherSignature.DefaultSteamID;
             LaunchHelper = otherSignature.LaunchHelper;
             LaunchHelperExcludables = otherSignature.LaunchHelperExcludables;
             LaunchParams = otherSignature.LaunchParams;

@@ -32,7 +32,7 @@ namespace Ixtelin.GameScanner
             bool valid = false;
             try
             {
-                using (var stream = new FileStream(filepath, FileMode.Open))
+                using (var stream = new FileStream(filepath, FileMode.Open, FileAccess.Read))
                 {
                     using (TextReader reader = new StreamReader(stream))
                     {

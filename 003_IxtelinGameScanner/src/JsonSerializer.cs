@@ -74,7 +74,7 @@ namespace Ixtelin.GameScanner
                 var serializer = new DataContractJsonSerializer(typeof(TType), knownTypes);
                 // FileMode.Open throws if the file is missing, and that becomes a logged null
                 // result.
-                using (Stream stream = new FileStream(path, FileMode.Open))
+                using (Stream stream = new FileStream(path, FileMode.Open, FileAccess.Read))
                 {
                     result = serializer.ReadObject(stream) as TType;
                 }

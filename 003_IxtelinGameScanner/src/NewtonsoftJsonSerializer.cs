@@ -75,7 +75,7 @@ namespace Ixtelin.GameScanner
             {
                 var serializer = new global::Newtonsoft.Json.JsonSerializer();
                 serializer.Converters.Add(new JsonKnownTypeConverter(knownTypes));
-                using (Stream stream = new FileStream(path, FileMode.Open))
+                using (Stream stream = new FileStream(path, FileMode.Open, FileAccess.Read))
                 {
                     using (TextReader textReader = new StreamReader(stream))
                     {

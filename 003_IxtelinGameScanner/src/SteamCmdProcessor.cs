@@ -9,6 +9,7 @@ namespace Ixtelin.GameScanner
     using Microsoft.Win32;
     using System.Collections.Generic;
     using System.Text;
+    using System.Text.RegularExpressions;
 
     /// <summary>
     /// Drives one background SteamCmd process per instance: it sends app_info_print commands,
@@ -191,8 +192,9 @@ namespace Ixtelin.GameScanner
 
                     this.outputDataCollection = output.Split(SteamCommandDelimiters, StringSplitOptions.RemoveEmptyEntries).ToList();
 
-                    // Cleared before the log write, so an exception while writing output.log still
-                    // leaves the processor closed.
+                    // Released and cleared before the log write, so an exception while writing
+                    // output.log still leaves the processor closed.
+                    this.steamCmdProcess.Dispose();
                     this.steamCmdProcess = null;
 
                     string outputFile;
@@ -288,10 +290,9 @@ namespace Ixtelin.GameScanner
                         this.logger.Debug("Running Steamcmd to get App Info for {0}", steamId);
                     }
 
-                    // Picks the output chunk for this id by the line SteamCmd prints first. The
-                    // prefix match also accepts longer ids starting with the same digits, for
-                    // example "AppID : 10" matches "AppID : 100".
-                    var output = this.outputDataCollection.FirstOrDefault(s => s.StartsWith(string.Format("AppID : {0}", steamId)));
+                    // Picks the output chunk for this id by the line SteamCmd prints first. The id
+                    // must not go on with more digits, so "AppID : 10" does not match "AppID : 100".
+                    var output = this.outputDataCollection.FirstOrDefault(s => Regex.IsMatch(s, string.Format(@"^AppID : {0}(?!\d)", Regex.Escape(steamId))));
 
                     if (this.logger != null)
                     {
@@ -393,6 +394,8 @@ namespace Ixtelin.GameScanner
 
                     if (waitForDownload && File.Exists(logFile))
                     {
+                        // SteamCmd is given time to act on the command before its log is compared.
+                        Thread.Sleep(WaitPerRetry);
                         for(var i = 0; i < MaxWait; i++)
                         {
                             string currentLog;
@@ -478,6 +481,10 @@ namespace Ixtelin.GameScanner
                         timedWait = false;
                     }
                 }
+
+                // A process from an earlier run is quit first, so its handlers stop writing into
+                // the buffers.
+                this.Close();
 
                 // New buffers are created before the process starts, so the output handlers never
                 // see a null buffer from this run.
@@ -873,8 +880,8 @@ namespace Ixtelin.GameScanner
         /// <summary>
         /// Waits up to MaxWait seconds for the license line (with login) or the API line (without).
         /// On timeout it stops the process and starts a new one without login, waiting again for
-        /// the API line. The output buffer is not cleared, so earlier text stays visible to later
-        /// checks.
+        /// the API line. The output buffer is cleared before the restart, so the second wait sees
+        /// only the new process's text.
         /// </summary>
         private void VerifySteamCmdIsConnected()
         {
@@ -935,10 +942,20 @@ namespace Ixtelin.GameScanner
 
                     this.steamCmdProcess.OutputDataReceived -= this.OnOutputDataReceived;
                     this.steamCmdProcess.ErrorDataReceived -= this.OnErrorDataReceived;
+                    this.steamCmdProcess.Dispose();
                 }
                 catch (Exception e)
                 {
                     this.logger.Error(e, "Exiting SteamCmd threw an exception: {0}", e.Message);
+                }
+
+                // The old process's output is dropped, so the wait below sees only the new one's.
+                if (this.outputData != null)
+                {
+                    lock (this.outputData)
+                    {
+                        this.outputData.Clear();
+                    }
                 }
 
                 try

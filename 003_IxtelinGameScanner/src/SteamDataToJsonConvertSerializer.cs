@@ -47,18 +47,21 @@ namespace Ixtelin.GameScanner
                         line += appendedLine;
                     }
 
-                    // Puts a space between adjacent quotes so that an empty value, or a brace
-                    // written as a quoted string, still splits into separate tokens.
-                    line = line.Replace("\"\"", "\" \"");
-                    line = line.Replace("\"{\"", "\" \"");
-                    line = line.Replace("\"}\"", "\" \"");
-
                     // Backslashes are doubled only when the line has no doubled backslash yet. A
                     // line that mixes both forms keeps its single backslashes.
                     if (line.Contains("\\") && !line.Contains("\\\\"))
                     {
                         line = line.Replace("\\", "\\\\");
                     }
+
+                    // The value is taken as written, before the replacements below.
+                    string value = this.GetQuotedValue(line);
+
+                    // Puts a space between adjacent quotes so that an empty value, or a brace
+                    // written as a quoted string, still splits into separate tokens.
+                    line = line.Replace("\"\"", "\" \"");
+                    line = line.Replace("\"{\"", "\" \"");
+                    line = line.Replace("\"}\"", "\" \"");
 
                     string[] matches;
                     // When a line holds both braces, the braces are kept as part of the token.
@@ -105,11 +108,13 @@ namespace Ixtelin.GameScanner
                                 }
                             }
                             
-                            lineBuffer = string.Format(@"""{0}"": ", matches[0].ToLower());
+                            lineBuffer = string.Format(@"""{0}"": ", matches[0].ToLowerInvariant());
                             continue;
                         }
 
-                        case 2:
+                        // A key and its value. A value holding escaped quotes or tabs splits into
+                        // more tokens, and is written whole as well.
+                        default:
                         {
                             if (!string.IsNullOrEmpty(lineBuffer))
                             {
@@ -123,7 +128,7 @@ namespace Ixtelin.GameScanner
                                 }
                             }
                             
-                            lineBuffer = string.Format(@"""{0}"": ""{1}""", matches[0].ToLower(), matches[1]);
+                            lineBuffer = string.Format(@"""{0}"": ""{1}""", matches[0].ToLowerInvariant(), value ?? matches[1]);
                             continue;
                         }
                     }
@@ -138,6 +143,23 @@ namespace Ixtelin.GameScanner
             }
 
             return jsonBuilder.ToString();
+        }
+
+        /// <summary>
+        /// The text between the third and the last quote of the line, that is the value after a
+        /// quoted key, with its escaped quotes kept and its tabs escaped. A line without it gives
+        /// null.
+        /// </summary>
+        private string GetQuotedValue(string line)
+        {
+            int valueStart = line.IndexOf('"', line.IndexOf('"', line.IndexOf('"') + 1) + 1);
+            int valueEnd = line.LastIndexOf('"');
+            if (valueStart < 0 || valueEnd <= valueStart)
+            {
+                return null;
+            }
+
+            return line.Substring(valueStart + 1, valueEnd - valueStart - 1).Replace("\\\\\"", "\\\"").Replace("\t", "\\t");
         }
 
         private int CountCharMatching(string str, char charToMatch)

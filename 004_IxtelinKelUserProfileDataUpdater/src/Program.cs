@@ -17,7 +17,7 @@ namespace Ixtelin.Kel.UserProfileDataUpdater
             {
                 // This is only set on this branch, which is the only route to
                 // CopyAllFilesToDestinationDirectoryExt.
-                ProductUpdatesDir = Path.Combine(Environment.ExpandEnvironmentVariables("%PROGRAMDATA%\\Ixtelin\\IxtelinCortex"), "ProductUpdates").ToUpperInvariant();
+                ProductUpdatesDir = Path.Combine(Environment.ExpandEnvironmentVariables("%PROGRAMDATA%\\Ixtelin\\GameBooster2"), "ProductUpdates").ToUpperInvariant();
                 UpdateFromRGB();
             }
             else if (opType == "UpdateFromGBOrIxtelinLauncher")
