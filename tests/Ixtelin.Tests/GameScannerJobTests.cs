@@ -85,6 +85,9 @@ namespace Ixtelin.Tests
             Assert.Equal(Path.Combine(machine.Steam, "steamapps", "common", "Delta", "Delta.exe"), games["Delta"].LaunchExe);
             Assert.Equal("steam://rungameid/" + machine.SteamAppId, games["Delta"].LaunchUrl);
             Assert.Equal(Path.Combine(machine.Games, "Epsilon", "Epsilon.exe"), games["Epsilon"].LaunchExe);
+            // The shortcut keeps what the one master entry that it matches says.
+            Assert.False(games["Epsilon"].OverlayEnabled);
+            Assert.Equal("77", games["Epsilon"].DefaultSteamID);
             Assert.Contains("Alpha", found);
             Assert.True(File.Exists(games["Alpha"].DisplayIconPath));
 
@@ -102,7 +105,18 @@ namespace Ixtelin.Tests
         [Fact]
         public void UserGameListTakesAddsRemovalsAndClearing()
         {
-            GameSignature zeta = AddToUserList("Zeta");
+            // A Uplay install entry without a folder is passed over when a game is added.
+            string uplayEntry = @"SOFTWARE\Ubisoft\Launcher\installs\" + new Random().Next(100000, 999999);
+            Registry.LocalMachine.CreateSubKey(uplayEntry).Close();
+            GameSignature zeta;
+            try
+            {
+                zeta = AddToUserList("Zeta");
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKey(uplayEntry);
+            }
             Assert.NotNull(zeta);
             Assert.Equal(GameScannerErrorCode.GS_USER_LIST_ITEM_FOUND, machine.Scanner.GS_AddGame2UserGameList(new GameSignature { LaunchExe = zeta.LaunchExe }, machine.User));
             Assert.Equal(zeta.LaunchExe, GS_GetGameSignatureWithGuid(zeta.EntryGUID, machine.User).LaunchExe);
@@ -160,6 +174,13 @@ namespace Ixtelin.Tests
 
             File.WriteAllText(url, "[InternetShortcut]\nURL=http://example.invalid/\n");
             Assert.Equal(GameScannerErrorCode.GS_BAD_INFO, machine.Scanner.AddSteamUrlToUserGameList(url, machine.User));
+
+            // A master game whose overlay the user turned off keeps it off when its URL is added.
+            var sigma = new GameInfo { INFO_EntryGUID = machine.Sigma };
+            GS_SET_OverlayState(sigma, false, machine.User);
+            File.WriteAllText(url, "[InternetShortcut]\nURL=steam://rungameid/4713\n");
+            Assert.Equal(GameScannerErrorCode.GS_SUCCESS, machine.Scanner.AddSteamUrlToUserGameList(url, machine.User));
+            Assert.False(GS_SETTINGS_GetGameSettings(sigma, machine.User).ATT_IsOverlayON);
         }
 
         [Fact]
@@ -218,6 +239,7 @@ namespace Ixtelin.Tests
         {
             Guid mu = Guid.NewGuid();
             var list = new GameExtInfoList();
+            list.ExtInfoList.Add(new GameExtendedInfo { _DisplayName = "Xi", _EntryGUID = Guid.NewGuid(), _GameID = "" });
             list.ExtInfoList.Add(new GameExtendedInfo { _DisplayName = "Mu", _EntryGUID = mu, _GameID = "mu-1" });
             // Under Mono with MONO_IOMAP, the fixed path is a file of that very name in the working
             // folder, read only while the folders that its backslashes name exist as well.
@@ -231,6 +253,7 @@ namespace Ixtelin.Tests
 
             Assert.Equal("Mu", GS_GET_GetGameExtInfo(Guid.Empty, "mu-1")._DisplayName);
             Assert.Equal("mu-1", GS_GET_GetGameExtInfo(mu, null)._GameID);
+            Assert.Equal("Mu", GS_GET_GetGameExtInfo(mu, "")._DisplayName);
             Assert.Null(GS_GET_GetGameExtInfo(Guid.Empty, null));
         }
 
@@ -321,6 +344,9 @@ namespace Ixtelin.Tests
             SteamAppManifest manifest = new JsonSerializer().DeserializeString<SteamAppManifest>(json);
             Assert.Equal("10", manifest.AppId);
             Assert.Equal("Omicron", manifest.Name);
+            // A value with escaped quotes or a tab is kept whole.
+            json = new SteamDataToJsonConvertSerializer().Convert("\"AppState\"\n{\n\t\"name\"\t\"Say \\\"hi\\\"\tnow\"\n}\n");
+            Assert.Equal("Say \"hi\"\tnow", new JsonSerializer().DeserializeString<SteamAppManifest>(json).Name);
 
             SteamShortcut shortcut = new SteamShortcutsDeserializer(null)
                 .Deserialize(Path.Combine(machine.Steam, "userdata", "1", "config", "shortcuts.vdf")).Single();
@@ -332,6 +358,11 @@ namespace Ixtelin.Tests
             InternetShortcut internetShortcut = new InternetShortcutsDeserializer(null).Deserialize(url);
             Assert.Equal("steam://rungameid/20", internetShortcut.Url);
             Assert.Equal("/icons/pi.ico", internetShortcut.IconFile);
+            // A shortcut that another reader has open is read as well.
+            using (new FileStream(url, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                Assert.Equal("steam://rungameid/20", new InternetShortcutsDeserializer(null).Deserialize(url).Url);
+            }
             File.WriteAllText(url, "[InternetShortcut]\n");
             Assert.Null(new InternetShortcutsDeserializer(null).Deserialize(url));
         }

@@ -20,7 +20,7 @@ namespace Ixtelin.Tests
         public readonly string Root = TempFolder.Create();
         public readonly string User = "user" + Guid.NewGuid().ToString("N");
         public readonly string SteamAppId = new Random().Next(100000, 999999).ToString();
-        public readonly Guid Alpha = Guid.NewGuid(), Beta = Guid.NewGuid(), Gamma = Guid.NewGuid();
+        public readonly Guid Alpha = Guid.NewGuid(), Beta = Guid.NewGuid(), Gamma = Guid.NewGuid(), Sigma = Guid.NewGuid();
         public readonly GameScannerLib Scanner;
         public readonly List<GameSignature> MasterGames;
         private readonly string key;
@@ -74,6 +74,12 @@ namespace Ixtelin.Tests
 
             MasterGames = new List<GameSignature>
             {
+                // Epsilon's shortcut matches this entry, and those after it do not.
+                new GameSignature { DisplayName = "Epsilon", EntryGUID = Guid.NewGuid(), DefaultExe = "Epsilon.exe", DefaultSteamID = "77",
+                    DefaultFolder = "/nowhere", DefaultFolderExe = @"\Epsilon\Epsilon.exe", OverlayEnabled = false },
+                // Sigma is found only through its Steam URL.
+                new GameSignature { DisplayName = "Sigma", EntryGUID = Sigma, LaunchUrl = "steam://rungameid/4713", OverlayEnabled = true,
+                    DefaultExe = "Sigma.exe", DefaultFolder = "/nowhere", DefaultFolderExe = @"\Sigma\Sigma.exe" },
                 new GameSignature { DisplayName = "Alpha", EntryGUID = Alpha, DefaultExe = "Alpha.exe", DefaultExe64 = "Alpha64.exe",
                     DefaultFolder = Path.Combine(Games, "Alpha"), DefaultFolderExe = @"\Alpha\Alpha.exe" },
                 new GameSignature { DisplayName = "Beta", EntryGUID = Beta, DefaultExe = "Beta.exe",

@@ -119,7 +119,17 @@ namespace Ixtelin.Tests
             Assert.False(window.Visible);
             FromWorker(() => CloseEventHandler(this, EventArgs.Empty));
             Assert.True(window.IsDisposed);
+            // Closing takes back every handler, so later events do not reach the disposed window.
+            Assert.Null(CloseEventHandler);
             Assert.Null(SetProgressEventHandler);
+            Assert.Null(SetProgressInfoEventHandler);
+            Assert.Null(SetDownloadProgressEventHandler);
+            Assert.Null(SetDownloadProgressWaitingEventHandler);
+
+            // A window without an update manager closes as well.
+            form = Shown(UpdaterMainForm.GetUpdaterWindow(null, "Updater", null));
+            form.Close();
+            Assert.True(form.window.IsDisposed);
         }
 
         [Fact]
