@@ -84,6 +84,7 @@ namespace Ixtelin.Tests
             Assert.Equal(GameSignature.DetectMethod.REGISTRY_UNINSTALL, games["Gamma"].DetectingMethod);
             Assert.Equal(Path.Combine(machine.Steam, "steamapps", "common", "Delta", "Delta.exe"), games["Delta"].LaunchExe);
             Assert.Equal("steam://rungameid/" + machine.SteamAppId, games["Delta"].LaunchUrl);
+            Assert.Equal(GameSignature.DetectMethod.STEAM_EXE, games["Upsilon"].DetectingMethod);
             Assert.Equal(Path.Combine(machine.Games, "Epsilon", "Epsilon.exe"), games["Epsilon"].LaunchExe);
             // The shortcut keeps what the one master entry that it matches says.
             Assert.False(games["Epsilon"].OverlayEnabled);

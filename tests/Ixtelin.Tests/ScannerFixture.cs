@@ -58,6 +58,8 @@ namespace Ixtelin.Tests
             Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{" + gammaProduct + "}", "InstallLocation", Games);
             // Delta: a Steam app in the library, with its app info cached; Epsilon: a Steam shortcut.
             WritePe(Path.Combine(Steam, "steamapps", "common", "Delta", "Delta.exe"), false);
+            // Upsilon: a Steam game of the master list, whose folder starts with the Steam apps folder.
+            WritePe(Path.Combine(Steam, "steamapps", "common", "Upsilon", "Upsilon.exe"), false);
             WritePe(Path.Combine(Games, "Epsilon", "Epsilon.exe"), false);
             Registry.SetValue(@"HKEY_CURRENT_USER\SOFTWARE\Valve\Steam", "SteamPath", Steam);
             File.WriteAllText(Path.Combine(Steam, "steamapps", "libraryfolders.vdf"), "\"LibraryFolders\"\n{\n\t\"ContentStatsID\"\t\"1\"\n}\n");
@@ -77,6 +79,8 @@ namespace Ixtelin.Tests
                 // Epsilon's shortcut matches this entry, and those after it do not.
                 new GameSignature { DisplayName = "Epsilon", EntryGUID = Guid.NewGuid(), DefaultExe = "Epsilon.exe", DefaultSteamID = "77",
                     DefaultFolder = "/nowhere", DefaultFolderExe = @"\Epsilon\Epsilon.exe", OverlayEnabled = false },
+                new GameSignature { DisplayName = "Upsilon", EntryGUID = Guid.NewGuid(), DefaultExe = "Upsilon.exe", DefaultFolder = @"steamapps\common\Upsilon",
+                    DefaultFolderExe = @"\Upsilon\Upsilon.exe", Source = GameSignature.GameSource.STEAM, SourceEx = GameSignature.GameSourceEx.STEAM },
                 // Sigma is found only through its Steam URL.
                 new GameSignature { DisplayName = "Sigma", EntryGUID = Sigma, LaunchUrl = "steam://rungameid/4713", OverlayEnabled = true,
                     DefaultExe = "Sigma.exe", DefaultFolder = "/nowhere", DefaultFolderExe = @"\Sigma\Sigma.exe" },
