@@ -81,6 +81,7 @@ namespace Ixtelin.Tests
             Assert.Equal(GameSignature.DetectMethod.EXE_PATH, games["Alpha"].DetectingMethod);
             Assert.Equal(Path.Combine(machine.Games, "Beta", "Beta.exe"), games["Beta"].LaunchExe.Replace('\\', '/'));
             Assert.Equal(GameSignature.DetectMethod.REGISTRY, games["Beta"].DetectingMethod);
+            Assert.Equal(GameSignature.DetectMethod.REGISTRY, games["Chi"].DetectingMethod);
             Assert.Equal(GameSignature.DetectMethod.REGISTRY_UNINSTALL, games["Gamma"].DetectingMethod);
             Assert.Equal(Path.Combine(machine.Steam, "steamapps", "common", "Delta", "Delta.exe"), games["Delta"].LaunchExe);
             Assert.Equal("steam://rungameid/" + machine.SteamAppId, games["Delta"].LaunchUrl);

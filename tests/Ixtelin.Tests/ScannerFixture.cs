@@ -20,6 +20,7 @@ namespace Ixtelin.Tests
         public readonly string Root = TempFolder.Create();
         public readonly string User = "user" + Guid.NewGuid().ToString("N");
         public readonly string SteamAppId = new Random().Next(100000, 999999).ToString();
+        public readonly string Sid = "S-1-5-21-" + new Random().Next(100000, 999999);
         public readonly Guid Alpha = Guid.NewGuid(), Beta = Guid.NewGuid(), Gamma = Guid.NewGuid(), Sigma = Guid.NewGuid();
         public readonly GameScannerLib Scanner;
         public readonly List<GameSignature> MasterGames;
@@ -53,6 +54,12 @@ namespace Ixtelin.Tests
             // Beta: found through a registry value.
             WritePe(Path.Combine(Games, "Beta", "Beta.exe"), true);
             Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\IxtelinTest\" + key, "InstallPath", Path.Combine(Games, "Beta"));
+            // Chi: found through a multi-string registry value, which the hive of the user's SID has too.
+            WritePe(Path.Combine(Games, "Chi", "Chi.exe"), false);
+            foreach (string hive in new[] { "HKEY_CURRENT_USER", @"HKEY_USERS\" + Sid })
+            {
+                Registry.SetValue(hive + @"\SOFTWARE\IxtelinTest\" + key, "InstallPath", new[] { Path.Combine(Games, "Chi") }, RegistryValueKind.MultiString);
+            }
             // Gamma: found through its uninstall entry.
             WritePe(Path.Combine(Games, "Gamma", "Gamma.exe"), false);
             Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{" + gammaProduct + "}", "InstallLocation", Games);
@@ -81,6 +88,9 @@ namespace Ixtelin.Tests
                     DefaultFolder = "/nowhere", DefaultFolderExe = @"\Epsilon\Epsilon.exe", OverlayEnabled = false },
                 new GameSignature { DisplayName = "Upsilon", EntryGUID = Guid.NewGuid(), DefaultExe = "Upsilon.exe", DefaultFolder = @"steamapps\common\Upsilon",
                     DefaultFolderExe = @"\Upsilon\Upsilon.exe", Source = GameSignature.GameSource.STEAM, SourceEx = GameSignature.GameSourceEx.STEAM },
+                new GameSignature { DisplayName = "Chi", EntryGUID = Guid.NewGuid(), DefaultExe = "Chi.exe",
+                    DefaultFolder = "/nowhere", DefaultFolderExe = @"\Chi\Chi.exe",
+                    RegistryKey = @"HKEY_CURRENT_USER\SOFTWARE\IxtelinTest\" + key, RegistryPathKeyName = "InstallPath" },
                 // Sigma is found only through its Steam URL.
                 new GameSignature { DisplayName = "Sigma", EntryGUID = Sigma, LaunchUrl = "steam://rungameid/4713", OverlayEnabled = true,
                     DefaultExe = "Sigma.exe", DefaultFolder = "/nowhere", DefaultFolderExe = @"\Sigma\Sigma.exe" },
@@ -98,12 +108,15 @@ namespace Ixtelin.Tests
             Scanner = new GameScannerLib(Storage_Project.BACK);
             Scanner.GS_ConfigSetUniqueUserID(AppManager.AppName.GameScanner, User);
             Assert.Equal(GameScannerLib.GameScannerErrorCode.GS_SUCCESS, Scanner.GS_Config(User));
+            Assert.Equal(GameScannerLib.GameScannerErrorCode.GS_SUCCESS, Scanner.GS_ConfigSetSID(Sid));
         }
 
         /// <summary>Takes back what the machine's registry was given.</summary>
         public void Dispose()
         {
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\IxtelinTest\" + key, false);
+            Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\IxtelinTest\" + key, false);
+            Registry.Users.DeleteSubKeyTree(Sid, false);
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{" + gammaProduct + "}", false);
             using (RegistryKey steam = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Valve\Steam", true))
             {
