@@ -453,8 +453,8 @@ namespace Ixtelin.Kel.GUI
         {
             InitExceptionHandleWindow(e.ExceptionObject as Exception, null);
 
-            // The runtime ends the process after this handler returns. ShutdownApp has already been
-            // started when the dialog closed, so this call returns at once.
+            // The runtime ends the process after this handler returns. ShutdownApp started when the
+            // report window closed, so this call then returns at once.
             if (e.IsTerminating)
             {
                 ShutdownApp();
