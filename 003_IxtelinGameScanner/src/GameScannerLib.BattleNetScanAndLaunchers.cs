@@ -97,7 +97,7 @@ namespace Ixtelin.GameScanner
                                         // exePath is still null here, so the log shows no path.
                                         // The loop still breaks, and the fallback below then
                                         // builds the path from the launcher's launch data.
-                                        GS_LogMessage("GS_Scanner", String.Format("Canonizing path failed so using it as is: {0} - {1}", exePath, ex.Message), LogLevel.INFO);
+                                        GS_LogMessage("GS_Scanner", String.Format("Canonizing path failed so using it as is: {0} - {1}", exePath, ex.Message), LogLevel.LOG_INFO);
                                         break;
                                     }
                                 }
@@ -124,7 +124,7 @@ namespace Ixtelin.GameScanner
                                     }
                                     catch (Exception ex)
                                     {
-                                        GS_LogMessage("GS_Scanner", String.Format("Canonizing path failed so using it as is: {0} - {1}", launchExePath32bit, ex.Message), LogLevel.INFO);
+                                        GS_LogMessage("GS_Scanner", String.Format("Canonizing path failed so using it as is: {0} - {1}", launchExePath32bit, ex.Message), LogLevel.LOG_INFO);
                                     }
                                 }
                                 if (!string.IsNullOrEmpty(launchExePath64bit))
@@ -136,7 +136,7 @@ namespace Ixtelin.GameScanner
                                     }
                                     catch (Exception ex)
                                     {
-                                        GS_LogMessage("GS_Scanner", String.Format("Canonizing path failed so using it as is: {0} - {1}", launchExePath64bit, ex.Message), LogLevel.INFO);
+                                        GS_LogMessage("GS_Scanner", String.Format("Canonizing path failed so using it as is: {0} - {1}", launchExePath64bit, ex.Message), LogLevel.LOG_INFO);
                                     }
                                 }
 
@@ -173,7 +173,7 @@ namespace Ixtelin.GameScanner
                                         if ((!String.IsNullOrEmpty(mgl_node.LaunchExe) && mgl_node.LaunchExe.ToUpper() == exePath.ToUpper())
                                             || (currentSignature != null && mgl_node.EntryGUID == currentSignature.EntryGUID))
                                         {
-                                            GS_LogMessage("GS_Scanner", "Found GameBattleNet: " + exePath + " is already in the LGL", LogLevel.INFO);
+                                            GS_LogMessage("GS_Scanner", "Found GameBattleNet: " + exePath + " is already in the LGL", LogLevel.LOG_INFO);
                                             found_in_LGL = true;
                                             break;
                                         }
@@ -188,7 +188,7 @@ namespace Ixtelin.GameScanner
                                         if ((!String.IsNullOrEmpty(currentSignatureInUgl.LaunchExe) && currentSignatureInUgl.LaunchExe.ToUpper() == exePath.ToUpper())
                                             || (currentSignature != null && currentSignatureInUgl.EntryGUID == currentSignature.EntryGUID))
                                         {
-                                            GS_LogMessage("GS_Scanner", "Found GameBattleNet: " + exePath + " is already in the UGL", LogLevel.INFO);
+                                            GS_LogMessage("GS_Scanner", "Found GameBattleNet: " + exePath + " is already in the UGL", LogLevel.LOG_INFO);
                                             found_in_UGL = true;
                                             break;
                                         }
@@ -217,7 +217,7 @@ namespace Ixtelin.GameScanner
 
                                         if (!string.IsNullOrEmpty(currentSignature.LaunchHelper))
                                         {
-                                            GS_LogMessage("GS_Scanner", " set LaunchHelper, signature.LaunchHelper = " + currentSignature.LaunchHelper, LogLevel.INFO);
+                                            GS_LogMessage("GS_Scanner", " set LaunchHelper, signature.LaunchHelper = " + currentSignature.LaunchHelper, LogLevel.LOG_INFO);
                                             // Adjust signature LaunchHelper
                                             char[] separator = new char[1] { '|' };
                                             string[] components = currentSignature.LaunchHelper.Split(separator);
@@ -249,7 +249,7 @@ namespace Ixtelin.GameScanner
                                         }
                                         else
                                         {
-                                            GS_LogMessage("GS_Scanner", " set LaunchHelper, signature.LaunchHelper is empty", LogLevel.INFO);
+                                            GS_LogMessage("GS_Scanner", " set LaunchHelper, signature.LaunchHelper is empty", LogLevel.LOG_INFO);
                                         }
                                         newSig.LaunchUrl = currentSignature.LaunchUrl;
                                         newSig.LaunchHelperExcludables = currentSignature.LaunchHelperExcludables;
@@ -359,12 +359,12 @@ namespace Ixtelin.GameScanner
 
                                             if (!File.Exists(newSig.DisplayIconPath))
                                             {
-                                                GS_LogMessage("GS_Scanner", "No Icon is created", LogLevel.INFO);
+                                                GS_LogMessage("GS_Scanner", "No Icon is created", LogLevel.LOG_INFO);
                                             }
                                         }
                                         catch (Exception ex)
                                         {
-                                            GS_LogMessage("GS_Scanner", "Icon extract failed", LogLevel.INFO);
+                                            GS_LogMessage("GS_Scanner", "Icon extract failed", LogLevel.LOG_INFO);
                                         }
                                     }//ATTEMPT TO EXTRACT ICON
 
@@ -424,7 +424,7 @@ namespace Ixtelin.GameScanner
 
                                     if (GS_GameFoundNotify != null)
                                     {
-                                        GS_LogMessage("GS_Scanner", "Game Found Notification (BattleNet): " + newSig.DisplayName, LogLevel.INFO);
+                                        GS_LogMessage("GS_Scanner", "Game Found Notification (BattleNet): " + newSig.DisplayName, LogLevel.LOG_INFO);
                                         GS_GameFoundNotify(newSig, EventArgs.Empty);
                                     }
                                 }
@@ -434,7 +434,7 @@ namespace Ixtelin.GameScanner
                     }
                     catch (Exception ex)
                     {
-                        GS_LogMessage("GS_Scanner", String.Format("Failed to extract launch path from BattleNetData: {0}", ex.Message), LogLevel.INFO);
+                        GS_LogMessage("GS_Scanner", String.Format("Failed to extract launch path from BattleNetData: {0}", ex.Message), LogLevel.LOG_INFO);
                     }
 
                 }
@@ -475,7 +475,7 @@ namespace Ixtelin.GameScanner
             }
             else
             {
-                GS_LogMessage("GetLaunchExeFromSteamID", "Steam Path is invalid.", LogLevel.INFO);
+                GS_LogMessage("GetLaunchExeFromSteamID", "Steam Path is invalid.", LogLevel.LOG_INFO);
                 return null;
             }
 
@@ -539,7 +539,7 @@ namespace Ixtelin.GameScanner
                                 GS_LogMessage(
                                     "GetLaunchExeFromSteamID",
                                     string.Format("Error adding one of library folders: {0} - {1}", folder, ex.Message),
-                                    LogLevel.INFO);
+                                    LogLevel.LOG_INFO);
                             }
                         }
                     }
@@ -548,7 +548,7 @@ namespace Ixtelin.GameScanner
                         GS_LogMessage(
                                     "GetLaunchExeFromSteamID",
                                     string.Format("Error generating list of library folders: {0}", ex.Message),
-                                    LogLevel.INFO);
+                                    LogLevel.LOG_INFO);
                         // If the folder list fails to build, the partial list is dropped and no
                         // folder is searched, so the method returns null.
                         libraryCommonFolders = new List<string>();
@@ -569,14 +569,14 @@ namespace Ixtelin.GameScanner
                     }
                     if (!string.IsNullOrEmpty(foundExePath))
                         foundExePath = Path.GetFullPath(new Uri(foundExePath).LocalPath);
-                    GS_LogMessage("GetLaunchExeFromSteamID", string.Format("exePath = {0}", foundExePath), LogLevel.INFO);
+                    GS_LogMessage("GetLaunchExeFromSteamID", string.Format("exePath = {0}", foundExePath), LogLevel.LOG_INFO);
                     return foundExePath;
                 }
                 return null;
             }
             catch (Exception ex)
             {
-                GS_LogMessage("GetLaunchExeFromSteamID", String.Format("Exception in GetLaunchExeFromSteamID {0}", ex.Message), LogLevel.INFO);
+                GS_LogMessage("GetLaunchExeFromSteamID", String.Format("Exception in GetLaunchExeFromSteamID {0}", ex.Message), LogLevel.LOG_INFO);
                 steamCmdClient.Close();
                 return null;
             }
@@ -601,7 +601,7 @@ namespace Ixtelin.GameScanner
                 Marshal.Copy(exePathPtr, exePathBytes, 0, exePathLength);
                 string exePath = Encoding.UTF8.GetString(exePathBytes, 0, exePathLength);
 
-                GS_LogMessage("LauncherStartedNotify", String.Format("LOL Launcher Started: {0}, {1}", exePath, gameGuid), LogLevel.INFO);
+                GS_LogMessage("LauncherStartedNotify", String.Format("LOL Launcher Started: {0}, {1}", exePath, gameGuid), LogLevel.LOG_INFO);
 
                 // Handle for the specified user only, if user ID is provided from native media , else for all
                 GameSignature sig = null;
@@ -613,11 +613,11 @@ namespace Ixtelin.GameScanner
                     var keys = perUserSpecs.Keys;
                     foreach (var key in keys)
                     {
-                        GS_LogMessage("LauncherStartedNotify", String.Format("Calling GS_GetGameSignature with user ID {0} and path {1}", key, exePath), LogLevel.INFO);
+                        GS_LogMessage("LauncherStartedNotify", String.Format("Calling GS_GetGameSignature with user ID {0} and path {1}", key, exePath), LogLevel.LOG_INFO);
                         sig = GS_GetGameSignatureWithGuid(gameGuid, key);
                         if (sig == null)
                         {
-                            GS_LogMessage("LauncherStartedNotify", "PM detected new game from launcher exe " + exePath, LogLevel.INFO);
+                            GS_LogMessage("LauncherStartedNotify", "PM detected new game from launcher exe " + exePath, LogLevel.LOG_INFO);
                             sig = GS_AddDetectedGameWithGameGuid(exePath, gameGuid, key);
                         }
                         else
@@ -637,11 +637,11 @@ namespace Ixtelin.GameScanner
                 }
                 else
                 {
-                    GS_LogMessage("LauncherStartedNotify", String.Format("Calling GS_GetGameSignature with user ID {0} and path {1}", userID, exePath), LogLevel.INFO);
+                    GS_LogMessage("LauncherStartedNotify", String.Format("Calling GS_GetGameSignature with user ID {0} and path {1}", userID, exePath), LogLevel.LOG_INFO);
                     sig = GS_GetGameSignatureWithGuid(gameGuid, userID);
                     if (sig == null)
                     {
-                        GS_LogMessage("LauncherStartedNotify", "PM detected new game" + exePath, LogLevel.INFO);
+                        GS_LogMessage("LauncherStartedNotify", "PM detected new game" + exePath, LogLevel.LOG_INFO);
                         sig = GS_AddDetectedGameWithGameGuid(exePath, gameGuid, userID);
                     }
                     else
@@ -662,7 +662,7 @@ namespace Ixtelin.GameScanner
                 // log line is written.
                 if (sigToSignal != null && launcherStartHandler != null)
                 {
-                    GS_LogMessage("LauncherStartedNotify", "Signaling game launcher started: " + sigToSignal.DisplayName, LogLevel.INFO);
+                    GS_LogMessage("LauncherStartedNotify", "Signaling game launcher started: " + sigToSignal.DisplayName, LogLevel.LOG_INFO);
                     GameSignatureWithPath sigWithPath = new GameSignatureWithPath();
                     sigWithPath.signature = sigToSignal;
                     sigWithPath.path = exePath;
@@ -670,12 +670,12 @@ namespace Ixtelin.GameScanner
                 }
                 else
                 {
-                    GS_LogMessage("LauncherStartedNotify", String.Format("No game signature found for path {0}", exePath), LogLevel.INFO);
+                    GS_LogMessage("LauncherStartedNotify", String.Format("No game signature found for path {0}", exePath), LogLevel.LOG_INFO);
                 }
             }
             catch (Exception ex)
             {
-                GS_LogMessage("LauncherStartedNotify", String.Format("exception: {0}", ex), LogLevel.INFO);
+                GS_LogMessage("LauncherStartedNotify", String.Format("exception: {0}", ex), LogLevel.LOG_INFO);
             }
         }
 
@@ -696,7 +696,7 @@ namespace Ixtelin.GameScanner
                 Marshal.Copy(exePathPtr, exePathBytes, 0, exePathLength);
                 string exePath = Encoding.UTF8.GetString(exePathBytes, 0, exePathLength);
 
-                GS_LogMessage("LauncherStoppedNotify", String.Format("LOL Launcher Started: {0}, {1}", exePath, gameGuid), LogLevel.INFO);
+                GS_LogMessage("LauncherStoppedNotify", String.Format("LOL Launcher Started: {0}, {1}", exePath, gameGuid), LogLevel.LOG_INFO);
 
 
                 // Handle for the specified user only, if user ID is provided from native media , else for all
@@ -707,11 +707,11 @@ namespace Ixtelin.GameScanner
                     var keys = perUserSpecs.Keys;
                     foreach (var key in keys)
                     {
-                        GS_LogMessage("LauncherStoppedNotify", String.Format("Calling GS_GetGameSignature with user ID {0} and path {1}", key, exePath), LogLevel.INFO);
+                        GS_LogMessage("LauncherStoppedNotify", String.Format("Calling GS_GetGameSignature with user ID {0} and path {1}", key, exePath), LogLevel.LOG_INFO);
                         sig = GS_GetGameSignatureWithGuid(gameGuid, key);
                         if (sig == null)
                         {
-                            GS_LogMessage("LauncherStoppedNotify", "PM detected new game from launcher exe " + exePath, LogLevel.INFO);
+                            GS_LogMessage("LauncherStoppedNotify", "PM detected new game from launcher exe " + exePath, LogLevel.LOG_INFO);
                             sig = GS_AddDetectedGameWithGameGuid(exePath, gameGuid, key);
                         }
                         else
@@ -729,11 +729,11 @@ namespace Ixtelin.GameScanner
                 }
                 else
                 {
-                    GS_LogMessage("LauncherStoppedNotify", String.Format("Calling GS_GetGameSignature with user ID {0} and path {1}", userID, exePath), LogLevel.INFO);
+                    GS_LogMessage("LauncherStoppedNotify", String.Format("Calling GS_GetGameSignature with user ID {0} and path {1}", userID, exePath), LogLevel.LOG_INFO);
                     sig = GS_GetGameSignatureWithGuid(gameGuid, userID);
                     if (sig == null)
                     {
-                        GS_LogMessage("LauncherStoppedNotify", "PM detected new game" + exePath, LogLevel.INFO);
+                        GS_LogMessage("LauncherStoppedNotify", "PM detected new game" + exePath, LogLevel.LOG_INFO);
                         sig = GS_AddDetectedGameWithGameGuid(exePath, gameGuid, userID);
                     }
                     else
@@ -753,7 +753,7 @@ namespace Ixtelin.GameScanner
                 // attached.
                 if (sigToSignal != null && launcherStopHandler != null)
                 {
-                    GS_LogMessage("LauncherStoppedNotify", "Signaling game launcher started: " + sigToSignal.DisplayName, LogLevel.INFO);
+                    GS_LogMessage("LauncherStoppedNotify", "Signaling game launcher started: " + sigToSignal.DisplayName, LogLevel.LOG_INFO);
                     GameSignatureWithPath sigWithPath = new GameSignatureWithPath();
                     sigWithPath.signature = sigToSignal;
                     sigWithPath.path = exePath;
@@ -761,12 +761,12 @@ namespace Ixtelin.GameScanner
                 }
                 else
                 {
-                    GS_LogMessage("LauncherStoppedNotify", String.Format("No game signature found for path {0}", exePath), LogLevel.INFO);
+                    GS_LogMessage("LauncherStoppedNotify", String.Format("No game signature found for path {0}", exePath), LogLevel.LOG_INFO);
                 }
             }
             catch (Exception ex)
             {
-                GS_LogMessage("LauncherStoppedNotify", String.Format("exception: {0}", ex), LogLevel.INFO);
+                GS_LogMessage("LauncherStoppedNotify", String.Format("exception: {0}", ex), LogLevel.LOG_INFO);
             }
         }
 
@@ -780,7 +780,7 @@ namespace Ixtelin.GameScanner
         {
             string methodName = System.Reflection.MethodBase.GetCurrentMethod().Name;
             GS_LogMessage(methodName,
-                String.Format("+ (userID = [{0}])", (userID == null) ? "<none provided>" : userID), LogLevel.INFO);
+                String.Format("+ (userID = [{0}])", (userID == null) ? "<none provided>" : userID), LogLevel.LOG_INFO);
 
             DateTime CurrentDate = DateTime.Now; //Grab the current time for the last interacted time
 
@@ -802,11 +802,11 @@ namespace Ixtelin.GameScanner
                 currentUGL = (GameSignatureList)GSUtilsObj.DeserializeObject(userGameListPath, typeof(GameSignatureList));
             }
 
-            GS_LogMessage("GS_AddDetectedGameWithGameGuid: ", "Passed in exePath = |" + exePath + "|", LogLevel.INFO);
+            GS_LogMessage("GS_AddDetectedGameWithGameGuid: ", "Passed in exePath = |" + exePath + "|", LogLevel.LOG_INFO);
 
             if (exePath == null || exePath == string.Empty || !File.Exists(exePath))
             {
-                GS_LogMessage("GS_AddDetectedGameWithGameGuid: ", "Invalid exePath", LogLevel.INFO);
+                GS_LogMessage("GS_AddDetectedGameWithGameGuid: ", "Invalid exePath", LogLevel.LOG_INFO);
                 return null;
             }
 
@@ -850,9 +850,9 @@ namespace Ixtelin.GameScanner
                             != GameSignature.BlacklistOptions.IGNORED))
                         {
                             new_sig.DetectingMethod = GameSignature.DetectMethod.EXE_PATH_AUTODETECT;
-                            GS_LogMessage("GS_AddDetectedGameWithGameGuid: ", "Add and Save " + new_sig.LaunchExe, LogLevel.INFO);
-                            GS_LogMessage("GS_AddDetecGS_AddDetectedGameWithGameGuidtedGameEx: ", "LGL Path =  " + localGameListSpec.FolderName, LogLevel.INFO);
-                            GS_LogMessage("GS_AddDetectedGameWithGameGuid: ", "UGL Path =  " + userGameListSpec.FolderName, LogLevel.INFO);
+                            GS_LogMessage("GS_AddDetectedGameWithGameGuid: ", "Add and Save " + new_sig.LaunchExe, LogLevel.LOG_INFO);
+                            GS_LogMessage("GS_AddDetecGS_AddDetectedGameWithGameGuidtedGameEx: ", "LGL Path =  " + localGameListSpec.FolderName, LogLevel.LOG_INFO);
+                            GS_LogMessage("GS_AddDetectedGameWithGameGuid: ", "UGL Path =  " + userGameListSpec.FolderName, LogLevel.LOG_INFO);
                             UpdateDefaultFolderExe(new_sig.LaunchExe, new_sig);
 
                             new_sig.LaunchHelper = exePath;
@@ -877,7 +877,7 @@ namespace Ixtelin.GameScanner
                             }
                             else
                             {
-                                GS_LogMessage("GS_AddDetectedGameWithGameGuid", "No Icon is created", LogLevel.INFO);
+                                GS_LogMessage("GS_AddDetectedGameWithGameGuid", "No Icon is created", LogLevel.LOG_INFO);
                             }
 
                             // A suggested exe replaces LaunchExe after the icon was extracted, so
@@ -885,7 +885,7 @@ namespace Ixtelin.GameScanner
                             string SuggestedExe = GS_GetCorrectExe(new_sig);
                             if (!string.IsNullOrEmpty(SuggestedExe) && !string.IsNullOrEmpty(new_sig.LaunchExe) && new_sig.LaunchExe != SuggestedExe)
                             {
-                                GS_LogMessage("GS_AddDetectedGameWithGameGuid", "Current exe: " + new_sig.LaunchExe + " | Suggested exe: " + SuggestedExe, LogLevel.INFO);
+                                GS_LogMessage("GS_AddDetectedGameWithGameGuid", "Current exe: " + new_sig.LaunchExe + " | Suggested exe: " + SuggestedExe, LogLevel.LOG_INFO);
                                 new_sig.LaunchExe = SuggestedExe;
                             }
 
@@ -923,7 +923,7 @@ namespace Ixtelin.GameScanner
                                 GS_SETTINGS_SetGameSettings(GameSignature.GameAttribute.ALL, userGS, true, userID);
                             }
 
-                            GS_LogMessage("GS_AddDetectedGameWithGameGuid: ", "Adding game to UGL " + new_sig.LaunchExe, LogLevel.INFO);
+                            GS_LogMessage("GS_AddDetectedGameWithGameGuid: ", "Adding game to UGL " + new_sig.LaunchExe, LogLevel.LOG_INFO);
                             // The entry is appended without a duplicate check against
                             // signaturesToSave. The list is stored and listeners are notified
                             // before the method returns.
@@ -932,29 +932,29 @@ namespace Ixtelin.GameScanner
 
                             Handle_UserGameListXMLUpdatedNotify(signaturesToSave, userID);
 
-                            GS_LogMessage(methodName, "- (return: [true])", LogLevel.INFO);
+                            GS_LogMessage(methodName, "- (return: [true])", LogLevel.LOG_INFO);
                             gs_to_ret = new_sig;
                             return gs_to_ret;
                         }
 
                         if (element.BlackListOption == GameSignature.BlacklistOptions.IGNORED)
                         {
-                            GS_LogMessage("GS_AddDetectedGameWithGameGuid: ", "<Blacklisted> " + new_sig.LaunchExe, LogLevel.INFO);
+                            GS_LogMessage("GS_AddDetectedGameWithGameGuid: ", "<Blacklisted> " + new_sig.LaunchExe, LogLevel.LOG_INFO);
                         }
                         else if (!File.Exists(new_sig.LaunchExe))
                         {
-                            GS_LogMessage("GS_AddDetectedGameWithGameGuid: ", "Game Found but path is invalid " + new_sig.LaunchExe, LogLevel.INFO);
+                            GS_LogMessage("GS_AddDetectedGameWithGameGuid: ", "Game Found but path is invalid " + new_sig.LaunchExe, LogLevel.LOG_INFO);
                         }
 
                     }
 
                 }
-                GS_LogMessage("GS_AddDetectedGameWithGameGuid: ", "searched through " + count + " signatures", LogLevel.INFO);
+                GS_LogMessage("GS_AddDetectedGameWithGameGuid: ", "searched through " + count + " signatures", LogLevel.LOG_INFO);
 
 
             }
 
-            GS_LogMessage(methodName, "- (return: [false])", LogLevel.INFO);
+            GS_LogMessage(methodName, "- (return: [false])", LogLevel.LOG_INFO);
             return null;
         }
 

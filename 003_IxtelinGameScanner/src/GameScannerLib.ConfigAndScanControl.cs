@@ -80,7 +80,7 @@ namespace Ixtelin.GameScanner
                                 bool copiedSuccesssfully = CopyGameSignatureSettings(masterListMatch, info);
                                 if (copiedSuccesssfully)
                                 {
-                                    GS_LogMessage("UpgradeGameListData", string.Format("UGL signature updated with data from MGL: {0}", info.DisplayName), (int)GameScannerLogLevel.GS_INFO);
+                                    GS_LogMessage("UpgradeGameListData", string.Format("UGL signature updated with data from MGL: {0}", info.DisplayName), LogLevel.LOG_INFO);
 
                                     // check to see if we need to upgrade launchhelper from first release UGL files
                                     if (!string.IsNullOrEmpty(masterListMatch.LaunchHelper))
@@ -129,25 +129,25 @@ namespace Ixtelin.GameScanner
                                 {
                                     if (gsSettings.INFO_EntryGUID != info.EntryGUID)
                                     {
-                                        GS_LogMessage("UpgradeGameListData", string.Format("GameSettings EntryGUID for {0} changed: from {1} to {2}", info.DisplayName, gsSettings.INFO_EntryGUID, info.EntryGUID), (int)GameScannerLogLevel.GS_INFO);
+                                        GS_LogMessage("UpgradeGameListData", string.Format("GameSettings EntryGUID for {0} changed: from {1} to {2}", info.DisplayName, gsSettings.INFO_EntryGUID, info.EntryGUID), LogLevel.LOG_INFO);
                                         shouldSaveGameSettingsList = true;
                                         gsSettings.INFO_EntryGUID = info.EntryGUID;
                                     }
                                     if (gsSettings.INFO_DisplayName != info.DisplayName)
                                     {
-                                        GS_LogMessage("UpgradeGameListData", string.Format("GameSettings DisplayName for {0} changed: from {1} to {2}", info.DisplayName, gsSettings.INFO_DisplayName, info.DisplayName), (int)GameScannerLogLevel.GS_INFO);
+                                        GS_LogMessage("UpgradeGameListData", string.Format("GameSettings DisplayName for {0} changed: from {1} to {2}", info.DisplayName, gsSettings.INFO_DisplayName, info.DisplayName), LogLevel.LOG_INFO);
                                         shouldSaveGameSettingsList = true;
                                         gsSettings.INFO_DisplayName = info.DisplayName;
                                     }
                                     if (gsSettings.INFO_GameID != info.GameID)
                                     {
-                                        GS_LogMessage("UpgradeGameListData", string.Format("GameSettings GameID for {0} changed: from {1} to {2}", info.DisplayName, gsSettings.INFO_GameID, info.GameID), (int)GameScannerLogLevel.GS_INFO);
+                                        GS_LogMessage("UpgradeGameListData", string.Format("GameSettings GameID for {0} changed: from {1} to {2}", info.DisplayName, gsSettings.INFO_GameID, info.GameID), LogLevel.LOG_INFO);
                                         shouldSaveGameSettingsList = true;
                                         gsSettings.INFO_GameID = info.GameID;
                                     }
                                     if (gsSettings.INFO_LaunchExe != info.LaunchExe)
                                     {
-                                        GS_LogMessage("UpgradeGameListData", string.Format("GameSettings LaunchExe for {0} changed: from {1} to {2}", info.DisplayName, gsSettings.INFO_LaunchExe, info.LaunchExe), (int)GameScannerLogLevel.GS_INFO);
+                                        GS_LogMessage("UpgradeGameListData", string.Format("GameSettings LaunchExe for {0} changed: from {1} to {2}", info.DisplayName, gsSettings.INFO_LaunchExe, info.LaunchExe), LogLevel.LOG_INFO);
                                         shouldSaveGameSettingsList = true;
                                         gsSettings.INFO_LaunchExe = info.LaunchExe;
                                     }
@@ -159,14 +159,14 @@ namespace Ixtelin.GameScanner
                         // there was data to update, so update UGL file
                         if (shouldSaveUserGameList)
                         {
-                            GS_LogMessage("UpgradeGameListData", "Saving UGL", (int)GameScannerLogLevel.GS_INFO);
+                            GS_LogMessage("UpgradeGameListData", "Saving UGL", LogLevel.LOG_INFO);
                             list.Save(fileName, perUserSpec);
                         }
 
                         // there was data to update, so update GameSettingsList file
                         if (shouldSaveGameSettingsList)
                         {
-                            GS_LogMessage("UpgradeGameListData", "Saving GameSettingsList", (int)GameScannerLogLevel.GS_INFO);
+                            GS_LogMessage("UpgradeGameListData", "Saving GameSettingsList", LogLevel.LOG_INFO);
                             // load the settings list
                             GameSettingsList settingsList = GetPerUserGameSettingList(userId);
                             // save the upgraded list
@@ -174,7 +174,7 @@ namespace Ixtelin.GameScanner
                         }
                     }
                 } catch (Exception e) {
-                    GS_LogMessage("UpgradeGameListData", string.Format("UpgradeGameListData threw an exception: {0}", e.Message), (int)GameScannerLogLevel.GS_INFO);
+                    GS_LogMessage("UpgradeGameListData", string.Format("UpgradeGameListData threw an exception: {0}", e.Message), LogLevel.LOG_INFO);
                     // catch any problems.
                 }
             }
@@ -283,7 +283,7 @@ namespace Ixtelin.GameScanner
                                 {
                                     exeName = str;
 
-                                    GS_LogMessage("FindMatchInMasterGameList", "exeName = " + exeName, (int)GameScannerLogLevel.GS_INFO);
+                                    GS_LogMessage("FindMatchInMasterGameList", "exeName = " + exeName, LogLevel.LOG_INFO);
 
                                     break;
                                 }
@@ -480,73 +480,73 @@ namespace Ixtelin.GameScanner
             bool wasUpdated = false;
             if (target.RenderOptionDx9 != source.RenderOptionDx9)
             {
-                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings RenderOptionDx9 for {0} changed: from {1} to {2}", target.DisplayName, target.RenderOptionDx9, source.RenderOptionDx9), (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings RenderOptionDx9 for {0} changed: from {1} to {2}", target.DisplayName, target.RenderOptionDx9, source.RenderOptionDx9), LogLevel.LOG_INFO);
                 target.RenderOptionDx9 = source.RenderOptionDx9;
                 wasUpdated = true;
             }
             if (target.LaunchParams != source.LaunchParams)
             {
-                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings LaunchParams for {0} changed: from {1} to {2}", target.DisplayName, target.LaunchParams, source.LaunchParams), (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings LaunchParams for {0} changed: from {1} to {2}", target.DisplayName, target.LaunchParams, source.LaunchParams), LogLevel.LOG_INFO);
                 target.LaunchParams = source.LaunchParams;
                 wasUpdated = true;
             }
             if (target.OverlayEnabled != source.OverlayEnabled)
             {
-                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings OverlayEnabled for {0} changed: from {1} to {2}", target.DisplayName, target.OverlayEnabled, source.OverlayEnabled), (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings OverlayEnabled for {0} changed: from {1} to {2}", target.DisplayName, target.OverlayEnabled, source.OverlayEnabled), LogLevel.LOG_INFO);
                 target.OverlayEnabled = source.OverlayEnabled;
                 wasUpdated = true;
             }
             if (target.OverlayDefault != source.OverlayDefault)
             {
-                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings OverlayDefault for {0} changed: from {1} to {2}", target.DisplayName, target.OverlayDefault, source.OverlayDefault), (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings OverlayDefault for {0} changed: from {1} to {2}", target.DisplayName, target.OverlayDefault, source.OverlayDefault), LogLevel.LOG_INFO);
                 target.OverlayDefault = source.OverlayDefault;
                 wasUpdated = true;
             }
             if (target.OverlayTrackingOption01 != source.OverlayTrackingOption01)
             {
-                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings OverlayTrackingOption01 for {0} changed: from {1} to {2}", target.DisplayName, target.OverlayTrackingOption01, source.OverlayTrackingOption01), (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings OverlayTrackingOption01 for {0} changed: from {1} to {2}", target.DisplayName, target.OverlayTrackingOption01, source.OverlayTrackingOption01), LogLevel.LOG_INFO);
                 target.OverlayTrackingOption01 = source.OverlayTrackingOption01;
                 wasUpdated = true;
             }
             if (target.HWBoostEnabled != source.HWBoostEnabled)
             {
-                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings HWBoostEnabled for {0} changed: from {1} to {2}", target.DisplayName, target.HWBoostEnabled, source.HWBoostEnabled), (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings HWBoostEnabled for {0} changed: from {1} to {2}", target.DisplayName, target.HWBoostEnabled, source.HWBoostEnabled), LogLevel.LOG_INFO);
                 target.HWBoostEnabled = source.HWBoostEnabled;
                 wasUpdated = true;
             }
             if (target.GameID != source.GameID)
             {
-                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings GameID for {0} changed: from {1} to {2}", target.DisplayName, target.GameID, source.GameID), (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings GameID for {0} changed: from {1} to {2}", target.DisplayName, target.GameID, source.GameID), LogLevel.LOG_INFO);
                 target.GameID = source.GameID;
                 wasUpdated = true;
             }
             if (target.EntryGUID != source.EntryGUID)
             {
-                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings EntryGUID for {0} changed: from {1} to {2}", target.DisplayName, target.EntryGUID, source.EntryGUID), (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings EntryGUID for {0} changed: from {1} to {2}", target.DisplayName, target.EntryGUID, source.EntryGUID), LogLevel.LOG_INFO);
                 target.EntryGUID = source.EntryGUID;
                 wasUpdated = true;
             }
             if (target.GameGUID != source.GameGUID)
             {
-                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings GameGUID for {0} changed: from {1} to {2}", target.DisplayName, target.GameGUID, source.GameGUID), (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings GameGUID for {0} changed: from {1} to {2}", target.DisplayName, target.GameGUID, source.GameGUID), LogLevel.LOG_INFO);
                 target.GameGUID = source.GameGUID;
                 wasUpdated = true;
             }
             if (target.DisplayName != source.DisplayName)
             {
-                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings DisplayName for {0} changed: from {1} to {2}", target.DisplayName, target.DisplayName, source.DisplayName), (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings DisplayName for {0} changed: from {1} to {2}", target.DisplayName, target.DisplayName, source.DisplayName), LogLevel.LOG_INFO);
                 target.DisplayName = source.DisplayName;
                 wasUpdated = true;
             }
             if (target.GameInfo != source.GameInfo)
             {
-                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings GameInfo for {0} changed: from {1} to {2}", target.DisplayName, target.GameInfo, source.GameInfo), (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings GameInfo for {0} changed: from {1} to {2}", target.DisplayName, target.GameInfo, source.GameInfo), LogLevel.LOG_INFO);
                 target.GameInfo = source.GameInfo;
                 wasUpdated = true;
             }
             if (target.GameInfoRIG != source.GameInfoRIG)
             {
-                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings GameInfoRIG for {0} changed: from {1} to {2}", target.DisplayName, target.GameInfoRIG, source.GameInfoRIG), (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings GameInfoRIG for {0} changed: from {1} to {2}", target.DisplayName, target.GameInfoRIG, source.GameInfoRIG), LogLevel.LOG_INFO);
                 target.GameInfoRIG = source.GameInfoRIG;
                 wasUpdated = true;
             }
@@ -557,14 +557,14 @@ namespace Ixtelin.GameScanner
                 string launchUrl = "steam://rungameid/" + source.DefaultSteamID;
                 if (target.LaunchUrl != launchUrl)
                 {
-                    GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings launchUrl for {0} changed: from {1} to {2}", target.DisplayName, target.LaunchUrl, launchUrl), (int)GameScannerLogLevel.GS_INFO);
+                    GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings launchUrl for {0} changed: from {1} to {2}", target.DisplayName, target.LaunchUrl, launchUrl), LogLevel.LOG_INFO);
                     target.LaunchUrl = launchUrl;
                     wasUpdated = true;
                 }
             }
             else if (target.LaunchUrl != source.LaunchUrl)
             {
-                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings LaunchUrl for {0} changed: from {1} to {2}", target.DisplayName, target.LaunchUrl, source.LaunchUrl), (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings LaunchUrl for {0} changed: from {1} to {2}", target.DisplayName, target.LaunchUrl, source.LaunchUrl), LogLevel.LOG_INFO);
                 target.LaunchUrl = source.LaunchUrl;
                 wasUpdated = true;
             }
@@ -572,61 +572,61 @@ namespace Ixtelin.GameScanner
             // the following are fields that could have changed in the MGL
             if (target.DefaultExe != source.DefaultExe)
             {
-                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings DefaultExe for {0} changed: from {1} to {2}", target.DisplayName, target.DefaultExe, source.DefaultExe), (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings DefaultExe for {0} changed: from {1} to {2}", target.DisplayName, target.DefaultExe, source.DefaultExe), LogLevel.LOG_INFO);
                 target.DefaultExe = source.DefaultExe;
                 wasUpdated = true;
             }
             if (target.DefaultExe32 != source.DefaultExe32)
             {
-                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings DefaultExe32 for {0} changed: from {1} to {2}", target.DisplayName, target.DefaultExe32, source.DefaultExe32), (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings DefaultExe32 for {0} changed: from {1} to {2}", target.DisplayName, target.DefaultExe32, source.DefaultExe32), LogLevel.LOG_INFO);
                 target.DefaultExe32 = source.DefaultExe32;
                 wasUpdated = true;
             }
             if (target.DefaultExe64 != source.DefaultExe64)
             {
-                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings DefaultExe64 for {0} changed: from {1} to {2}", target.DisplayName, target.DefaultExe64, source.DefaultExe64), (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings DefaultExe64 for {0} changed: from {1} to {2}", target.DisplayName, target.DefaultExe64, source.DefaultExe64), LogLevel.LOG_INFO);
                 target.DefaultExe64 = source.DefaultExe64;
                 wasUpdated = true;
             }
             if (target.LaunchHelperExcludables != source.LaunchHelperExcludables)
             {
-                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings LaunchHelperExcludables for {0} changed: from {1} to {2}", target.DisplayName, target.LaunchHelperExcludables, source.LaunchHelperExcludables), (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings LaunchHelperExcludables for {0} changed: from {1} to {2}", target.DisplayName, target.LaunchHelperExcludables, source.LaunchHelperExcludables), LogLevel.LOG_INFO);
                 target.LaunchHelperExcludables = source.LaunchHelperExcludables;
                 wasUpdated = true;
             }
             if (target.RunningExe != source.RunningExe)
             {
-                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings RunningExe for {0} changed: from {1} to {2}", target.DisplayName, target.RunningExe, source.RunningExe), (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings RunningExe for {0} changed: from {1} to {2}", target.DisplayName, target.RunningExe, source.RunningExe), LogLevel.LOG_INFO);
                 target.RunningExe = source.RunningExe;
                 wasUpdated = true;
             }
             if (target.Manufacturer != source.Manufacturer)
             {
-                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings Manufacturer for {0} changed: from {1} to {2}", target.DisplayName, target.Manufacturer, source.Manufacturer), (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings Manufacturer for {0} changed: from {1} to {2}", target.DisplayName, target.Manufacturer, source.Manufacturer), LogLevel.LOG_INFO);
                 target.Manufacturer = source.Manufacturer;
                 wasUpdated = true;
             }
             if (target.Source != source.Source)
             {
-                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings Source for {0} changed: from {1} to {2}", target.DisplayName, target.Source, source.Source), (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings Source for {0} changed: from {1} to {2}", target.DisplayName, target.Source, source.Source), LogLevel.LOG_INFO);
                 target.Source = source.Source;
                 wasUpdated = true;
             }
             if (target.SourceEx != source.SourceEx)
             {
-                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings SourceEx for {0} changed: from {1} to {2}", target.DisplayName, target.SourceEx, source.SourceEx), (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings SourceEx for {0} changed: from {1} to {2}", target.DisplayName, target.SourceEx, source.SourceEx), LogLevel.LOG_INFO);
                 target.SourceEx = source.SourceEx;
                 wasUpdated = true;
             }
             if (target.RegistryKey != source.RegistryKey)
             {
-                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings RegistryKey for {0} changed: from {1} to {2}", target.DisplayName, target.RegistryKey, source.RegistryKey), (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings RegistryKey for {0} changed: from {1} to {2}", target.DisplayName, target.RegistryKey, source.RegistryKey), LogLevel.LOG_INFO);
                 target.RegistryKey = source.RegistryKey;
                 wasUpdated = true;
             }
             if (target.RegistryPathKeyName != source.RegistryPathKeyName)
             {
-                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings RegistryPathKeyName for {0} changed: from {1} to {2}", target.DisplayName, target.RegistryPathKeyName, source.RegistryPathKeyName), (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("CopyGameSignatureSettings", string.Format("GameSettings RegistryPathKeyName for {0} changed: from {1} to {2}", target.DisplayName, target.RegistryPathKeyName, source.RegistryPathKeyName), LogLevel.LOG_INFO);
                 target.RegistryPathKeyName = source.RegistryPathKeyName;
                 wasUpdated = true;
             }
@@ -687,18 +687,18 @@ namespace Ixtelin.GameScanner
                         if (key != null)
                         {
                             _GS_SID = sid;
-                            GS_LogMessage("GS_ConfigSetSID", "sid (valid): " + sid, (int)GameScannerLogLevel.GS_INFO);
+                            GS_LogMessage("GS_ConfigSetSID", "sid (valid): " + sid, LogLevel.LOG_INFO);
                         }
                         else
                         {
-                            GS_LogMessage("GS_ConfigSetSID", "sid (not valid): " + sid, (int)GameScannerLogLevel.GS_INFO);
+                            GS_LogMessage("GS_ConfigSetSID", "sid (not valid): " + sid, LogLevel.LOG_INFO);
                             return GameScannerErrorCode.GS_BAD_INFO;
                         }
                     }
                 }
                 catch (Exception e)
                 {
-                    GS_LogMessage("GS_ConfigSetSID", "Exception: " + e.ToString(), (int)GameScannerLogLevel.GS_INFO);
+                    GS_LogMessage("GS_ConfigSetSID", "Exception: " + e.ToString(), LogLevel.LOG_INFO);
                     return GameScannerErrorCode.GS_BAD_INFO;
                 }
             }
@@ -715,9 +715,9 @@ namespace Ixtelin.GameScanner
         public GameScannerErrorCode GS_Config(List<GameSignature> GameMasterList, string masterGameListPath)
         {
             string methodName = MethodBase.GetCurrentMethod().Name;
-            GS_LogMessage(methodName, "+ [DEPRECATED (no user id provided)]", (int)GameScannerLogLevel.GS_INFO);
+            GS_LogMessage(methodName, "+ [DEPRECATED (no user id provided)]", LogLevel.LOG_INFO);
             GameScannerErrorCode retval = GS_Config(GameMasterList, masterGameListPath, null);
-            GS_LogMessage(methodName, "- [DEPRECATED]", (int)GameScannerLogLevel.GS_INFO);
+            GS_LogMessage(methodName, "- [DEPRECATED]", LogLevel.LOG_INFO);
             return retval;
         }
 
@@ -738,29 +738,29 @@ namespace Ixtelin.GameScanner
         public GameScannerErrorCode GS_Config(string userID)
         {
             string methodName = MethodBase.GetCurrentMethod().Name;
-            GS_LogMessage(methodName, string.Format("+ (userID = [{0}])", userID == null ? "<none provided>" : userID), (int)GameScannerLogLevel.GS_INFO);
+            GS_LogMessage(methodName, string.Format("+ (userID = [{0}])", userID == null ? "<none provided>" : userID), LogLevel.LOG_INFO);
             if ((gsconfigObj != null && File.Exists(gsconfigObj.MasterGameListPath)) || File.Exists(MGL_DEFAULT_PATH))
             {
                 if (gsconfigObj != null && File.Exists(gsconfigObj.MasterGameListPath))
                 {
                     GS_MasterGameListPath = gsconfigObj.MasterGameListPath;
-                    GS_LogMessage("GS_Config", "Use MasterGameListPath from the config file!", (int)GameScannerLogLevel.GS_INFO);
+                    GS_LogMessage("GS_Config", "Use MasterGameListPath from the config file!", LogLevel.LOG_INFO);
                 }
                 else if (File.Exists(MGL_DEFAULT_PATH))
                 {
                     GS_MasterGameListPath = MGL_DEFAULT_PATH;
-                    GS_LogMessage("GS_Config", "Use hardcoded MasterGameListPath", (int)GameScannerLogLevel.GS_INFO);
+                    GS_LogMessage("GS_Config", "Use hardcoded MasterGameListPath", LogLevel.LOG_INFO);
                 }
                 else
                 {
-                    GS_LogMessage("GS_Config", "Master List not found", (int)GameScannerLogLevel.GS_INFO);
+                    GS_LogMessage("GS_Config", "Master List not found", LogLevel.LOG_INFO);
                     return GameScannerErrorCode.GS_MASTER_LIST_NOT_FOUND;
                 }
-                GS_LogMessage("GS_Config", "MasterGameList Path = " + GSUtilsObj.ExpandPath(GS_MasterGameListPath), (int)GameScannerLogLevel.GS_INFO);
-                GS_LogMessage("GS_Config", "LocalGameList Path = " + GSUtilsObj.ExpandPath(localGameListSpec.FolderName), (int)GameScannerLogLevel.GS_INFO);
-                GS_LogMessage("GS_Config", "UserGameList Path = " + GSUtilsObj.ExpandPath(userGameListSpec.FolderName), (int)GameScannerLogLevel.GS_INFO);
-                GS_LogMessage("GS_Config", "GameSettingsList Path = " + GSUtilsObj.ExpandPath(gameSettingsListSpec.FolderName), (int)GameScannerLogLevel.GS_INFO);
-                GS_LogMessage("GS_Config", "GameHistoryList Path = " + GSUtilsObj.ExpandPath(gameHistoryListSpec.FolderName), (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("GS_Config", "MasterGameList Path = " + GSUtilsObj.ExpandPath(GS_MasterGameListPath), LogLevel.LOG_INFO);
+                GS_LogMessage("GS_Config", "LocalGameList Path = " + GSUtilsObj.ExpandPath(localGameListSpec.FolderName), LogLevel.LOG_INFO);
+                GS_LogMessage("GS_Config", "UserGameList Path = " + GSUtilsObj.ExpandPath(userGameListSpec.FolderName), LogLevel.LOG_INFO);
+                GS_LogMessage("GS_Config", "GameSettingsList Path = " + GSUtilsObj.ExpandPath(gameSettingsListSpec.FolderName), LogLevel.LOG_INFO);
+                GS_LogMessage("GS_Config", "GameHistoryList Path = " + GSUtilsObj.ExpandPath(gameHistoryListSpec.FolderName), LogLevel.LOG_INFO);
 
                 GameSignatureList gameMasterList = (GameSignatureList)GSUtilsObj.DeserializeObject(GS_MasterGameListPath, typeof(GameSignatureList));
                 if (gameMasterList != null)
@@ -773,7 +773,7 @@ namespace Ixtelin.GameScanner
                     {
                         _GS_MasterGameListVersion = string.Empty;
                     }
-                    GS_LogMessage("GS_Config", "MGL version = " + _GS_MasterGameListVersion, (int)GameScannerLogLevel.GS_INFO);
+                    GS_LogMessage("GS_Config", "MGL version = " + _GS_MasterGameListVersion, LogLevel.LOG_INFO);
 
                     // An empty list leaves any previously loaded _MasterGameList in place. The
                     // file watcher is not set up in that case.
@@ -783,16 +783,16 @@ namespace Ixtelin.GameScanner
                     }
                     else
                     {
-                        GS_LogMessage("GS_Config", "No game found in the local MasterGameList!!", (int)GameScannerLogLevel.GS_INFO);
+                        GS_LogMessage("GS_Config", "No game found in the local MasterGameList!!", LogLevel.LOG_INFO);
 
-                        GS_LogMessage(methodName, "- (return: [empty mastergamelist found]", (int)GameScannerLogLevel.GS_INFO);
+                        GS_LogMessage(methodName, "- (return: [empty mastergamelist found]", LogLevel.LOG_INFO);
                         return GameScannerErrorCode.GS_MASTER_LIST_EMPTY;
                     }
                 }
                 else
                 {
-                    GS_LogMessage("GS_Config", "No MasterGameList found locally!! ", (int)GameScannerLogLevel.GS_INFO);
-                    GS_LogMessage(methodName, "- (return: [no mastergamelist found locally]", (int)GameScannerLogLevel.GS_INFO);
+                    GS_LogMessage("GS_Config", "No MasterGameList found locally!! ", LogLevel.LOG_INFO);
+                    GS_LogMessage(methodName, "- (return: [no mastergamelist found locally]", LogLevel.LOG_INFO);
                     return GameScannerErrorCode.GS_MASTER_LIST_NOT_FOUND;
                 }
 
@@ -803,8 +803,8 @@ namespace Ixtelin.GameScanner
                 }
                 catch (Exception)
                 {
-                    GS_LogMessage("GS_Config", "Path.GetDirectoryName threw an exception - GS_MasterGameListPath = " + GS_MasterGameListPath, (int)GameScannerLogLevel.GS_INFO);
-                    GS_LogMessage(methodName, "- (return: [no mastergamelist found locally]", (int)GameScannerLogLevel.GS_INFO);
+                    GS_LogMessage("GS_Config", "Path.GetDirectoryName threw an exception - GS_MasterGameListPath = " + GS_MasterGameListPath, LogLevel.LOG_INFO);
+                    GS_LogMessage(methodName, "- (return: [no mastergamelist found locally]", LogLevel.LOG_INFO);
                     return GameScannerErrorCode.GS_MASTER_LIST_NOT_FOUND;
                 }
 
@@ -838,27 +838,27 @@ namespace Ixtelin.GameScanner
                             }
                             else
                             {
-                                GS_LogMessage("GS_Config", "Failed to create C:\\ProgramData\\Ixtelin\\GameScanner\\Import\\", (int)GameScannerLogLevel.GS_INFO);
+                                GS_LogMessage("GS_Config", "Failed to create C:\\ProgramData\\Ixtelin\\GameScanner\\Import\\", LogLevel.LOG_INFO);
                             }
                         }
                         else
                         {
-                            GS_LogMessage("GS_Config", "importDir was null - Failed to create C:\\ProgramData\\Ixtelin\\GameScanner\\Import\\", (int)GameScannerLogLevel.GS_INFO);
+                            GS_LogMessage("GS_Config", "importDir was null - Failed to create C:\\ProgramData\\Ixtelin\\GameScanner\\Import\\", LogLevel.LOG_INFO);
                         }
                     }
                     catch (Exception)
                     {
-                        GS_LogMessage("GS_Config", "Path.GetDirectoryName threw an exception - Failed to create C:\\ProgramData\\Ixtelin\\GameScanner\\Import\\", (int)GameScannerLogLevel.GS_INFO);
+                        GS_LogMessage("GS_Config", "Path.GetDirectoryName threw an exception - Failed to create C:\\ProgramData\\Ixtelin\\GameScanner\\Import\\", LogLevel.LOG_INFO);
                     }
                 }
 
-                GS_LogMessage(methodName, "- (return: [success]", (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage(methodName, "- (return: [success]", LogLevel.LOG_INFO);
                 return GameScannerErrorCode.GS_SUCCESS;
             }
             else
             {
-                GS_LogMessage("GS_Config", "Master List not found", (int)GameScannerLogLevel.GS_INFO);
-                GS_LogMessage(methodName, "- (return: [mastergamelist not found]", (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("GS_Config", "Master List not found", LogLevel.LOG_INFO);
+                GS_LogMessage(methodName, "- (return: [mastergamelist not found]", LogLevel.LOG_INFO);
                 return GameScannerErrorCode.GS_MASTER_LIST_NOT_FOUND;
             }
         }
@@ -869,9 +869,9 @@ namespace Ixtelin.GameScanner
         public GameScannerErrorCode GS_StartScan()
         {
             string methodName = MethodBase.GetCurrentMethod().Name;
-            GS_LogMessage(methodName, "+ [DEPRECATED (no user id provided)]", (int)GameScannerLogLevel.GS_INFO);
+            GS_LogMessage(methodName, "+ [DEPRECATED (no user id provided)]", LogLevel.LOG_INFO);
             GameScannerErrorCode retval = GS_StartScan(null);
-            GS_LogMessage(methodName, "- [DEPRECATED]", (int)GameScannerLogLevel.GS_INFO);
+            GS_LogMessage(methodName, "- [DEPRECATED]", LogLevel.LOG_INFO);
             return retval;
         }
 
@@ -885,7 +885,7 @@ namespace Ixtelin.GameScanner
         {
             if (_MasterGameList == null)
             {
-                GS_LogMessage("GS_StartScan", "GS_MASTER_LIST_NOT_FOUND", (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("GS_StartScan", "GS_MASTER_LIST_NOT_FOUND", LogLevel.LOG_INFO);
 
                 if (GS_ScanFinishNotifyEx != null)
                 {
@@ -903,7 +903,7 @@ namespace Ixtelin.GameScanner
             }
             else if (_MasterGameList.Count == 0)
             {
-                GS_LogMessage("GS_StartScan", "GS_MASTER_LIST_EMPTY", (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("GS_StartScan", "GS_MASTER_LIST_EMPTY", LogLevel.LOG_INFO);
 
                 if (GS_ScanFinishNotifyEx != null)
                 {
@@ -944,11 +944,11 @@ namespace Ixtelin.GameScanner
                 }
                 else
                 {
-                    GS_LogMessage("GS_StartScan", "GS_SCAN_IN_PROGRESS", (int)GameScannerLogLevel.GS_INFO);
+                    GS_LogMessage("GS_StartScan", "GS_SCAN_IN_PROGRESS", LogLevel.LOG_INFO);
                     return GameScannerErrorCode.GS_SCAN_IN_PROGRESS;
                 }
 
-                GS_LogMessage("GS_StartScan", "GS_SUCCESS", (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("GS_StartScan", "GS_SUCCESS", LogLevel.LOG_INFO);
                 return GameScannerErrorCode.GS_SUCCESS;
             }
         }
@@ -981,12 +981,12 @@ namespace Ixtelin.GameScanner
                     GS_ScanFinishNotify(_LocalGameList, EventArgs.Empty);
                 }
 
-                GS_LogMessage("GS_StopScan", "GS_StopScan - GS_SUCCESS", (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("GS_StopScan", "GS_StopScan - GS_SUCCESS", LogLevel.LOG_INFO);
                 return GameScannerErrorCode.GS_SUCCESS;
             }
             else
             {
-                GS_LogMessage("GS_StopScan", "GS_StopScan - GS_SCAN_IDLE", (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("GS_StopScan", "GS_StopScan - GS_SCAN_IDLE", LogLevel.LOG_INFO);
                 return GameScannerErrorCode.GS_SCAN_IDLE;
             }
         }
@@ -1017,7 +1017,7 @@ namespace Ixtelin.GameScanner
             }
             else
             {
-                GS_LogMessage("GS_UpdateEnable", "UpdateChecking is already enabled", (int)GameScannerLogLevel.GS_INFO);
+                GS_LogMessage("GS_UpdateEnable", "UpdateChecking is already enabled", LogLevel.LOG_INFO);
                 return GameScannerErrorCode.GS_FAILED;
             }
         }

@@ -79,8 +79,8 @@ namespace Ixtelin.GameScanner
         {
             string functionName = MethodBase.GetCurrentMethod().Name;
 
-            GS_LogMessage(functionName, string.Format("+ (userID = [{0}])",(userID == null ? "<none provided>" : userID)), (int)loglevel.LOGLEVEL_VERBOSE);
-            GS_LogMessage("GS_GetGameSignatureWithGuid (GUID) ", "GUID = " + entryGuid, (int)loglevel.LOGLEVEL_VERBOSE);
+            GS_LogMessage(functionName, string.Format("+ (userID = [{0}])",(userID == null ? "<none provided>" : userID)), LogLevel.LOG_INFO);
+            GS_LogMessage("GS_GetGameSignatureWithGuid (GUID) ", "GUID = " + entryGuid, LogLevel.LOG_INFO);
             
             // Check for the game profile in the current local game list if it is loaded in memory (not from file)
             {
@@ -97,7 +97,7 @@ namespace Ixtelin.GameScanner
                     {
                         if (game.EntryGUID == entryGuid)
                         {
-                            GS_LogMessage("GS_GetGameSignatureWithGuid (GUID) ", "Game Found in LGL = " + game.DisplayName, (int)loglevel.LOGLEVEL_VERBOSE);
+                            GS_LogMessage("GS_GetGameSignatureWithGuid (GUID) ", "Game Found in LGL = " + game.DisplayName, LogLevel.LOG_INFO);
                             return game;
                         }
                     }
@@ -118,7 +118,7 @@ namespace Ixtelin.GameScanner
                     {
                         if (game.EntryGUID == entryGuid)
                         {
-                            GS_LogMessage("GS_GetGameSignatureWithGuid (GUID) ", "Game Found LGL= " + game.DisplayName, (int)loglevel.LOGLEVEL_VERBOSE);
+                            GS_LogMessage("GS_GetGameSignatureWithGuid (GUID) ", "Game Found LGL= " + game.DisplayName, LogLevel.LOG_INFO);
                             return game;
                         }
                     }
@@ -132,13 +132,13 @@ namespace Ixtelin.GameScanner
                     {
                         if (game.EntryGUID == entryGuid)
                         {
-                            GS_LogMessage("GS_GetGameSignatureWithGuid (GUID)", "UGL Game Found by GUID= " + game.DisplayName, (int)loglevel.LOGLEVEL_VERBOSE);
+                            GS_LogMessage("GS_GetGameSignatureWithGuid (GUID)", "UGL Game Found by GUID= " + game.DisplayName, LogLevel.LOG_INFO);
                             return game;
                         }
                     }
                 }
 
-                GS_LogMessage("GS_GetGameSignatureWithGuid (GUID) ", "Game Not Found! (" + entryGuid + ")", (int)loglevel.LOGLEVEL_VERBOSE);
+                GS_LogMessage("GS_GetGameSignatureWithGuid (GUID) ", "Game Not Found! (" + entryGuid + ")", LogLevel.LOG_INFO);
             }
 
             return null;    // not found
@@ -314,20 +314,20 @@ namespace Ixtelin.GameScanner
                 _StorageProject = project;
             }
 
-            GS_LogMessage("GS", "GameScanner version = " + GS_UtilGetVersion(), (int)loglevel.LOGLEVEL_VERBOSE);            
+            GS_LogMessage("GS", "GameScanner version = " + GS_UtilGetVersion(), LogLevel.LOG_INFO);            
             if (GSUtilsObj.Is64BitMachine())
             {
-                GS_LogMessage("GS", "64bit machine", (int)loglevel.LOGLEVEL_VERBOSE);
+                GS_LogMessage("GS", "64bit machine", LogLevel.LOG_INFO);
             }
             else
             {
-                GS_LogMessage("GS", "32bit machine", (int)loglevel.LOGLEVEL_VERBOSE);
+                GS_LogMessage("GS", "32bit machine", LogLevel.LOG_INFO);
             }
 
             // The MID is computed once here and stored statically. Other code reads GS_MID without
             // recomputing it.
             GS_MID = GSUtilsObj.CreateMID();
-            GS_LogMessage("GS", "MID = " + GS_MID, (int)loglevel.LOGLEVEL_VERBOSE);
+            GS_LogMessage("GS", "MID = " + GS_MID, LogLevel.LOG_INFO);
 
 #region Initialize Storage USER and PROJECT preferences
 
@@ -463,7 +463,7 @@ namespace Ixtelin.GameScanner
                 // and the retry.
                 string mglFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Ixtelin\GameScanner\MasterGameList.xml");
 
-                GS_LogMessage("GS_Config", "Configuring PM with MGL at " + mglFile, (int)loglevel.LOGLEVEL_VERBOSE);
+                GS_LogMessage("GS_Config", "Configuring PM with MGL at " + mglFile, LogLevel.LOG_INFO);
 
                 // The per-PID, child-start and launcher callbacks are registered only after
                 // PM_Init reports success, because PM_Init is where the start and stop delegates
@@ -471,38 +471,38 @@ namespace Ixtelin.GameScanner
                 // retry timer repeats the same sequence.
                 if (PM_Init(mglFile, startDelegate, stopDelegate))
                 {
-                    GS_LogMessage("GS_Config", "PM initialized", (int)loglevel.LOGLEVEL_VERBOSE);
+                    GS_LogMessage("GS_Config", "PM initialized", LogLevel.LOG_INFO);
 
                     // Each registration is tried even when an earlier one has failed. A failure is
                     // only logged, so the monitor can end up with a partial set of callbacks.
                     if (!PM_RegisterCallback(PM_Callback_T.GameStart_CB, startWithPIDDelegate))
                     {
-                        GS_LogMessage("GS_Config", "PM_RegisterCallback (start) - Failed", (int)loglevel.LOGLEVEL_VERBOSE);
+                        GS_LogMessage("GS_Config", "PM_RegisterCallback (start) - Failed", LogLevel.LOG_INFO);
                     }
 
                     if (!PM_RegisterCallback(PM_Callback_T.GameStop_CB, stopWithPIDDelegate))
                     {
-                        GS_LogMessage("GS_Config", "PM_RegisterCallback (stop) - Failed", (int)loglevel.LOGLEVEL_VERBOSE);
+                        GS_LogMessage("GS_Config", "PM_RegisterCallback (stop) - Failed", LogLevel.LOG_INFO);
                     }
 
                     if (!PM_RegisterChildStart(childStartDelegate))
                     {
-                        GS_LogMessage("GS_Config", "PM_RegisterChildStart - Failed", (int)loglevel.LOGLEVEL_VERBOSE);
+                        GS_LogMessage("GS_Config", "PM_RegisterChildStart - Failed", LogLevel.LOG_INFO);
                     }
 
                     if (!PM_RegisterLoLPatcherUxFinish(patcherUxFinishDelegate))
                     {
-                        GS_LogMessage("GS_Config", "PM_RegisterLoLPatcherUxFinish - Failed", (int)loglevel.LOGLEVEL_VERBOSE);
+                        GS_LogMessage("GS_Config", "PM_RegisterLoLPatcherUxFinish - Failed", LogLevel.LOG_INFO);
                     }
 
                     if (!PM_RegisterLoLLauncher(launcherStartDelegate, launcherStopDelegate))
                     {
-                        GS_LogMessage("GS_Config", "PM_RegisterLoLLauncher - Failed", (int)loglevel.LOGLEVEL_VERBOSE);
+                        GS_LogMessage("GS_Config", "PM_RegisterLoLLauncher - Failed", LogLevel.LOG_INFO);
                     }
                 }
                 else
                 {
-                    GS_LogMessage("GS_Config", "PM failed to initialize...try again after " + RetryPMInitDelay + "sec", (int)loglevel.LOGLEVEL_VERBOSE);
+                    GS_LogMessage("GS_Config", "PM failed to initialize...try again after " + RetryPMInitDelay + "sec", LogLevel.LOG_INFO);
 
                     if (RetryPMInitTimer == null)
                     {
@@ -529,7 +529,7 @@ namespace Ixtelin.GameScanner
         {
             try
             {
-                GS_LogMessage("RetryPMInitTimer_Elapsed", "Re-try PM init...", (int)loglevel.LOGLEVEL_VERBOSE);
+                GS_LogMessage("RetryPMInitTimer_Elapsed", "Re-try PM init...", LogLevel.LOG_INFO);
                 string mglFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Ixtelin\GameScanner\MasterGameList.xml");
                 // PM_Init is called before the null check on the timer, so one init attempt always
                 // runs when the timer fires. The callbacks are registered and a retry is scheduled
@@ -542,36 +542,36 @@ namespace Ixtelin.GameScanner
                 {
                     if (pmInit)
                     {
-                        GS_LogMessage("RetryPMInitTimer_Elapsed", "PM initialized", (int)loglevel.LOGLEVEL_VERBOSE);
+                        GS_LogMessage("RetryPMInitTimer_Elapsed", "PM initialized", LogLevel.LOG_INFO);
 
                         if (!PM_RegisterCallback(PM_Callback_T.GameStart_CB, startWithPIDDelegate))
                         {
-                            GS_LogMessage("GS_Config", "PM_RegisterCallback (start) - Failed", (int)loglevel.LOGLEVEL_VERBOSE);
+                            GS_LogMessage("GS_Config", "PM_RegisterCallback (start) - Failed", LogLevel.LOG_INFO);
                         }
 
                         if (!PM_RegisterCallback(PM_Callback_T.GameStop_CB, stopWithPIDDelegate))
                         {
-                            GS_LogMessage("GS_Config", "PM_RegisterCallback (stop) - Failed", (int)loglevel.LOGLEVEL_VERBOSE);
+                            GS_LogMessage("GS_Config", "PM_RegisterCallback (stop) - Failed", LogLevel.LOG_INFO);
                         }
 
                         if (!PM_RegisterChildStart(childStartDelegate))
                         {
-                            GS_LogMessage("GS_Config", "PM_RegisterChildStart - Failed", (int)loglevel.LOGLEVEL_VERBOSE);
+                            GS_LogMessage("GS_Config", "PM_RegisterChildStart - Failed", LogLevel.LOG_INFO);
                         }
 
                         if (!PM_RegisterLoLPatcherUxFinish(patcherUxFinishDelegate))
                         {
-                            GS_LogMessage("GS_Config", "PM_RegisterLoLPatcherUxFinish - Failed", (int)loglevel.LOGLEVEL_VERBOSE);
+                            GS_LogMessage("GS_Config", "PM_RegisterLoLPatcherUxFinish - Failed", LogLevel.LOG_INFO);
                         }
 
                         if (!PM_RegisterLoLLauncher(launcherStartDelegate, launcherStopDelegate))
                         {
-                            GS_LogMessage("GS_Config", "PM_RegisterLoLLauncher - Failed", (int)loglevel.LOGLEVEL_VERBOSE);
+                            GS_LogMessage("GS_Config", "PM_RegisterLoLLauncher - Failed", LogLevel.LOG_INFO);
                         }
                     }
                     else
                     {
-                        GS_LogMessage("RetryPMInitTimer_Elapsed", "PM failed initialize...retry after " + RetryPMInitDelay + "sec", (int)loglevel.LOGLEVEL_VERBOSE);
+                        GS_LogMessage("RetryPMInitTimer_Elapsed", "PM failed initialize...retry after " + RetryPMInitDelay + "sec", LogLevel.LOG_INFO);
                         // Restarting the same non-repeating timer schedules exactly one more
                         // attempt. The timer is not disposed on success; it simply stops firing.
                         RetryPMInitTimer.Start();
@@ -604,7 +604,7 @@ namespace Ixtelin.GameScanner
             try
             {
                 {
-                    GS_LogMessage("OnImportChanged_Notification", "File: " + e.FullPath + " " + e.ChangeType, (int)loglevel.LOGLEVEL_VERBOSE);
+                    GS_LogMessage("OnImportChanged_Notification", "File: " + e.FullPath + " " + e.ChangeType, LogLevel.LOG_INFO);
 
                     // Imports are processed only when the storage project is BACK. Under any other
                     // project, the event is logged and then ignored.

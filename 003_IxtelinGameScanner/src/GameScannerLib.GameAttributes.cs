@@ -18,11 +18,11 @@ namespace Ixtelin.GameScanner
         public static GameScannerErrorCode GS_SET_Alias(GameInfo gameInfo, String alias)
         {
             String funcName = MethodInfo.GetCurrentMethod().Name;
-            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", LogLevel.LOG_INFO);
 
             GameScannerErrorCode ec = GS_SET_Alias(gameInfo, alias, null);
 
-            GS_LogMessage(funcName, "- [DEPRECATED]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "- [DEPRECATED]", LogLevel.LOG_INFO);
             return ec;
         }
 
@@ -45,11 +45,11 @@ namespace Ixtelin.GameScanner
         public static String GS_GET_Alias(GameInfo gameInfo)
         {
             String funcName = MethodInfo.GetCurrentMethod().Name;
-            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", LogLevel.LOG_INFO);
 
             String ret = GS_GET_Alias(gameInfo, null);
 
-            GS_LogMessage(funcName, "- [DEPRECATED]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "- [DEPRECATED]", LogLevel.LOG_INFO);
             return ret;
         }
 
@@ -70,11 +70,11 @@ namespace Ixtelin.GameScanner
         public static GameScannerErrorCode GS_SET_WorkingDirectory(GameInfo gameInfo, String workingDirectory)
         {
             String funcName = MethodInfo.GetCurrentMethod().Name;
-            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", LogLevel.LOG_INFO);
 
             GameScannerErrorCode ec = GS_SET_WorkingDirectory(gameInfo, workingDirectory, null);
 
-            GS_LogMessage(funcName, "- [DEPRECATED]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "- [DEPRECATED]", LogLevel.LOG_INFO);
             return ec;
         }
 
@@ -99,7 +99,7 @@ namespace Ixtelin.GameScanner
             }
             else
             {
-                GS_LogMessage("GS_SET_WorkingDirectory", GameScannerErrorCode.GS_BAD_INFO.ToString(), (uint)LogLevel.LOG_INFO);
+                GS_LogMessage("GS_SET_WorkingDirectory", GameScannerErrorCode.GS_BAD_INFO.ToString(), LogLevel.LOG_INFO);
                 return GameScannerErrorCode.GS_BAD_INFO;
             }
         }
@@ -107,9 +107,9 @@ namespace Ixtelin.GameScanner
         public static String GS_GET_WorkingDirectory(GameInfo gameInfo)
         {
             String funcName = MethodInfo.GetCurrentMethod().Name;
-            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", LogLevel.LOG_INFO);
             String ret = GS_GET_WorkingDirectory(gameInfo, null);
-            GS_LogMessage(funcName, "- [DEPRECATED]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "- [DEPRECATED]", LogLevel.LOG_INFO);
             return ret;
         }
 
@@ -129,11 +129,11 @@ namespace Ixtelin.GameScanner
         public static GameScannerErrorCode GS_SET_UserTotalPlayedTime(GameInfo gameInfo, int minutes)
         {
             String funcName = MethodInfo.GetCurrentMethod().Name;
-            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", LogLevel.LOG_INFO);
 
             GameScannerErrorCode ec = GS_SET_UserTotalPlayedTime(gameInfo, minutes, null);
 
-            GS_LogMessage(funcName, "- [DEPRECATED]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "- [DEPRECATED]", LogLevel.LOG_INFO);
             return ec;
         }
 
@@ -155,9 +155,9 @@ namespace Ixtelin.GameScanner
         public static int GS_GET_UserTotalPlayedTime(GameInfo gameInfo)
         {
             String funcName = MethodInfo.GetCurrentMethod().Name;
-            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", LogLevel.LOG_INFO);
             int ret = GS_GET_UserTotalPlayedTime(gameInfo, null);
-            GS_LogMessage(funcName, "- [DEPRECATED]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "- [DEPRECATED]", LogLevel.LOG_INFO);
             return ret;
         }
 
@@ -178,11 +178,11 @@ namespace Ixtelin.GameScanner
         public static GameScannerErrorCode GS_SET_UserLastInteractTime(GameInfo gameInfo, DateTime dateTime)
         {
             String funcName = MethodInfo.GetCurrentMethod().Name;
-            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", LogLevel.LOG_INFO);
 
             GameScannerErrorCode ec = GS_SET_UserLastInteractTime(gameInfo, dateTime, null);
 
-            GS_LogMessage(funcName, "- [DEPRECATED]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "- [DEPRECATED]", LogLevel.LOG_INFO);
             return ec;
         }
 
@@ -201,11 +201,11 @@ namespace Ixtelin.GameScanner
         public static DateTime GS_GET_UserLastInteractTime(GameInfo gameInfo)
         {
             String funcName = MethodInfo.GetCurrentMethod().Name;
-            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", LogLevel.LOG_INFO);
 
             DateTime ret = GS_GET_UserLastInteractTime(gameInfo, null);
 
-            GS_LogMessage(funcName, "- [DEPRECATED]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "- [DEPRECATED]", LogLevel.LOG_INFO);
             return ret;
         }
 
@@ -226,11 +226,11 @@ namespace Ixtelin.GameScanner
         public static GameScannerErrorCode GS_SET_HWBoostState(GameInfo gameInfo, bool newState)
         {
             String funcName = MethodInfo.GetCurrentMethod().Name;
-            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", LogLevel.LOG_INFO);
 
             GameScannerErrorCode ec = GS_SET_HWBoostState(gameInfo, newState, null);
 
-            GS_LogMessage(funcName, "- [DEPRECATED]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "- [DEPRECATED]", LogLevel.LOG_INFO);
             return ec;
         }
 
@@ -248,11 +248,11 @@ namespace Ixtelin.GameScanner
         public static GameAttributeState GS_GET_HWBoostState(GameInfo gameInfo)
         {
             String funcName = MethodInfo.GetCurrentMethod().Name;
-            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", LogLevel.LOG_INFO);
 
             GameAttributeState ret = GS_GET_HWBoostState(gameInfo, null);
 
-            GS_LogMessage(funcName, "- [DEPRECATED]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "- [DEPRECATED]", LogLevel.LOG_INFO);
             return ret;
         }
 
@@ -280,11 +280,11 @@ namespace Ixtelin.GameScanner
         public static GameScannerErrorCode GS_SET_LastPlayedGame(GameInfo gameInfo, DateTime dateTime)
         {
             String funcName = MethodInfo.GetCurrentMethod().Name;
-            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", LogLevel.LOG_INFO);
 
             GameScannerErrorCode ec = GS_SET_LastPlayedGame(gameInfo, dateTime, null);
 
-            GS_LogMessage(funcName, "- [DEPRECATED]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "- [DEPRECATED]", LogLevel.LOG_INFO);
             return ec;
         }
 
@@ -295,7 +295,7 @@ namespace Ixtelin.GameScanner
         public static GameScannerErrorCode GS_SET_LastPlayedGame(GameInfo gameInfo, DateTime dateTime, String userID)
         {
             String funcName = MethodInfo.GetCurrentMethod().Name;
-            GS_LogMessage(funcName, String.Format("+ (userID = [{0}])", userID == null ? "<none provided>" : userID), (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, String.Format("+ (userID = [{0}])", userID == null ? "<none provided>" : userID), LogLevel.LOG_INFO);
 
             // The history file name carries the machine ID, so each machine keeps its own history
             // file inside the chosen storage location.
@@ -354,18 +354,18 @@ namespace Ixtelin.GameScanner
             // gets a history entry and GS_SUCCESS.
             GS_SET_InteractTime(gameInfo, dateTime, userID);
 
-            GS_LogMessage(funcName, "- return: [success]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "- return: [success]", LogLevel.LOG_INFO);
             return GameScannerErrorCode.GS_SUCCESS;
         }
 
         public static GameLastPlayedInfo GS_GET_LastPlayedGame()
         {
             String funcName = MethodInfo.GetCurrentMethod().Name;
-            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", LogLevel.LOG_INFO);
 
             GameLastPlayedInfo ret = GS_GET_LastPlayedGame(null);
 
-            GS_LogMessage(funcName, "- [DEPRECATED]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "- [DEPRECATED]", LogLevel.LOG_INFO);
             return ret;
         }
 
@@ -376,7 +376,7 @@ namespace Ixtelin.GameScanner
         public static GameLastPlayedInfo GS_GET_LastPlayedGame(String userID)
         {
             String funcName = MethodInfo.GetCurrentMethod().Name;
-            GS_LogMessage(funcName, String.Format("+ (userID = [{0}])", userID == null ? "<none provided>" : userID), (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, String.Format("+ (userID = [{0}])", userID == null ? "<none provided>" : userID), LogLevel.LOG_INFO);
 
             string mId = GSUtilsObj.CreateMID();
             string fileName = "GameHistoryList_" + mId;
@@ -401,11 +401,11 @@ namespace Ixtelin.GameScanner
             {
                 if (gameLastPlayedList.LastPlayedList.Count > 0)
                 {
-                    GS_LogMessage(funcName, String.Format("- (return [{0}])", gameLastPlayedList.LastPlayedList[0].ToString()), (uint)LogLevel.LOG_INFO);
+                    GS_LogMessage(funcName, String.Format("- (return [{0}])", gameLastPlayedList.LastPlayedList[0].ToString()), LogLevel.LOG_INFO);
                     return gameLastPlayedList.LastPlayedList[0];
                 }
             }
-            GS_LogMessage(funcName, "- (return [null])", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "- (return [null])", LogLevel.LOG_INFO);
             return null;
         }
 
@@ -428,7 +428,7 @@ namespace Ixtelin.GameScanner
                     {
                         if (gameInfo.INFO_LaunchExe == null || gameInfo.INFO_LaunchExe == String.Empty)
                         {
-                            GS_LogMessage("GS_GET_InteractTime", GameScannerErrorCode.GS_BAD_INFO.ToString(), (uint)LogLevel.LOG_INFO);
+                            GS_LogMessage("GS_GET_InteractTime", GameScannerErrorCode.GS_BAD_INFO.ToString(), LogLevel.LOG_INFO);
                             return localInteractTime;
                         }
                     }
@@ -458,11 +458,11 @@ namespace Ixtelin.GameScanner
         public static DateTime GS_GET_InteractTime(GameInfo gameInfo)
         {
             String funcName = MethodInfo.GetCurrentMethod().Name;
-            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", LogLevel.LOG_INFO);
 
             DateTime ret = GS_GET_InteractTime(gameInfo, null);
 
-            GS_LogMessage(funcName, "- [DEPRECATED]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "- [DEPRECATED]", LogLevel.LOG_INFO);
             return ret;
         }
 
@@ -473,7 +473,7 @@ namespace Ixtelin.GameScanner
         public static DateTime GS_GET_InteractTime(GameInfo gameInfo, String userID)
         {
             String funcName = MethodInfo.GetCurrentMethod().Name;
-            GS_LogMessage(funcName, String.Format("+ (userID = [{0}])", userID == null ? "<none provided>" : userID), (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, String.Format("+ (userID = [{0}])", userID == null ? "<none provided>" : userID), LogLevel.LOG_INFO);
 
             DateTime localInteractTime = new DateTime();
 
@@ -491,8 +491,8 @@ namespace Ixtelin.GameScanner
                     {
                         if (gameInfo.INFO_LaunchExe == null || gameInfo.INFO_LaunchExe == String.Empty)
                         {
-                            GS_LogMessage("GS_GET_InteractTime", GameScannerErrorCode.GS_BAD_INFO.ToString(), (uint)LogLevel.LOG_INFO);
-                            GS_LogMessage(funcName, "- return: [bad info]", (uint)LogLevel.LOG_INFO);
+                            GS_LogMessage("GS_GET_InteractTime", GameScannerErrorCode.GS_BAD_INFO.ToString(), LogLevel.LOG_INFO);
+                            GS_LogMessage(funcName, "- return: [bad info]", LogLevel.LOG_INFO);
                             return localInteractTime;
                         }
                     }
@@ -538,10 +538,10 @@ namespace Ixtelin.GameScanner
                 }
             }
 
-            GS_LogMessage("GS_GET_InteractTime", localInteractTime.ToString(), (uint)LogLevel.LOG_INFO);
+            GS_LogMessage("GS_GET_InteractTime", localInteractTime.ToString(), LogLevel.LOG_INFO);
             // The time is logged both as text and as ToBinary, which keeps the DateTime kind, so
             // the two log lines can be compared exactly.
-            GS_LogMessage(funcName, String.Format("- return: [{0}]", localInteractTime.ToBinary()), (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, String.Format("- return: [{0}]", localInteractTime.ToBinary()), LogLevel.LOG_INFO);
 
             return localInteractTime;
         }
@@ -549,11 +549,11 @@ namespace Ixtelin.GameScanner
         public static GameScannerErrorCode GS_SET_InteractTime(GameInfo gameInfo, DateTime dateTime)
         {
             String funcName = MethodInfo.GetCurrentMethod().Name;
-            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", LogLevel.LOG_INFO);
 
             GameScannerErrorCode ec = GS_SET_InteractTime(gameInfo, dateTime, null);
 
-            GS_LogMessage(funcName, "- [DEPRECATED]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "- [DEPRECATED]", LogLevel.LOG_INFO);
             return ec;
         }
 
@@ -564,7 +564,7 @@ namespace Ixtelin.GameScanner
         public static GameScannerErrorCode GS_SET_InteractTime(GameInfo gameInfo, DateTime dateTime, String userID)
         {
             String funcName = MethodInfo.GetCurrentMethod().Name;
-            GS_LogMessage(funcName, String.Format("+ (userID = [{0}])", userID == null ? "<none provided>" : userID), (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, String.Format("+ (userID = [{0}])", userID == null ? "<none provided>" : userID), LogLevel.LOG_INFO);
 
             string mId = GSUtilsObj.CreateMID();
             string fileName = "LocalGameList_" + mId;
@@ -581,8 +581,8 @@ namespace Ixtelin.GameScanner
                     {
                         if (gameInfo.INFO_LaunchExe == null || gameInfo.INFO_LaunchExe == String.Empty)
                         {
-                            GS_LogMessage("GS_SET_InteractTime", GameScannerErrorCode.GS_BAD_INFO.ToString(), (uint)LogLevel.LOG_INFO);
-                            GS_LogMessage(funcName, "- return: [bad info]", (uint)LogLevel.LOG_INFO);
+                            GS_LogMessage("GS_SET_InteractTime", GameScannerErrorCode.GS_BAD_INFO.ToString(), LogLevel.LOG_INFO);
+                            GS_LogMessage(funcName, "- return: [bad info]", LogLevel.LOG_INFO);
                             return GameScannerErrorCode.GS_BAD_INFO;
                         }
                     }
@@ -637,14 +637,14 @@ namespace Ixtelin.GameScanner
             }
             if (bFound)
             {
-                GS_LogMessage("GS_SET_InteractTime", "Interact Time updated " + dateTime.ToString(), (uint)LogLevel.LOG_INFO);
-                GS_LogMessage(funcName, "- return: [success]", (uint)LogLevel.LOG_INFO);
+                GS_LogMessage("GS_SET_InteractTime", "Interact Time updated " + dateTime.ToString(), LogLevel.LOG_INFO);
+                GS_LogMessage(funcName, "- return: [success]", LogLevel.LOG_INFO);
                 return GameScannerErrorCode.GS_SUCCESS;
             }
             else
             {
-                GS_LogMessage("GS_SET_InteractTime", "Game not found", (uint)LogLevel.LOG_INFO);
-                GS_LogMessage(funcName, "- return: [game not found]", (uint)LogLevel.LOG_INFO);
+                GS_LogMessage("GS_SET_InteractTime", "Game not found", LogLevel.LOG_INFO);
+                GS_LogMessage(funcName, "- return: [game not found]", LogLevel.LOG_INFO);
                 return GameScannerErrorCode.GS_GAME_NOT_FOUND;
             }
         }
@@ -656,7 +656,7 @@ namespace Ixtelin.GameScanner
         /// </summary>
         private static GameScannerErrorCode GS_AddGame2UserGameListEx(String ExePath)
         {
-            GS_LogMessage("GS_AddGame2UserGameListEx", "Game to add = " + ExePath, (uint)LogLevel.LOG_INFO);
+            GS_LogMessage("GS_AddGame2UserGameListEx", "Game to add = " + ExePath, LogLevel.LOG_INFO);
             if (File.Exists(ExePath))
             {
                 DateTime LocalNow = DateTime.Now.ToLocalTime();
@@ -681,10 +681,10 @@ namespace Ixtelin.GameScanner
                 }
                 catch
                 {
-                    GS_LogMessage("GS_AddGame2UserGameListEx", "Failed to write to " + fullPathFileName, (uint)LogLevel.LOG_INFO);
+                    GS_LogMessage("GS_AddGame2UserGameListEx", "Failed to write to " + fullPathFileName, LogLevel.LOG_INFO);
                     return GameScannerErrorCode.GS_FAILED;
                 }
-                GS_LogMessage("GS_AddGame2UserGameListEx", "Succeeded writing to " + fullPathFileName, (uint)LogLevel.LOG_INFO);
+                GS_LogMessage("GS_AddGame2UserGameListEx", "Succeeded writing to " + fullPathFileName, LogLevel.LOG_INFO);
                 return GameScannerErrorCode.GS_SUCCESS;
             }
             return GameScannerErrorCode.GS_BAD_INFO;

@@ -125,7 +125,7 @@ namespace Ixtelin.GameScanner
         /// </summary>
         public static GameSignature GS_AddDetectedGameEx(string exePath, string userID)
         {
-            GS_LogMessage("GS_AddDetectedGameEx", "Passed in exePath = |" + exePath + "|", LogLevel.INFO);
+            GS_LogMessage("GS_AddDetectedGameEx", "Passed in exePath = |" + exePath + "|", LogLevel.LOG_INFO);
             GameSignatureList masterGameList = LoadMasterGameListFile();
             List<GameSignature> result = new List<GameSignature>();
             return GetCurrentRunningGamesFromMGL(exePath, ref result, userID, masterGameList) ? result[0] : null;
@@ -159,7 +159,7 @@ namespace Ixtelin.GameScanner
             {
                 game.BlackListOption = master.BlackListOption;
             }
-            GS_LogMessage("GS_UpdateBlacklist", signature.DisplayName + " -> " + master.BlackListOption, LogLevel.INFO);
+            GS_LogMessage("GS_UpdateBlacklist", signature.DisplayName + " -> " + master.BlackListOption, LogLevel.LOG_INFO);
             SetPerUserGameList(userID, userGameList);
             Handle_UserGameListXMLUpdatedNotify(userGameList, userID);
         }
@@ -171,11 +171,11 @@ namespace Ixtelin.GameScanner
         public GameScannerErrorCode GS_SET_OverlayState(GameInfo gameInfo, bool newState)
         {
             String funcName = MethodInfo.GetCurrentMethod().Name;
-            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "+ [DEPRECATED (no user id provided)]", LogLevel.LOG_INFO);
 
             GameScannerErrorCode ec = GS_SET_OverlayState(gameInfo, newState, null);
 
-            GS_LogMessage(funcName, "- [DEPRECATED]", (uint)LogLevel.LOG_INFO);
+            GS_LogMessage(funcName, "- [DEPRECATED]", LogLevel.LOG_INFO);
             return ec;
         }
 
@@ -240,7 +240,7 @@ namespace Ixtelin.GameScanner
 
         private void OnFileChanged_Notification(object source, FileSystemEventArgs e)
         {
-            GS_LogMessage("OnFileChanged_Notification", "File: " + e.FullPath + " " + e.ChangeType, (int)loglevel.LOGLEVEL_VERBOSE);
+            GS_LogMessage("OnFileChanged_Notification", "File: " + e.FullPath + " " + e.ChangeType, LogLevel.LOG_INFO);
             ReloadMasterGameListIfChanged();
         }
 
@@ -282,7 +282,7 @@ namespace Ixtelin.GameScanner
                 _MasterGameListWriteTime = File.GetLastWriteTime(GS_MasterGameListPath);
                 _MasterGameList = masterGameList.SignatureList;
                 _GS_MasterGameListVersion = masterGameList.Info != null ? masterGameList.Info.Version : string.Empty;
-                GS_LogMessage("MasterGameListUpdater", "MGL version = " + _GS_MasterGameListVersion, (int)loglevel.LOGLEVEL_VERBOSE);
+                GS_LogMessage("MasterGameListUpdater", "MGL version = " + _GS_MasterGameListVersion, LogLevel.LOG_INFO);
                 GS_MasterGameListXMLUpdatedNotify?.Invoke(this, EventArgs.Empty);
             }
             catch (Exception ex)

@@ -61,7 +61,7 @@ namespace Ixtelin.GameScanner
             //has to meet both conditions, LoL id and launcher executable
             if (!isLOL)
             {
-                GS_LogMessage("AdjustRiotGameLOLLaunchExe", string.Format("Not a Riot game LOL {0}", sig.EntryGUID), Exceptions.DEBUG);
+                GS_LogMessage("AdjustRiotGameLOLLaunchExe", string.Format("Not a Riot game LOL {0}", sig.EntryGUID), LogLevel.LOG_INFO);
                 return;
             }
 
@@ -80,7 +80,7 @@ namespace Ixtelin.GameScanner
 
             if (string.IsNullOrEmpty(LoLDir))
             {
-                GS_LogMessage("AdjustRiotGameLOLLaunchExe", string.Format("baseDir is empty"), Exceptions.DEBUG);
+                GS_LogMessage("AdjustRiotGameLOLLaunchExe", string.Format("baseDir is empty"), LogLevel.LOG_INFO);
                 return;
             }
 
@@ -88,14 +88,14 @@ namespace Ixtelin.GameScanner
 
             if (!Directory.Exists(rootDir))
             {
-                GS_LogMessage("AdjustRiotGameLOLLaunchExe", string.Format("{0} not exists",rootDir), Exceptions.DEBUG);
+                GS_LogMessage("AdjustRiotGameLOLLaunchExe", string.Format("{0} not exists",rootDir), LogLevel.LOG_INFO);
                 return;               
             }
 
             string[] subdir = Directory.GetDirectories(rootDir);
             if (subdir.Length == 0)
             {
-                GS_LogMessage("AdjustRiotGameLOLLaunchExe", string.Format("\\RADS\\solutions\\lol_game_client_sln\\releases empty subdir"), Exceptions.DEBUG);
+                GS_LogMessage("AdjustRiotGameLOLLaunchExe", string.Format("\\RADS\\solutions\\lol_game_client_sln\\releases empty subdir"), LogLevel.LOG_INFO);
                 return;
             }
 
@@ -124,12 +124,12 @@ namespace Ixtelin.GameScanner
             // signature keeps its launcher path.
             if (!File.Exists(lolPath))
             {
-                GS_LogMessage("AdjustRiotGameLOLLaunchExe", string.Format("lolPath {0} not exist", lolPath), Exceptions.DEBUG);
+                GS_LogMessage("AdjustRiotGameLOLLaunchExe", string.Format("lolPath {0} not exist", lolPath), LogLevel.LOG_INFO);
                 return;
             }
             else
             {
-                GS_LogMessage("AdjustRiotGameLOLLaunchExe", string.Format("Reset the LaunchExe = {0}", lolPath), Exceptions.DEBUG);
+                GS_LogMessage("AdjustRiotGameLOLLaunchExe", string.Format("Reset the LaunchExe = {0}", lolPath), LogLevel.LOG_INFO);
                 sig.LaunchExe = lolPath;
             }
 
@@ -247,7 +247,7 @@ namespace Ixtelin.GameScanner
                 string[] subdir = Directory.GetDirectories(currDir);
                 if (subdir.Length == 0)
                 {
-                    GS_LogMessage("GetUpdatedLOLFullPath", string.Format("\\RADS\\solutions\\lol_game_client_sln\\releases empty subdir"), Exceptions.DEBUG);
+                    GS_LogMessage("GetUpdatedLOLFullPath", string.Format("\\RADS\\solutions\\lol_game_client_sln\\releases empty subdir"), LogLevel.LOG_INFO);
                     return null;
                 }
 
@@ -274,18 +274,18 @@ namespace Ixtelin.GameScanner
 
                 if (!File.Exists(lolPath))
                 {
-                    GS_LogMessage("GetUpdatedLOLFullPath", string.Format("lolPath {0} not exist", lolPath), Exceptions.DEBUG);
+                    GS_LogMessage("GetUpdatedLOLFullPath", string.Format("lolPath {0} not exist", lolPath), LogLevel.LOG_INFO);
                     return null;
                 }
                 else
                 {
-                    GS_LogMessage("GetUpdatedLOLFullPath", string.Format("new lol path = {0}", lolPath), Exceptions.DEBUG);
+                    GS_LogMessage("GetUpdatedLOLFullPath", string.Format("new lol path = {0}", lolPath), LogLevel.LOG_INFO);
                     return lolPath;
                 }
             }
             catch (Exception e)
             {
-                GS_LogMessage("GetUpdatedLOLFullPath", string.Format("exception = {0}", e), Exceptions.DEBUG);
+                GS_LogMessage("GetUpdatedLOLFullPath", string.Format("exception = {0}", e), LogLevel.LOG_INFO);
                 return null;
             }
         }
@@ -403,14 +403,14 @@ namespace Ixtelin.GameScanner
                                 uplayGameInstallationFolders.Add(uplayDir);
                             }
 
-                            GS_LogMessage("GetUplayGamesInstallationFolders", uplayDir, Exceptions.DEBUG);
+                            GS_LogMessage("GetUplayGamesInstallationFolders", uplayDir, LogLevel.LOG_INFO);
                         }                       
                     }
                 }
             }
             catch(Exception e)
             {
-                GS_LogMessage("GetUplayGamesInstallationFolders", "Exception: " + e.ToString(), Exceptions.DEBUG);
+                GS_LogMessage("GetUplayGamesInstallationFolders", "Exception: " + e.ToString(), LogLevel.LOG_INFO);
             }
 
             return uplayGameInstallationFolders;
@@ -474,7 +474,7 @@ namespace Ixtelin.GameScanner
                     {
                         if (exes.Length > 1)
                         {
-                            GS_LogMessage("HandleDetectUplayGames", string.Format("There are more than one exeutablle in {0}, ignore this folder",exeFolder), Exceptions.DEBUG);
+                            GS_LogMessage("HandleDetectUplayGames", string.Format("There are more than one exeutablle in {0}, ignore this folder",exeFolder), LogLevel.LOG_INFO);
                         }
                         continue;
                     }
@@ -484,7 +484,7 @@ namespace Ixtelin.GameScanner
 
                     string launcExe = exes[0];
 
-                    GS_LogMessage("HandleDetectUplayGames", string.Format("Found uplay game exe {0}",launcExe), Exceptions.DEBUG);
+                    GS_LogMessage("HandleDetectUplayGames", string.Format("Found uplay game exe {0}",launcExe), LogLevel.LOG_INFO);
 
                     bool foundInLGL = false;
                     bool foundInUGL = false;
@@ -497,7 +497,7 @@ namespace Ixtelin.GameScanner
                             // case.
                             if(!String.IsNullOrEmpty(gs.LaunchExe) && gs.LaunchExe.ToUpper() == launcExe.ToUpper())
                             {
-                                GS_LogMessage("HandleDetectUplayGames", string.Format("Found uplay game in LGL {0}", launcExe), Exceptions.DEBUG);
+                                GS_LogMessage("HandleDetectUplayGames", string.Format("Found uplay game in LGL {0}", launcExe), LogLevel.LOG_INFO);
                                 foundInLGL = true;
                                 break;
                             }
@@ -510,7 +510,7 @@ namespace Ixtelin.GameScanner
                         {
                             if(!String.IsNullOrEmpty(gs.LaunchExe) && gs.LaunchExe.ToUpper() == launcExe.ToUpper())
                             {
-                                GS_LogMessage("HandleDetectUplayGames", string.Format("Found uplay game in UGL {0}", launcExe), Exceptions.DEBUG);
+                                GS_LogMessage("HandleDetectUplayGames", string.Format("Found uplay game in UGL {0}", launcExe), LogLevel.LOG_INFO);
                                 foundInUGL = true;
                                 break;
                             }
@@ -655,7 +655,7 @@ namespace Ixtelin.GameScanner
                         // send out signal if there is a new game found
                         if (GS_GameFoundNotify != null)
                         {
-                            GS_LogMessage("HandleDetectUplayGames", "Game Found Notification (uplay): " + gsUplay.DisplayName, Exceptions.DEBUG);
+                            GS_LogMessage("HandleDetectUplayGames", "Game Found Notification (uplay): " + gsUplay.DisplayName, LogLevel.LOG_INFO);
                             GS_GameFoundNotify(gsUplay, EventArgs.Empty);
                         }
                     }
@@ -663,7 +663,7 @@ namespace Ixtelin.GameScanner
             }
             catch (Exception e)
             {
-                GS_LogMessage("HandleDetectUplayGames", "Exception: " + e.ToString(), Exceptions.DEBUG);
+                GS_LogMessage("HandleDetectUplayGames", "Exception: " + e.ToString(), LogLevel.LOG_INFO);
             }
         }
 
@@ -709,7 +709,7 @@ namespace Ixtelin.GameScanner
                 // added to any list.
                 if(!string.IsNullOrEmpty(exePath) && exePath.IndexOf(rootDir.ToLower()) >= 0)
                 {
-                    GS_LogMessage("HandleAddUplayGame", string.Format("{0} is a uplay game", exePath), Exceptions.DEBUG);
+                    GS_LogMessage("HandleAddUplayGame", string.Format("{0} is a uplay game", exePath), LogLevel.LOG_INFO);
                     
                     // Same last-folder-name extraction as in HandleDetectUplayGames. For
                     // ...\games\Far Cry\ the name is "Far Cry (uplay)".
@@ -780,7 +780,7 @@ namespace Ixtelin.GameScanner
         {
             string mn = System.Reflection.MethodBase.GetCurrentMethod().Name;
 
-            GS_LogMessage(mn, "+ start GetCurrentRunningGamesAsync", Exceptions.DEBUG);
+            GS_LogMessage(mn, "+ start GetCurrentRunningGamesAsync", LogLevel.LOG_INFO);
 
             // Only one background scan is meant to run at a time. A second call while the flag is
             // set returns GS_GETGAME_IN_PROGRESS and starts no thread.
@@ -805,13 +805,13 @@ namespace Ixtelin.GameScanner
                     catch (Exception ex)
                     {
                         results = new List<GameSignature>();
-                        GS_LogMessage(mn, string.Format("Exception in calling GS_GetCurrentRunningGames {0}", ex), Exceptions.DEBUG);
+                        GS_LogMessage(mn, string.Format("Exception in calling GS_GetCurrentRunningGames {0}", ex), LogLevel.LOG_INFO);
                     }
                     finally
                     {
                         // This runs even when the scan threw. results is then the empty list from
                         // the catch, so subscribers always get a non-null list.
-                        GS_LogMessage(mn, string.Format("GS_GetCurrentRunningGames is compeletd with {0} games", results.Count), Exceptions.DEBUG);
+                        GS_LogMessage(mn, string.Format("GS_GetCurrentRunningGames is compeletd with {0} games", results.Count), LogLevel.LOG_INFO);
                         getCurGameInfoDelegate?.Invoke(results);
                         getGameInProgress = false;
                     }
@@ -819,7 +819,7 @@ namespace Ixtelin.GameScanner
             );
             t.Start();
 
-            GS_LogMessage(mn, "+ end GetCurrentRunningGamesAsync", Exceptions.DEBUG);
+            GS_LogMessage(mn, "+ end GetCurrentRunningGamesAsync", LogLevel.LOG_INFO);
 
             return GameScannerErrorCode.GS_SUCCESS;
         }
@@ -891,7 +891,7 @@ namespace Ixtelin.GameScanner
                             string fn = Path.GetFileName(pExecutablePath);
                             if (string.Compare(fn, "javaw.exe", true) == 0)
                             {
-                                GS_LogMessage(mn, string.Format("javaw path = {0}, pCommandLine = [{1}]", pExecutablePath, pCommandLine), Exceptions.DEBUG);
+                                GS_LogMessage(mn, string.Format("javaw path = {0}, pCommandLine = [{1}]", pExecutablePath, pCommandLine), LogLevel.LOG_INFO);
                                 // Old Minecraft: javaw.exe runs the jar given as a quoted
                                 // \minecraft.exe path, and that path stands in for the process.
                                 // The command line is lower-cased, so the returned path is lower
@@ -899,7 +899,7 @@ namespace Ixtelin.GameScanner
                                 if (pCommandLine.ToLower().IndexOf("\\minecraft.exe") != -1)
                                 {
                                     processPath = GetMinecraftExePath(pCommandLine.ToLower());
-                                    GS_LogMessage(mn, string.Format("Minecraft exe = {0}", processPath), Exceptions.DEBUG);
+                                    GS_LogMessage(mn, string.Format("Minecraft exe = {0}", processPath), LogLevel.LOG_INFO);
                                 }
                                 else if (IsPathInMinecraftUserFolder(pCommandLine.ToLower(), possibleUsers))
                                 {
@@ -907,11 +907,11 @@ namespace Ixtelin.GameScanner
                                     if (string.IsNullOrEmpty(processPath))
                                     {
                                         processPath = @"\minecraft.exe";
-                                        GS_LogMessage(mn, string.Format("New Minecraft.exe running."), Exceptions.DEBUG);
+                                        GS_LogMessage(mn, string.Format("New Minecraft.exe running."), LogLevel.LOG_INFO);
                                     }
                                     else
                                     {
-                                        GS_LogMessage(mn, string.Format("Minecraft launcher = {0}", processPath), Exceptions.DEBUG);
+                                        GS_LogMessage(mn, string.Format("Minecraft launcher = {0}", processPath), LogLevel.LOG_INFO);
                                     }
                                 }
                             }
@@ -924,7 +924,7 @@ namespace Ixtelin.GameScanner
             }
             catch (Exception ex)
             {
-                GS_LogMessage("GetProcessPathByWmi: ", string.Format("Exception = {0}", ex), Exceptions.DEBUG);
+                GS_LogMessage("GetProcessPathByWmi: ", string.Format("Exception = {0}", ex), LogLevel.LOG_INFO);
             }
 
             return processPaths;
@@ -992,7 +992,7 @@ namespace Ixtelin.GameScanner
         private string GetMinecraftExePath(string commandLine)
         {
             string mn = System.Reflection.MethodBase.GetCurrentMethod().Name;
-            GS_LogMessage(mn, string.Format("commandLine = {0}", commandLine), Exceptions.DEBUG);
+            GS_LogMessage(mn, string.Format("commandLine = {0}", commandLine), LogLevel.LOG_INFO);
 
             if (String.IsNullOrEmpty(commandLine))
             {
@@ -1023,14 +1023,14 @@ namespace Ixtelin.GameScanner
 
             int indexMcBegin = index;
 
-            GS_LogMessage(mn, string.Format("commandLine = {0}, start index = {1}", commandLine, indexMcBegin), Exceptions.DEBUG);
+            GS_LogMessage(mn, string.Format("commandLine = {0}, start index = {1}", commandLine, indexMcBegin), LogLevel.LOG_INFO);
 
             while (index <= commandLine.Length - 1 && commandLine[index] != '"')
             {
                 index++;
             }
 
-            GS_LogMessage(mn, string.Format("commandLine = {0}, end index = {1}", commandLine, index), Exceptions.DEBUG);
+            GS_LogMessage(mn, string.Format("commandLine = {0}, end index = {1}", commandLine, index), LogLevel.LOG_INFO);
 
             if (index >= commandLine.Length)
             {
@@ -1085,24 +1085,24 @@ namespace Ixtelin.GameScanner
                         {
                             if (GetCurrentRunningGamesFromMGL(processPath, ref results, userID, gameSignatureListMGL))
                             {
-                                GS_LogMessage("GetCurrentRunningGamesInternal: Game found in MGL", string.Format("path = {0}", processPath), Exceptions.DEBUG);
+                                GS_LogMessage("GetCurrentRunningGamesInternal: Game found in MGL", string.Format("path = {0}", processPath), LogLevel.LOG_INFO);
                             }
                         }
                         else
                         {
-                            GS_LogMessage("GetCurrentRunningGamesInternal: Game found in UGL", string.Format("path = {0}", processPath), Exceptions.DEBUG);
+                            GS_LogMessage("GetCurrentRunningGamesInternal: Game found in UGL", string.Format("path = {0}", processPath), LogLevel.LOG_INFO);
                         }
 
                     }
                     else
                     {
-                        GS_LogMessage("GetCurrentRunningGamesInternal: Game found in LGL", string.Format("path = {0}", processPath), Exceptions.DEBUG);
+                        GS_LogMessage("GetCurrentRunningGamesInternal: Game found in LGL", string.Format("path = {0}", processPath), LogLevel.LOG_INFO);
                     }
                 }
             }
             catch (Exception e)
             {
-                GS_LogMessage("GetCurrentRunningGamesInternal: ", string.Format("Exception = {0}", e), Exceptions.DEBUG);
+                GS_LogMessage("GetCurrentRunningGamesInternal: ", string.Format("Exception = {0}", e), LogLevel.LOG_INFO);
             }
         }
 
@@ -1236,8 +1236,8 @@ namespace Ixtelin.GameScanner
                         }
                         catch (Exception e)
                         {
-                            GS_LogMessage("GetCurrentRunningGamesFromLGL: ", "Getting alternativeExe threw an exception: " + e.Message, Exceptions.DEBUG);
-                            GS_LogMessage("GetCurrentRunningGamesFromLGL: ", "exePath: " + path, Exceptions.DEBUG);
+                            GS_LogMessage("GetCurrentRunningGamesFromLGL: ", "Getting alternativeExe threw an exception: " + e.Message, LogLevel.LOG_INFO);
+                            GS_LogMessage("GetCurrentRunningGamesFromLGL: ", "exePath: " + path, LogLevel.LOG_INFO);
                         }
                     }
 
@@ -1297,7 +1297,7 @@ namespace Ixtelin.GameScanner
                     {
                         if (!string.IsNullOrEmpty(gs.LaunchExe) && gs.LaunchExe.ToLower().Contains(path.ToLower()))
                         {
-                            GS_LogMessage("GetCurrentRunningGamesFromLGLOrUGL: ", "Found in new Minecraft.exe game", Exceptions.DEBUG);
+                            GS_LogMessage("GetCurrentRunningGamesFromLGLOrUGL: ", "Found in new Minecraft.exe game", LogLevel.LOG_INFO);
                             result.Add(gs);
                             return true;
                         }

@@ -47,7 +47,7 @@ namespace Ixtelin.GameScanner
                 var appManifests = new List<SteamAppManifest>();
                 var oneLibrary = Directory.GetFiles(libraryFolder, "*.acf");
 
-                GS_LogMessage("GS_Scanner", String.Format("Numer of .acf file in library {0} is {1}", libraryFolder, oneLibrary.Length), GSLogVerboseLevel.INFO);
+                GS_LogMessage("GS_Scanner", String.Format("Numer of .acf file in library {0} is {1}", libraryFolder, oneLibrary.Length), LogLevel.LOG_INFO);
                 foreach (var file in oneLibrary)
                 {
                     string convertedString;
@@ -64,7 +64,7 @@ namespace Ixtelin.GameScanner
                     }
                     catch (Exception ex)
                     {
-                        GS_LogMessage("GS_Scanner", String.Format("Failed to read {0}: {1}", file, ex.Message), GSLogVerboseLevel.INFO);
+                        GS_LogMessage("GS_Scanner", String.Format("Failed to read {0}: {1}", file, ex.Message), LogLevel.LOG_INFO);
                         convertedString = null;
                     }
                     var appManifest = jsonSerializer.DeserializeString<SteamAppManifest>(convertedString);
@@ -143,11 +143,11 @@ namespace Ixtelin.GameScanner
                     }
                 }
                 else
-                    GS_LogMessage("GS_Scanner", "Error getting Steam Shortcuts: The user doesn't have a Steam user data folder - " + userDataPath, GSLogVerboseLevel.INFO);
+                    GS_LogMessage("GS_Scanner", "Error getting Steam Shortcuts: The user doesn't have a Steam user data folder - " + userDataPath, LogLevel.LOG_INFO);
             }
             catch (Exception ex)
             {
-                GS_LogMessage("GS_Scanner", "Error getting Steam Shortcuts: " + ex.Message, GSLogVerboseLevel.INFO);
+                GS_LogMessage("GS_Scanner", "Error getting Steam Shortcuts: " + ex.Message, LogLevel.LOG_INFO);
             }
 
             return steamShortcuts;
@@ -190,13 +190,13 @@ namespace Ixtelin.GameScanner
                     }
                     catch (Exception e)
                     {
-                        GS_LogMessage("GS_GetCorrectExe", "Exception thrown: " + e.Message, GSLogVerboseLevel.INFO);
-                        GS_LogMessage("GS_GetCorrectExe", "LaunchExe: " + gs.LaunchExe, GSLogVerboseLevel.INFO);
+                        GS_LogMessage("GS_GetCorrectExe", "Exception thrown: " + e.Message, LogLevel.LOG_INFO);
+                        GS_LogMessage("GS_GetCorrectExe", "LaunchExe: " + gs.LaunchExe, LogLevel.LOG_INFO);
                     }
 
                 }
                 else
-                    GS_LogMessage("GS_GetCorrectExe", "Unsupported binary type: " + binType, GSLogVerboseLevel.INFO);
+                    GS_LogMessage("GS_GetCorrectExe", "Unsupported binary type: " + binType, LogLevel.LOG_INFO);
             }
             else
             {
@@ -218,12 +218,12 @@ namespace Ixtelin.GameScanner
                     }
                     catch (Exception e)
                     {
-                        GS_LogMessage("GS_GetCorrectExe", "Exception thrown: " + e.Message, GSLogVerboseLevel.INFO);
-                        GS_LogMessage("GS_GetCorrectExe", "LaunchExe: " + gs.LaunchExe, GSLogVerboseLevel.INFO);
+                        GS_LogMessage("GS_GetCorrectExe", "Exception thrown: " + e.Message, LogLevel.LOG_INFO);
+                        GS_LogMessage("GS_GetCorrectExe", "LaunchExe: " + gs.LaunchExe, LogLevel.LOG_INFO);
                     }
                 }
                 else
-                    GS_LogMessage("GS_GetCorrectExe", "Unsupported binary type: " + binType, GSLogVerboseLevel.INFO);
+                    GS_LogMessage("GS_GetCorrectExe", "Unsupported binary type: " + binType, LogLevel.LOG_INFO);
             }
 
             return launchExe;
@@ -275,7 +275,7 @@ namespace Ixtelin.GameScanner
                 myGameList.Save(machFilename, localGameListSpec);
                 if (GS_LocalGameListXMLUpdatedNotify != null)
                 {
-                    GS_LogMessage("GS_Scanner", "Update LocalGameList Storage", GSLogVerboseLevel.INFO);
+                    GS_LogMessage("GS_Scanner", "Update LocalGameList Storage", LogLevel.LOG_INFO);
                     GS_LocalGameListXMLUpdatedNotify(_LocalGameList, EventArgs.Empty);
                 }
                 PM_RefreshGameList(PM_GameListChanged_T.LocalGameListChanged, GS_UtilGetXMLFilename(GameListType.LOCAL_LIST, true, null));
@@ -296,18 +296,18 @@ namespace Ixtelin.GameScanner
                 if (signatureList.SignatureList != null)
                 {
                     _LocalGameList = signatureList.SignatureList;
-                    GS_LogMessage("GS_LoadLocalGameList", "LocalGameList successfully loaded. Filename=" + filename, GSLogVerboseLevel.INFO);
+                    GS_LogMessage("GS_LoadLocalGameList", "LocalGameList successfully loaded. Filename=" + filename, LogLevel.LOG_INFO);
                     return _LocalGameList;
                 }
                 else
                 {
-                    GS_LogMessage("GS_LoadLocalGameList", "LocalGameList is empty. Filename=" + filename, GSLogVerboseLevel.INFO);
+                    GS_LogMessage("GS_LoadLocalGameList", "LocalGameList is empty. Filename=" + filename, LogLevel.LOG_INFO);
                     return null;
                 }
             }
             else
             {
-                GS_LogMessage("GS_LoadLocalGameList", "LocalGameList failed to load. Filename=" + filename, GSLogVerboseLevel.INFO);
+                GS_LogMessage("GS_LoadLocalGameList", "LocalGameList failed to load. Filename=" + filename, LogLevel.LOG_INFO);
                 return null;
             }
         }
@@ -321,7 +321,7 @@ namespace Ixtelin.GameScanner
                 GameScannerErrorCode errorCode = GameSignatureExists(_LocalGameList, signature);
                 if (errorCode == GameScannerErrorCode.GS_LOCAL_LIST_ITEM_NOT_FOUND || errorCode == GameScannerErrorCode.GS_LOCAL_LIST_EMPTY)
                 {
-                    GS_LogMessage("GS_AddGame2LocalGameList", "Game signature added to LocalGameList", GSLogVerboseLevel.INFO);
+                    GS_LogMessage("GS_AddGame2LocalGameList", "Game signature added to LocalGameList", LogLevel.LOG_INFO);
                     signature.MachineID = GS_MID;
                     signature.LastInteractTime = dtHistory;
                     _LocalGameList.Add(signature);
@@ -332,7 +332,7 @@ namespace Ixtelin.GameScanner
                 }
                 else
                 {
-                    GS_LogMessage("GS_AddGame2LocalGameList", "Game signature failed to add to the LocalGameList - (" + errorCode + ")", GSLogVerboseLevel.INFO);
+                    GS_LogMessage("GS_AddGame2LocalGameList", "Game signature failed to add to the LocalGameList - (" + errorCode + ")", LogLevel.LOG_INFO);
                     return errorCode;
                 }
             }
@@ -373,7 +373,7 @@ namespace Ixtelin.GameScanner
                 {
                     if (steamID != null && steamID != String.Empty && gs.DefaultSteamID == steamID)
                     {
-                        GS_LogMessage("GS_GameIsInMGL", "Found - Game = " + gs.DisplayName + "SteamID = " + gs.DefaultSteamID, GSLogVerboseLevel.INFO);
+                        GS_LogMessage("GS_GameIsInMGL", "Found - Game = " + gs.DisplayName + "SteamID = " + gs.DefaultSteamID, LogLevel.LOG_INFO);
                         return gs;
                     }
                     if (!String.IsNullOrEmpty(path))
@@ -453,9 +453,9 @@ namespace Ixtelin.GameScanner
         public GameScannerErrorCode GS_AddGame2UserGameList(GameSignature signature)
         {
             var methodName = System.Reflection.MethodBase.GetCurrentMethod().Name;
-            GS_LogMessage(methodName, "+ [DEPRECATED (no user id provided)]", GSLogVerboseLevel.INFO);
+            GS_LogMessage(methodName, "+ [DEPRECATED (no user id provided)]", LogLevel.LOG_INFO);
             GameScannerErrorCode result = GS_AddGame2UserGameList(signature, null);
-            GS_LogMessage(methodName, "- [DEPRECATED]", GSLogVerboseLevel.INFO);
+            GS_LogMessage(methodName, "- [DEPRECATED]", LogLevel.LOG_INFO);
 
             return result;
         }

@@ -66,7 +66,7 @@ public partial class GameScannerLib
             string[] includedLaunchHelpers = null;
             if (!string.IsNullOrEmpty(gameSignature.LaunchHelper))
             {
-              GS_LogMessage("GS_Scanner", "gs.LaunchHelper = " + gameSignature.LaunchHelper, LogLevel.Info);
+              GS_LogMessage("GS_Scanner", "gs.LaunchHelper = " + gameSignature.LaunchHelper, LogLevel.LOG_INFO);
               char[] separator = new char[1]{ '|' };
               string[] launchHelperList = gameSignature.LaunchHelper.Split(separator);
               // Helpers named in LaunchHelperExcludables are removed before matching, and both
@@ -82,7 +82,7 @@ public partial class GameScannerLib
                 launchHelper = helper;
                 if (AdjustLaunchHelper(ref launchHelper, steamShortcut.ExePath, true) && steamShortcut.ExePath.ToLower().Contains(launchHelper.ToLower()))
                 {
-                  GS_LogMessage("GS_Scanner", "adjustedLaunchHelper = " + launchHelper, LogLevel.Info);
+                  GS_LogMessage("GS_Scanner", "adjustedLaunchHelper = " + launchHelper, LogLevel.LOG_INFO);
                   break;
                 }
               }
@@ -100,7 +100,7 @@ public partial class GameScannerLib
                   if (exeNameUpper == alternativeExe.ToUpper())
                   {
                     exeName = alternativeExe;
-                    GS_LogMessage("GS_Scanner", "exeName = " + exeName, LogLevel.Info);
+                    GS_LogMessage("GS_Scanner", "exeName = " + exeName, LogLevel.LOG_INFO);
                     break;
                   }
                 }
@@ -122,7 +122,7 @@ public partial class GameScannerLib
                 catch (Exception ex)
                 {
                   adjustedDefaultFolderExe = null;
-                  GS_LogMessage("GS_Scanner", "Getting adjustDefaultFolderExe threw an exception - defaultFolderExe = " + defaultFolderExe + "\nException = " + ex.Message, LogLevel.Info);
+                  GS_LogMessage("GS_Scanner", "Getting adjustDefaultFolderExe threw an exception - defaultFolderExe = " + defaultFolderExe + "\nException = " + ex.Message, LogLevel.LOG_INFO);
                 }
               }
               if (!string.IsNullOrEmpty(adjustedDefaultFolderExe))
@@ -139,7 +139,7 @@ public partial class GameScannerLib
             }
             catch (Exception ex)
             {
-              GS_LogMessage("GS_Scanner", "Path.GetDirectoryName threw an exception - LaunchExe = " + steamShortcut.ExePath + "\nException = " + ex.Message, LogLevel.Info);
+              GS_LogMessage("GS_Scanner", "Path.GetDirectoryName threw an exception - LaunchExe = " + steamShortcut.ExePath + "\nException = " + ex.Message, LogLevel.LOG_INFO);
             }
             string defaultFolder = string.Empty;
             if (!string.IsNullOrEmpty(defaultFolder6432))
@@ -203,11 +203,11 @@ public partial class GameScannerLib
                 matched = exePathUpper.ToLower().Contains(launchHelper.ToLower());
               if (matched)
               {
-                GS_LogMessage("GS_Scanner", "Matched signature found in master list, assign render option", LogLevel.Info);
+                GS_LogMessage("GS_Scanner", "Matched signature found in master list, assign render option", LogLevel.LOG_INFO);
                 signature.CopySignature(gameSignature);
                 if (!string.IsNullOrEmpty(gameSignature.LaunchHelper))
                 {
-                  GS_LogMessage("GS_Scanner", " set LaunchHelper, signature.LaunchHelper = " + gameSignature.LaunchHelper, LogLevel.Info);
+                  GS_LogMessage("GS_Scanner", " set LaunchHelper, signature.LaunchHelper = " + gameSignature.LaunchHelper, LogLevel.LOG_INFO);
                   char[] separator = new char[1]{ '|' };
                   string[] launchHelperList = gameSignature.LaunchHelper.Split(separator);
                   string resolvedLaunchHelpers = string.Empty;
@@ -236,11 +236,11 @@ public partial class GameScannerLib
                   signature.LaunchHelper = resolvedLaunchHelpers;
                 }
                 else
-                  GS_LogMessage("GS_Scanner", " set LaunchHelper, signature.LaunchHelper is empty", LogLevel.Info);
+                  GS_LogMessage("GS_Scanner", " set LaunchHelper, signature.LaunchHelper is empty", LogLevel.LOG_INFO);
                 if (gameSignature.SourceEx == GameSignature.GameSourceEx.STEAM && gameSignature.DefaultSteamID != null)
                 {
                   signature.LaunchUrl = "steam://rungameid/" + gameSignature.DefaultSteamID;
-                  GS_LogMessage("GS_Scanner", "signature.LaunchUrl = " + signature.LaunchUrl, LogLevel.Info);
+                  GS_LogMessage("GS_Scanner", "signature.LaunchUrl = " + signature.LaunchUrl, LogLevel.LOG_INFO);
                 }
                 else
                   signature.LaunchUrl = gameSignature.LaunchUrl;
@@ -265,12 +265,12 @@ public partial class GameScannerLib
           }
           else
           {
-            GS_LogMessage("GS_Scanner", "No Icon is created", LogLevel.Info);
+            GS_LogMessage("GS_Scanner", "No Icon is created", LogLevel.LOG_INFO);
           }
         }
         catch
         {
-          GS_LogMessage("GS_Scanner", "Icon extract failed", LogLevel.Info);
+          GS_LogMessage("GS_Scanner", "Icon extract failed", LogLevel.LOG_INFO);
         }
         signature.MachineID = GS_MID;
         GameInfo info = new GameInfo();
@@ -289,7 +289,7 @@ public partial class GameScannerLib
         string correctExe = GS_GetCorrectExe(signature);
         if (!string.IsNullOrEmpty(correctExe) && !string.IsNullOrEmpty(signature.LaunchExe) && signature.LaunchExe != correctExe)
         {
-          GS_LogMessage("GS_Scanner", "Current exe: " + signature.LaunchExe + " | Suggested exe: " + correctExe, LogLevel.Info);
+          GS_LogMessage("GS_Scanner", "Current exe: " + signature.LaunchExe + " | Suggested exe: " + correctExe, LogLevel.LOG_INFO);
           signature.LaunchExe = correctExe;
         }
         GameInfo gameInfo = new GameInfo();
@@ -332,7 +332,7 @@ public partial class GameScannerLib
         // that were already known.
         if (this.GS_GameFoundNotify != null)
         {
-          GS_LogMessage("GS_Scanner", "Found Notification: " + signature.DisplayName, LogLevel.Info);
+          GS_LogMessage("GS_Scanner", "Found Notification: " + signature.DisplayName, LogLevel.LOG_INFO);
           this.GS_GameFoundNotify(signature, EventArgs.Empty);
         }
       }
@@ -376,7 +376,7 @@ public partial class GameScannerLib
     }
     if (steamAppInfo != null && steamAppInfo.Count > 0)
     {
-      GS_LogMessage("GS_Scanner", string.Format("steamAppInfo count after GetSteamAppInfo is {0}", steamAppInfo.Count), LogLevel.Info);
+      GS_LogMessage("GS_Scanner", string.Format("steamAppInfo count after GetSteamAppInfo is {0}", steamAppInfo.Count), LogLevel.LOG_INFO);
       foreach (Tuple<string, List<SteamAppManifest>> tuple in steamAppInfo)
       {
         foreach (SteamAppManifest appManifest in tuple.Item2)
@@ -468,7 +468,7 @@ public partial class GameScannerLib
               {
                 repairUglEntry = true;
                 signatureToRepair = uglSteamDictionary[key];
-                GS_LogMessage("GS_Scanner", string.Format("Steam Game in UGL needs LaunchExe fix: {0}", signatureToRepair.DisplayName), LogLevel.Info);
+                GS_LogMessage("GS_Scanner", string.Format("Steam Game in UGL needs LaunchExe fix: {0}", signatureToRepair.DisplayName), LogLevel.LOG_INFO);
               }
             }
             // A new signature is built only when the store id is in neither the local list nor the
@@ -527,19 +527,19 @@ public partial class GameScannerLib
                       }
                       catch (Exception ex)
                       {
-                        GS_LogMessage("GS_Scanner", string.Format("Canonizing path failed so using it as is: {0} - {1}", launchExe, ex.Message), LogLevel.Info);
+                        GS_LogMessage("GS_Scanner", string.Format("Canonizing path failed so using it as is: {0} - {1}", launchExe, ex.Message), LogLevel.LOG_INFO);
                       }
                     }
                     if (File.Exists(launchExe))
                     {
-                      GS_LogMessage("GS_Scanner", string.Format("Setting LaunchExe for Steam Game ({0}): {1}", newSignature.DisplayName, launchExe), LogLevel.Info);
+                      GS_LogMessage("GS_Scanner", string.Format("Setting LaunchExe for Steam Game ({0}): {1}", newSignature.DisplayName, launchExe), LogLevel.LOG_INFO);
                       newSignature.LaunchExe = launchExe;
                       if (newSignature.LaunchExe != null && newSignature.LaunchExe != string.Empty)
                         UpdateDefaultFolderExe(newSignature.LaunchExe, newSignature);
                     }
                     else
                     {
-                      GS_LogMessage("GS_Scanner", string.Format("LaunchExe for Steam Game does not exist ({0}): {1}", newSignature.DisplayName, launchExe), LogLevel.Info);
+                      GS_LogMessage("GS_Scanner", string.Format("LaunchExe for Steam Game does not exist ({0}): {1}", newSignature.DisplayName, launchExe), LogLevel.LOG_INFO);
                       // "continue" moves on to the next manifest. An app is added only when its
                       // launch exe exists on disk.
                       continue;
@@ -547,13 +547,13 @@ public partial class GameScannerLib
                   }
                   catch (Exception ex)
                   {
-                    GS_LogMessage("GS_Scanner", string.Format("Exception extracting LaunchExe for Steam Game ({0}): {1}", newSignature.DisplayName, ex.Message), LogLevel.Info);
+                    GS_LogMessage("GS_Scanner", string.Format("Exception extracting LaunchExe for Steam Game ({0}): {1}", newSignature.DisplayName, ex.Message), LogLevel.LOG_INFO);
                     continue;
                   }
                 }
                 else
                 {
-                  GS_LogMessage("GS_Scanner", string.Format("No Launch Data for Steam Game: {0}", newSignature.DisplayName), LogLevel.Info);
+                  GS_LogMessage("GS_Scanner", string.Format("No Launch Data for Steam Game: {0}", newSignature.DisplayName), LogLevel.LOG_INFO);
                   continue;
                 }
                 GameInfo gameInfo = new GameInfo();
@@ -561,7 +561,7 @@ public partial class GameScannerLib
                 gameInfo.INFO_EntryGUID = newSignature.EntryGUID;
                 gameInfo.INFO_GameID = newSignature.GameID;
                 gameInfo.INFO_LaunchExe = newSignature.LaunchExe;
-                GS_LogMessage("Scanner", "Checking path " + newSignature.DisplayIconPath + " for icon", LogLevel.Info);
+                GS_LogMessage("Scanner", "Checking path " + newSignature.DisplayIconPath + " for icon", LogLevel.LOG_INFO);
                 if (string.IsNullOrEmpty(newSignature.DisplayIconPath) || !File.Exists(newSignature.DisplayIconPath))
                 {
                   try
@@ -570,11 +570,11 @@ public partial class GameScannerLib
                     if (File.Exists(iconPath))
                       newSignature.DisplayIconPath = iconPath;
                     else
-                      GS_LogMessage("GS_Scanner", "No Icon is created", LogLevel.Info);
+                      GS_LogMessage("GS_Scanner", "No Icon is created", LogLevel.LOG_INFO);
                   }
                   catch
                   {
-                    GS_LogMessage("GS_Scanner", "Icon extract failed", LogLevel.Info);
+                    GS_LogMessage("GS_Scanner", "Icon extract failed", LogLevel.LOG_INFO);
                   }
                 }
                 GameSettings gameSettings = GS_SETTINGS_GetGameSettings(gameInfo, userID);
@@ -617,7 +617,7 @@ public partial class GameScannerLib
                 _LocalGameList.Add(newSignature);
                 if (this.GS_GameFoundNotify != null)
                 {
-                  GS_LogMessage("GS_Scanner", "Found Notification (steam): " + newSignature.DisplayName, LogLevel.Info);
+                  GS_LogMessage("GS_Scanner", "Found Notification (steam): " + newSignature.DisplayName, LogLevel.LOG_INFO);
                   this.GS_GameFoundNotify(newSignature, EventArgs.Empty);
                 }
               }
@@ -641,7 +641,7 @@ public partial class GameScannerLib
                       }
                       catch (Exception ex)
                       {
-                        GS_LogMessage("GS_Scanner", string.Format("Canonizing path failed so using it as is: {0} - {1}", launchExe, ex.Message), LogLevel.Info);
+                        GS_LogMessage("GS_Scanner", string.Format("Canonizing path failed so using it as is: {0} - {1}", launchExe, ex.Message), LogLevel.LOG_INFO);
                       }
                     }
                     if (File.Exists(launchExe))
@@ -651,7 +651,7 @@ public partial class GameScannerLib
                       // gameSettingsChanged.
                       if (repairUglEntry)
                         saveUgl = true;
-                      GS_LogMessage("GS_Scanner", string.Format("Setting LaunchExe for Steam Game ({0}): {1}", signatureToRepair.DisplayName, launchExe), LogLevel.Info);
+                      GS_LogMessage("GS_Scanner", string.Format("Setting LaunchExe for Steam Game ({0}): {1}", signatureToRepair.DisplayName, launchExe), LogLevel.LOG_INFO);
                       signatureToRepair.LaunchExe = launchExe;
                       if (signatureToRepair.LaunchExe != null && signatureToRepair.LaunchExe != string.Empty)
                         UpdateDefaultFolderExe(signatureToRepair.LaunchExe, signatureToRepair);
@@ -669,19 +669,19 @@ public partial class GameScannerLib
                         gameSettingsChanged = true;
                       }
                       else
-                        GS_LogMessage("GS_Scanner", string.Format("Signature in UGL does not have a GameSettings: {0}", signatureToRepair.DisplayName), LogLevel.Info);
+                        GS_LogMessage("GS_Scanner", string.Format("Signature in UGL does not have a GameSettings: {0}", signatureToRepair.DisplayName), LogLevel.LOG_INFO);
                     }
                     else
-                      GS_LogMessage("GS_Scanner", string.Format("LaunchExe for Steam Game does not exist ({0}): {1}", signatureToRepair.DisplayName, launchExe), LogLevel.Info);
+                      GS_LogMessage("GS_Scanner", string.Format("LaunchExe for Steam Game does not exist ({0}): {1}", signatureToRepair.DisplayName, launchExe), LogLevel.LOG_INFO);
                   }
                   catch (Exception ex)
                   {
-                    GS_LogMessage("GS_Scanner", string.Format("Exception extracting LaunchExe for Steam Game ({0}): {1}", signatureToRepair.DisplayName, ex.Message), LogLevel.Info);
+                    GS_LogMessage("GS_Scanner", string.Format("Exception extracting LaunchExe for Steam Game ({0}): {1}", signatureToRepair.DisplayName, ex.Message), LogLevel.LOG_INFO);
                   }
                 }
                 else
-                  GS_LogMessage("GS_Scanner", string.Format("No Launch Data for Steam Game: {0}", signatureToRepair.DisplayName), LogLevel.Info);
-                GS_LogMessage("Scanner", "Checking path " + signatureToRepair.DisplayIconPath + " for icon", LogLevel.Info);
+                  GS_LogMessage("GS_Scanner", string.Format("No Launch Data for Steam Game: {0}", signatureToRepair.DisplayName), LogLevel.LOG_INFO);
+                GS_LogMessage("Scanner", "Checking path " + signatureToRepair.DisplayIconPath + " for icon", LogLevel.LOG_INFO);
                 if (string.IsNullOrEmpty(signatureToRepair.DisplayIconPath) || !File.Exists(signatureToRepair.DisplayIconPath))
                 {
                   try
@@ -690,11 +690,11 @@ public partial class GameScannerLib
                     if (File.Exists(iconPath))
                       signatureToRepair.DisplayIconPath = iconPath;
                     else
-                      GS_LogMessage("GS_Scanner", "No Icon is created", LogLevel.Info);
+                      GS_LogMessage("GS_Scanner", "No Icon is created", LogLevel.LOG_INFO);
                   }
                   catch
                   {
-                    GS_LogMessage("GS_Scanner", "Icon extract failed", LogLevel.Info);
+                    GS_LogMessage("GS_Scanner", "Icon extract failed", LogLevel.LOG_INFO);
                   }
                 }
               }
@@ -705,7 +705,7 @@ public partial class GameScannerLib
     }
     else
     {
-      GS_LogMessage("GS_Scanner", "There is no SteamAppManifest!", LogLevel.Info);
+      GS_LogMessage("GS_Scanner", "There is no SteamAppManifest!", LogLevel.LOG_INFO);
       // The processor is closed on both paths, so no session stays open when no manifests were
       // found.
       steamCmdProcessor.Close();

@@ -21,7 +21,7 @@ namespace Ixtelin.GameScanner
             GS_LogMessage(
                 "AddSteamUrlToUserGameList", 
                 String.Format("urlFilePath: {0}, userID {1}", urlFilePath ?? "Empty", userID), 
-                (int)Constants.eLogVerbosity.DEFAULT);
+                LogLevel.LOG_INFO);
 
             // Parameter checks
             if (String.IsNullOrEmpty(urlFilePath) || !File.Exists(urlFilePath))
@@ -29,7 +29,7 @@ namespace Ixtelin.GameScanner
                 GS_LogMessage(
                     "AddSteamUrlToUserGameList", 
                     String.Format("AddSteamUrlToUserGameList: Bad URL File Path - {0}", urlFilePath ?? "Empty"),
-                    (int)Constants.eLogVerbosity.DEFAULT);
+                    LogLevel.LOG_INFO);
 
                 return GameScannerErrorCode.GS_BAD_INFO;
             }
@@ -45,7 +45,7 @@ namespace Ixtelin.GameScanner
                 GS_LogMessage(
                     "AddSteamUrlToUserGameList", 
                     String.Format("AddSteamUrlToUserGameList: Failed to deserialize URL file correctly - {0}", urlFilePath),
-                    (int)Constants.eLogVerbosity.DEFAULT);
+                    LogLevel.LOG_INFO);
 
                 return GameScannerErrorCode.GS_BAD_INFO;
             }
@@ -58,7 +58,7 @@ namespace Ixtelin.GameScanner
                     String.Format("AddSteamUrlToUserGameList: URL was not formatted correctly correctly - {0} - {1}", 
                     urlFilePath, 
                     urlShortcutData.Url),
-                    (int)Constants.eLogVerbosity.DEFAULT);
+                    LogLevel.LOG_INFO);
 
                 return GameScannerErrorCode.GS_BAD_INFO;
             }
@@ -74,7 +74,7 @@ namespace Ixtelin.GameScanner
                 GS_LogMessage(
                     "AddSteamUrlToUserGameList",
                     String.Format("AddSteamUrlToUserGameList: Could not extract name from path - {0}", urlFilePath),
-                    (int)Constants.eLogVerbosity.DEFAULT);
+                    LogLevel.LOG_INFO);
                 
                 return GameScannerErrorCode.GS_BAD_INFO;
             }
@@ -117,12 +117,12 @@ namespace Ixtelin.GameScanner
                             GS_LogMessage(
                                 "AddSteamUrlToUserGameList", 
                                 "Cant add Game to User's Game List..." + GameScannerErrorCode.GS_LOCAL_LIST_ITEM_FOUND,
-                                (int)Constants.eLogVerbosity.DEFAULT);
+                                LogLevel.LOG_INFO);
 
                             GS_LogMessage(
                                 "AddSteamUrlToUserGameList", 
                                 "- (return: [local item found])",
-                                (int)Constants.eLogVerbosity.DEFAULT);
+                                LogLevel.LOG_INFO);
 
                             return GameScannerErrorCode.GS_LOCAL_LIST_ITEM_FOUND;
                         }
@@ -141,12 +141,12 @@ namespace Ixtelin.GameScanner
                             GS_LogMessage(
                                 "AddSteamUrlToUserGameList", 
                                 "Cant add Game to User's Game List..." + GameScannerErrorCode.GS_USER_LIST_ITEM_FOUND,
-                                (int)Constants.eLogVerbosity.DEFAULT);
+                                LogLevel.LOG_INFO);
 
                             GS_LogMessage(
                                 "AddSteamUrlToUserGameList", 
                                 "- (return: [local item found])", 
-                                (int)Constants.eLogVerbosity.DEFAULT);
+                                LogLevel.LOG_INFO);
 
                             return GameScannerErrorCode.GS_USER_LIST_ITEM_FOUND;
                         }
@@ -166,7 +166,7 @@ namespace Ixtelin.GameScanner
                 // and another thread could change it between the two reads.
                 List<GameSignature> MasterGameListCopy = new List<GameSignature>(MasterGameList.Count);
                 MasterGameListCopy.AddRange(MasterGameList);
-                GS_LogMessage("AddSteamUrlToUserGameList", String.Format("MasterGameList.Count = {0}", MasterGameList.Count), (int)Constants.eLogVerbosity.DEFAULT);
+                GS_LogMessage("AddSteamUrlToUserGameList", String.Format("MasterGameList.Count = {0}", MasterGameList.Count), LogLevel.LOG_INFO);
 
                 // A master entry matches on either the full launch URL or the Steam ID alone, so a
                 // master entry with a different URL form but the same ID still counts. The first
@@ -181,7 +181,7 @@ namespace Ixtelin.GameScanner
 
                 if (masterSig != null)
                 {
-                    GS_LogMessage("AddSteamUrlToUserGameList", "Matched signature found in master list, assign render option", (int)Constants.eLogVerbosity.DEFAULT);
+                    GS_LogMessage("AddSteamUrlToUserGameList", "Matched signature found in master list, assign render option", LogLevel.LOG_INFO);
 
                     // Update the signature with the data from the matched master signature
                     signature.CopySignature(masterSig);
@@ -189,14 +189,14 @@ namespace Ixtelin.GameScanner
                     // Update the launch helper to use the alternative launcher
                     if (!String.IsNullOrEmpty(masterSig.LaunchHelper))
                     {
-                        GS_LogMessage("AddSteamUrlToUserGameList", " set LaunchHelper, signature.LaunchHelper = " + masterSig.LaunchHelper, (int)Constants.eLogVerbosity.DEFAULT);
+                        GS_LogMessage("AddSteamUrlToUserGameList", " set LaunchHelper, signature.LaunchHelper = " + masterSig.LaunchHelper, LogLevel.LOG_INFO);
                         // DetectLaunchHelper gets signature.LaunchExe as it stands straight after
                         // CopySignature, before the Steam-ID lookup below replaces it.
                         signature.LaunchHelper = DetectLaunchHelper(masterSig.LaunchHelper, signature.LaunchExe);
                     }
                     else
                     {
-                        GS_LogMessage("AddSteamUrlToUserGameList", " set LaunchHelper, signature.LaunchHelper is empty", (int)Constants.eLogVerbosity.DEFAULT);
+                        GS_LogMessage("AddSteamUrlToUserGameList", " set LaunchHelper, signature.LaunchHelper is empty", LogLevel.LOG_INFO);
                     }
 
                     // Since we found an item in the master list, it is very likely the user is looking
@@ -221,12 +221,12 @@ namespace Ixtelin.GameScanner
                 signature.LastInteractTime = DateTime.Now;
 
                 // We can do a lookup of the LaunchExe in case the exe is specified herein below.
-                GS_LogMessage("AddSteamUrlToUserGameList", " before calling GetLaunchExeFromSteamID", (int)Constants.eLogVerbosity.DEFAULT);
+                GS_LogMessage("AddSteamUrlToUserGameList", " before calling GetLaunchExeFromSteamID", LogLevel.LOG_INFO);
                 // This runs after CopySignature, so the exe lookup from the Steam ID always
                 // overwrites any LaunchExe copied from master. The LaunchHelper chosen above was
                 // detected against the LaunchExe from before this overwrite.
                 signature.LaunchExe = GetLaunchExeFromSteamID(signature.DefaultSteamID);
-                GS_LogMessage("AddSteamUrlToUserGameList", String.Format("signature.LaunchExe = {0}", signature.LaunchExe ?? "Empty string"), (int)Constants.eLogVerbosity.DEFAULT);
+                GS_LogMessage("AddSteamUrlToUserGameList", String.Format("signature.LaunchExe = {0}", signature.LaunchExe ?? "Empty string"), LogLevel.LOG_INFO);
 
                 // Try to extract an icon first from the URL, and then from the game executable, if created.
                 // Icon file is saved under the local game list folder in GameIcons\{EntryGUID}.ico
@@ -265,7 +265,7 @@ namespace Ixtelin.GameScanner
                         }
                         catch (Exception ex) //file copy of icon failed
                         {
-                            GS_LogMessage("GS", "Exception copying icon = " + ex.ToString(), (int)Constants.eLogVerbosity.DEFAULT);
+                            GS_LogMessage("GS", "Exception copying icon = " + ex.ToString(), LogLevel.LOG_INFO);
                             extractedFromUrl = false; //give it the standard icon extraction treatment down below
                         }
                     }
@@ -283,7 +283,7 @@ namespace Ixtelin.GameScanner
                         }
                         catch (Exception ex) //merely protection against an exception in the IconExtractor
                         {
-                            GS_LogMessage("GS", "Exception = " + ex.ToString(), (int)Constants.eLogVerbosity.DEFAULT);
+                            GS_LogMessage("GS", "Exception = " + ex.ToString(), LogLevel.LOG_INFO);
                             icon = null;
                         }
 
@@ -317,12 +317,12 @@ namespace Ixtelin.GameScanner
                     }
                     else
                     {
-                        GS_LogMessage("AddSteamUrlToUserGameList", "No Icon is created", (int)Constants.eLogVerbosity.DEFAULT);
+                        GS_LogMessage("AddSteamUrlToUserGameList", "No Icon is created", LogLevel.LOG_INFO);
                     }
                 }
                 catch
                 {
-                    GS_LogMessage("AddSteamUrlToUserGameList", "Icon extract failed", (int)Constants.eLogVerbosity.DEFAULT);
+                    GS_LogMessage("AddSteamUrlToUserGameList", "Icon extract failed", LogLevel.LOG_INFO);
                 }
 
                 // only update the default folder when we have a launch exe
@@ -416,7 +416,7 @@ namespace Ixtelin.GameScanner
                 GS_LogMessage(
                     "AddSteamUrlToUserGameList",
                     "Game added to User's Game List..." + signature.DisplayName,
-                    (int)Constants.eLogVerbosity.DEFAULT);
+                    LogLevel.LOG_INFO);
 
                 // Use the per-user specification so that we do not accidentally overwrite someone else's user game list
                 StorageSpecification ss = GetPerUserSpec(userID);
@@ -451,7 +451,7 @@ namespace Ixtelin.GameScanner
             GS_LogMessage(
                 "GS_RemoveGameInUserGameListEx",
                 "Game to remove = " + ExePath,
-                (int)Constants.eLogVerbosity.DEFAULT);
+                LogLevel.LOG_INFO);
 
             // The file name has millisecond resolution, and a new GUID keeps two requests made
             // within the same millisecond apart.
@@ -481,7 +481,7 @@ namespace Ixtelin.GameScanner
                 GS_LogMessage(
                     "GS_RemoveGameInUserGameListEx",
                     "Failed to write to " + fullPath,
-                    (int)Constants.eLogVerbosity.DEFAULT);
+                    LogLevel.LOG_INFO);
 
                 return GameScannerErrorCode.GS_FAILED;
             }
@@ -489,7 +489,7 @@ namespace Ixtelin.GameScanner
             GS_LogMessage(
                 "GS_RemoveGameInUserGameListEx",
                 "Succeeded writing to " + fullPath,
-                (int)Constants.eLogVerbosity.DEFAULT);
+                LogLevel.LOG_INFO);
 
             return GameScannerErrorCode.GS_SUCCESS;
         }
@@ -500,7 +500,7 @@ namespace Ixtelin.GameScanner
             GS_LogMessage(
                 "GS_ClearUserGameListEx",
                 "Clear UGL",
-                (int)Constants.eLogVerbosity.DEFAULT);
+                LogLevel.LOG_INFO);
 
             DateTime dtm = System.DateTime.Now.ToLocalTime();
 
@@ -523,7 +523,7 @@ namespace Ixtelin.GameScanner
                 GS_LogMessage(
                     "GS_ClearUserGameListEx",
                     "Failed to write to " + fullPath,
-                    (int)Constants.eLogVerbosity.DEFAULT);
+                    LogLevel.LOG_INFO);
 
                 return GameScannerErrorCode.GS_FAILED;
             }
@@ -531,7 +531,7 @@ namespace Ixtelin.GameScanner
             GS_LogMessage(
                 "GS_ClearUserGameListEx",
                 "Succeeded writing to " + fullPath,
-                (int)Constants.eLogVerbosity.DEFAULT);
+                LogLevel.LOG_INFO);
 
             return GameScannerErrorCode.GS_SUCCESS;
         }
@@ -544,12 +544,12 @@ namespace Ixtelin.GameScanner
             GS_LogMessage(
                 "GS_Set_OverlayStateEx",
                 "new state = " + newState,
-                (int)Constants.eLogVerbosity.DEFAULT);
+                LogLevel.LOG_INFO);
 
             GS_LogMessage(
                 "GS_Set_OverlayStateEx",
                 "Game to change = " + exePath,
-                (int)Constants.eLogVerbosity.DEFAULT);
+                LogLevel.LOG_INFO);
 
             DateTime dtm = System.DateTime.Now.ToLocalTime();
 
@@ -581,7 +581,7 @@ namespace Ixtelin.GameScanner
                 GS_LogMessage(
                     "GS_Set_OverlayStateEx",
                     string.Format("Failed to get full path for  {0}", exePath),
-                    (int)Constants.eLogVerbosity.DEFAULT);
+                    LogLevel.LOG_INFO);
 
                 return GameScannerErrorCode.GS_FAILED;
             }
@@ -595,7 +595,7 @@ namespace Ixtelin.GameScanner
                 GS_LogMessage(
                     "GS_Set_OverlayStateEx",
                     "Failed to write to " + fullPath,
-                    (int)Constants.eLogVerbosity.DEFAULT);
+                    LogLevel.LOG_INFO);
 
                 return GameScannerErrorCode.GS_FAILED;
             }
@@ -603,7 +603,7 @@ namespace Ixtelin.GameScanner
             GS_LogMessage(
                 "GS_Set_OverlayStateEx",
                 "Succeeded writing to " + fullPath,
-                (int)Constants.eLogVerbosity.DEFAULT);
+                LogLevel.LOG_INFO);
 
             return GameScannerErrorCode.GS_SUCCESS;
         }
@@ -639,7 +639,7 @@ namespace Ixtelin.GameScanner
                     GS_LogMessage(
 						"GS_GET_GetGameExtInfo",
                         GameScannerErrorCode.GS_ATT_LIST_NOT_ENOUGH_INFO.ToString(),
-                    (int)Constants.eLogVerbosity.DEFAULT);
+                    LogLevel.LOG_INFO);
 
                     return null;
                 }
@@ -668,7 +668,7 @@ namespace Ixtelin.GameScanner
                             GS_LogMessage(
                                 "GS_GET_GetGameExtInfo",
                                 "Found using GameID",
-                                (int)Constants.eLogVerbosity.DEFAULT);
+                                LogLevel.LOG_INFO);
 
                             break;
                         }
@@ -687,7 +687,7 @@ namespace Ixtelin.GameScanner
                                 GS_LogMessage(
                                     "GS_GET_GetGameExtInfo",
                                     "Found using EntryGUID",
-                                    (int)Constants.eLogVerbosity.DEFAULT);
+                                    LogLevel.LOG_INFO);
 
                                 break;
                             }
@@ -712,13 +712,13 @@ namespace Ixtelin.GameScanner
         {
 
             string methodname = System.Reflection.MethodBase.GetCurrentMethod().Name;
-            GS_LogMessage(methodname, "+ [DEPRECATED (no user id provided)]", (int)Constants.eLogVerbosity.DEFAULT);
+            GS_LogMessage(methodname, "+ [DEPRECATED (no user id provided)]", LogLevel.LOG_INFO);
 
             // Passing a null userID forwards the request without naming a user. What null means
             // for storage is decided by the called settings and list methods.
             GameScannerErrorCode errorCode = GS_UPDATE_GameParameters(gameInfo, newAlias, newLaunchParams, newOverlayState, null);
 
-            GS_LogMessage(methodname, "- [DEPRECATED]", (int)Constants.eLogVerbosity.DEFAULT);
+            GS_LogMessage(methodname, "- [DEPRECATED]", LogLevel.LOG_INFO);
 
             return errorCode;
             
@@ -746,11 +746,11 @@ namespace Ixtelin.GameScanner
         public static GameScannerErrorCode GS_SET_UserLaunchParameters(GameInfo gameInfo, String newLaunchParams)
         {
             string methodname = System.Reflection.MethodBase.GetCurrentMethod().Name;
-            GS_LogMessage(methodname, "+ [DEPRECATED (no user id provided)]", (int)Constants.eLogVerbosity.DEFAULT);
+            GS_LogMessage(methodname, "+ [DEPRECATED (no user id provided)]", LogLevel.LOG_INFO);
 
             GameScannerErrorCode errorCode = GS_SET_UserLaunchParameters(gameInfo, newLaunchParams, null);
 
-            GS_LogMessage(methodname, "- [DEPRECATED]", (int)Constants.eLogVerbosity.DEFAULT);
+            GS_LogMessage(methodname, "- [DEPRECATED]", LogLevel.LOG_INFO);
 
             return errorCode;
         }
@@ -772,11 +772,11 @@ namespace Ixtelin.GameScanner
         public static String GS_GET_UserLaunchParameters(GameInfo gameInfo)
         {
             string methodname = System.Reflection.MethodBase.GetCurrentMethod().Name;
-            GS_LogMessage(methodname, "+ [DEPRECATED (no user id provided)]", (int)Constants.eLogVerbosity.DEFAULT);
+            GS_LogMessage(methodname, "+ [DEPRECATED (no user id provided)]", LogLevel.LOG_INFO);
 
             string userLaunchParams = GS_GET_UserLaunchParameters(gameInfo, null);
 
-            GS_LogMessage(methodname, "- [DEPRECATED]", (int)Constants.eLogVerbosity.DEFAULT);
+            GS_LogMessage(methodname, "- [DEPRECATED]", LogLevel.LOG_INFO);
 
             return userLaunchParams;
         }
@@ -797,18 +797,18 @@ namespace Ixtelin.GameScanner
         public static GameScannerErrorCode GS_SET_LaunchParameters(GameInfo gameInfo, String newLaunchParams)
         {
             string methodname = System.Reflection.MethodBase.GetCurrentMethod().Name;
-            GS_LogMessage(methodname, "+ [DEPRECATED (no user id provided)]", (int)Constants.eLogVerbosity.DEFAULT);
+            GS_LogMessage(methodname, "+ [DEPRECATED (no user id provided)]", LogLevel.LOG_INFO);
 
             GameScannerErrorCode errorCode = GS_SET_LaunchParameters(gameInfo, newLaunchParams, null);
 
-            GS_LogMessage(methodname, "- [DEPRECATED]", (int)Constants.eLogVerbosity.DEFAULT);
+            GS_LogMessage(methodname, "- [DEPRECATED]", LogLevel.LOG_INFO);
             return errorCode;
         }
 
         public static GameScannerErrorCode GS_SET_LaunchParameters(GameInfo gameInfo, String newLaunchParams, String userID)
         {
             string methodname = System.Reflection.MethodBase.GetCurrentMethod().Name;
-            GS_LogMessage(methodname, string.Format("+ (userID = [{0}])", userID == null ? "<none provided>" : userID), (int)Constants.eLogVerbosity.DEFAULT);
+            GS_LogMessage(methodname, string.Format("+ (userID = [{0}])", userID == null ? "<none provided>" : userID), LogLevel.LOG_INFO);
 
 	        // The local list name comes from a newly created machine ID rather than GS_MID.
 	        string newMID = GSUtilsObj.CreateMID();
@@ -830,9 +830,9 @@ namespace Ixtelin.GameScanner
                             GS_LogMessage(
                                 "GS_SET_InteractTime",
                                 GameScannerErrorCode.GS_BAD_INFO.ToString(),
-                                    (int)Constants.eLogVerbosity.DEFAULT);
+                                    LogLevel.LOG_INFO);
 
-                            GS_LogMessage(methodname, "- return: [bad info]", (int)Constants.eLogVerbosity.DEFAULT);                            
+                            GS_LogMessage(methodname, "- return: [bad info]", LogLevel.LOG_INFO);                            
 
                             return GameScannerErrorCode.GS_BAD_INFO;
                         }
@@ -894,9 +894,9 @@ namespace Ixtelin.GameScanner
                 GS_LogMessage(
                     "GS_SET_LaunchParameters",
                     "Launch Parameters updated " + newLaunchParams,
-                        (int)Constants.eLogVerbosity.DEFAULT);
+                        LogLevel.LOG_INFO);
 
-                GS_LogMessage(methodname, "- return: [success]", (int)Constants.eLogVerbosity.DEFAULT);
+                GS_LogMessage(methodname, "- return: [success]", LogLevel.LOG_INFO);
                 return GameScannerErrorCode.GS_SUCCESS;
             }
             else
@@ -904,9 +904,9 @@ namespace Ixtelin.GameScanner
                 GS_LogMessage(
                     "GS_SET_LaunchParameters",
                     "Game not found",
-                        (int)Constants.eLogVerbosity.DEFAULT);
+                        LogLevel.LOG_INFO);
 
-                GS_LogMessage(methodname, "- return: [game not found]", (int)Constants.eLogVerbosity.DEFAULT);
+                GS_LogMessage(methodname, "- return: [game not found]", LogLevel.LOG_INFO);
                 return GameScannerErrorCode.GS_GAME_NOT_FOUND;
             }
         }
@@ -917,20 +917,20 @@ namespace Ixtelin.GameScanner
 		private static void Handle_UserGameListXMLUpdatedNotify(GameSignatureList loadedUGLList, String userID)
         {
             string methodName = System.Reflection.MethodBase.GetCurrentMethod().Name;
-            GS_LogMessage(methodName, "+", (int)Constants.eLogVerbosity.DEFAULT);
+            GS_LogMessage(methodName, "+", LogLevel.LOG_INFO);
             // The notification goes out only when a handler is attached and a user is named.
             if (GS_UserGameListXMLUpdatedNotifyEx != null)
             {
                 if (userID != null)
                 {
-                    GS_LogMessage(methodName, String.Format("Calling GS_UserGameListXMLUpdatedNotifyEx() with userID: {0}", userID), (int)Constants.eLogVerbosity.DEFAULT);
+                    GS_LogMessage(methodName, String.Format("Calling GS_UserGameListXMLUpdatedNotifyEx() with userID: {0}", userID), LogLevel.LOG_INFO);
                     GS_UserGameListXMLUpdatedNotifyEx(null, new GSGameSignatureListEventArgs(userID, loadedUGLList));
                 }
                 else
-                    GS_LogMessage(methodName, "Skipping call to GS_UserGameListXMLUpdatedNotifyEx() since user is [null].", (int)Constants.eLogVerbosity.DEFAULT);
+                    GS_LogMessage(methodName, "Skipping call to GS_UserGameListXMLUpdatedNotifyEx() since user is [null].", LogLevel.LOG_INFO);
             }
 
-            GS_LogMessage(methodName, "-", (int)Constants.eLogVerbosity.DEFAULT);
+            GS_LogMessage(methodName, "-", LogLevel.LOG_INFO);
         }
         #endregion //user game list
 
@@ -939,19 +939,19 @@ namespace Ixtelin.GameScanner
         private static void Handle_GameSettingsUpdatedNotify(GameSettings gsi, String userID)
         {
             string methodName = System.Reflection.MethodBase.GetCurrentMethod().Name;
-            GS_LogMessage(methodName, "+", (int)Constants.eLogVerbosity.DEFAULT);
+            GS_LogMessage(methodName, "+", LogLevel.LOG_INFO);
 
             if (GS_SettingsListUpdateNotifyEx != null)
             {
                 GS_LogMessage(methodName, String.Format("Calling GS_SettingsListUpdateNotifyEx() with userID: {0}", 
-                    userID == null ? String.Empty : userID), (int)Constants.eLogVerbosity.DEFAULT);
+                    userID == null ? String.Empty : userID), LogLevel.LOG_INFO);
 
                 // The handler gets null as the sender. The userID may be null here, unlike the
                 // game-list notify.
                 GS_SettingsListUpdateNotifyEx(null, new GSGameSettingsItemEventArgs(userID, gsi));
             }
 
-            GS_LogMessage(methodName, "-", (int)Constants.eLogVerbosity.DEFAULT);
+            GS_LogMessage(methodName, "-", LogLevel.LOG_INFO);
         }
 
         #endregion //settings
@@ -987,11 +987,11 @@ namespace Ixtelin.GameScanner
                 Marshal.Copy(exePathPtr, buffer, 0, exePathLength);
                 String exePath = System.Text.Encoding.UTF8.GetString(buffer, 0, exePathLength);
 
-                GS_LogMessage("GameStartedNotify", String.Format("Game Started: {0}, {1}", exePath, gameGuid), (int)Constants.eLogVerbosity.DEFAULT);
+                GS_LogMessage("GameStartedNotify", String.Format("Game Started: {0}, {1}", exePath, gameGuid), LogLevel.LOG_INFO);
                 // An empty GUID ends the call after logging, and nothing is looked up.
                 if (gameGuid == Guid.Empty)
                 {
-                    GS_LogMessage("GameStartedNotify", String.Format("Return on zero GUID."), (int)Constants.eLogVerbosity.DEFAULT);
+                    GS_LogMessage("GameStartedNotify", String.Format("Return on zero GUID."), LogLevel.LOG_INFO);
                     return;
                 }
 
@@ -1010,14 +1010,14 @@ namespace Ixtelin.GameScanner
                     {
                         GS_LogMessage("GameStartedNotify", 
 							String.Format("Calling GS_GetGameSignature with user ID {0} and path {1}", userWithSpec, exePath), 
-							(int)Constants.eLogVerbosity.DEFAULT);
+							LogLevel.LOG_INFO);
 
                         signature = GS_GetGameSignature(gameGuid, userWithSpec, exePath);
 
 						// check the master list for the game so we can addto the user game list as neccessary
                         if (signature == null)
                         {
-							GS_LogMessage("GameStartedNotify", "PM detected new game" + exePath, (int)Constants.eLogVerbosity.DEFAULT);
+							GS_LogMessage("GameStartedNotify", "PM detected new game" + exePath, LogLevel.LOG_INFO);
 							// A game that is not in the user's list is added through detection
 							// when it starts.
 							signature = GS_AddDetectedGameEx(exePath, userWithSpec);
@@ -1039,14 +1039,14 @@ namespace Ixtelin.GameScanner
                 {
                     GS_LogMessage("GameStartedNotify",
                             String.Format("Calling GS_GetGameSignature with user ID {0} and path {1}", userID, exePath),
-                            (int)Constants.eLogVerbosity.DEFAULT);
+                            LogLevel.LOG_INFO);
 
                     signature = GS_GetGameSignature(gameGuid, userID, exePath);
 
                     // check the master list for the game so we can addto the user game list as neccessary
                     if (signature == null)
                     {
-                        GS_LogMessage("GameStartedNotify", "PM detected new game" + exePath, (int)Constants.eLogVerbosity.DEFAULT);
+                        GS_LogMessage("GameStartedNotify", "PM detected new game" + exePath, LogLevel.LOG_INFO);
                         signature = GS_AddDetectedGameEx(exePath, userID);
                     }
                     else if (signature.DetectingMethod == GameSignature.DetectMethod.EXE_PATH_AUTODETECT)
@@ -1062,17 +1062,17 @@ namespace Ixtelin.GameScanner
 
                 if (notifySignature != null && GS_GameStartNotify != null)
                 {
-                    GS_LogMessage("GameStartedNotify", "Signaling game started: " + notifySignature.DisplayName, (int)Constants.eLogVerbosity.DEFAULT);
+                    GS_LogMessage("GameStartedNotify", "Signaling game started: " + notifySignature.DisplayName, LogLevel.LOG_INFO);
                     GS_GameStartNotify(notifySignature, EventArgs.Empty);
                 }
                 else
                 {
-                    GS_LogMessage("GameStartedNotify", String.Format("No game signature found for path {0}", exePath), (int)Constants.eLogVerbosity.DEFAULT);
+                    GS_LogMessage("GameStartedNotify", String.Format("No game signature found for path {0}", exePath), LogLevel.LOG_INFO);
                 }
             }
             catch (Exception ex)
             {
-                GS_LogMessage("GameStartedNotify", String.Format("exception: {0}", ex), (int)Constants.eLogVerbosity.DEFAULT);
+                GS_LogMessage("GameStartedNotify", String.Format("exception: {0}", ex), LogLevel.LOG_INFO);
             }
         }
 
@@ -1103,11 +1103,11 @@ namespace Ixtelin.GameScanner
                 Marshal.Copy(exePathPtr, buffer, 0, exePathLength);
                 String exePath = System.Text.Encoding.UTF8.GetString(buffer, 0, exePathLength);
 
-                GS_LogMessage("GameStoppedNotify", String.Format("Game Stopped: {0}, {1}", exePath, gameGuid), (int)Constants.eLogVerbosity.DEFAULT);
+                GS_LogMessage("GameStoppedNotify", String.Format("Game Stopped: {0}, {1}", exePath, gameGuid), LogLevel.LOG_INFO);
                 Guid zero = new Guid();
                 if (gameGuid == zero)
                 {
-                    GS_LogMessage("GameStoppedNotify", String.Format("Return on zero GUID."), (int)Constants.eLogVerbosity.DEFAULT);
+                    GS_LogMessage("GameStoppedNotify", String.Format("Return on zero GUID."), LogLevel.LOG_INFO);
                     return;
                 }
 
@@ -1134,17 +1134,17 @@ namespace Ixtelin.GameScanner
                 // The event is raised with the signature as the sender.
                 if (signature != null && GS_GameStopNotify != null)
                 {
-                    GS_LogMessage("GameStoppedNotify", "Signaling game stopped: " + signature.DisplayName, (int)Constants.eLogVerbosity.DEFAULT);
+                    GS_LogMessage("GameStoppedNotify", "Signaling game stopped: " + signature.DisplayName, LogLevel.LOG_INFO);
                     GS_GameStopNotify(signature, EventArgs.Empty);
                 }
                 else
                 {
-                    GS_LogMessage("GameStoppedNotify", String.Format("No game signature found for path {0}", exePath), (int)Constants.eLogVerbosity.DEFAULT);
+                    GS_LogMessage("GameStoppedNotify", String.Format("No game signature found for path {0}", exePath), LogLevel.LOG_INFO);
                 }
             }
             catch (Exception ex)
             {
-                GS_LogMessage("GameStoppedNotify", String.Format("exception: {0}", ex), (int)Constants.eLogVerbosity.DEFAULT);
+                GS_LogMessage("GameStoppedNotify", String.Format("exception: {0}", ex), LogLevel.LOG_INFO);
             }
         }
         #endregion //events
