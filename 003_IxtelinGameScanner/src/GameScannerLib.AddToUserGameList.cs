@@ -182,7 +182,7 @@ namespace Ixtelin.GameScanner
                         // counts.
                         string[] defaultFolderExeComponents = defaultFolderExe6432.Split(separators);
 
-                        if (IsPathContainsComponsnts(signature.LaunchExe, defaultFolderExeComponents))
+                        if (IsPathContainsComponents(signature.LaunchExe, defaultFolderExeComponents))
                         {
                            
                             GS_LogMessage("GS_AddGame2UserGameList", "Cant add Game to User's Game List..." + GameScannerErrorCode.GS_LOCAL_LIST_ITEM_FOUND);
@@ -202,7 +202,7 @@ namespace Ixtelin.GameScanner
                         // differs from the process that actually runs.
                         string[] runningExecomponents = sg.RunningExe.Split(separators);
 
-                        if (IsPathContainsComponsnts(signature.LaunchExe, runningExecomponents))
+                        if (IsPathContainsComponents(signature.LaunchExe, runningExecomponents))
                         {
                             GS_LogMessage("GS_AddGame2UserGameList", "Cant add Game to User's Game List..." + GameScannerErrorCode.GS_LOCAL_LIST_ITEM_FOUND);
 
@@ -368,7 +368,7 @@ namespace Ixtelin.GameScanner
                         char[] separators = { '|' };
                         string[] defaultFolderComponents = defaultFolderExe6432.Split(separators);
 
-                        if (IsPathContainsComponsnts(signature.LaunchExe, defaultFolderComponents))
+                        if (IsPathContainsComponents(signature.LaunchExe, defaultFolderComponents))
                         {
                            
                             GS_LogMessage("GS_AddGame2UserGameList", "Cant add Game to User's Game List..." + GameScannerErrorCode.GS_USER_LIST_ITEM_FOUND);
@@ -386,7 +386,7 @@ namespace Ixtelin.GameScanner
                         char[] separators = { '|' };
                         string[] runningExecomponents = sg.RunningExe.Split(separators);
 
-                        if (IsPathContainsComponsnts(signature.LaunchExe, runningExecomponents))
+                        if (IsPathContainsComponents(signature.LaunchExe, runningExecomponents))
                         {
                             GS_LogMessage("GS_AddGame2UserGameList", "Cant add Game to User's Game List..." + GameScannerErrorCode.GS_USER_LIST_ITEM_FOUND);
 
@@ -847,7 +847,7 @@ namespace Ixtelin.GameScanner
 
                             matchedEntryFound = true;
                         }
-                        else if (IsPathEqeueComponsnts(@"\GarenaLoL\GameData\Apps\LoL\Game\League of Legends.exe", comps))
+                        else if (IsPathEqualsComponents(@"\GarenaLoL\GameData\Apps\LoL\Game\League of Legends.exe", comps))
                         {
                             foundGS = gs;
                         }

@@ -1193,7 +1193,7 @@ namespace Ixtelin.GameScanner
                     string[] actualExe = GetComponents(gs.RunningExe);
                     if (actualExe != null)
                     {
-                        if (IsPathContainsComponsnts(path, actualExe))
+                        if (IsPathContainsComponents(path, actualExe))
                         {
                             result.Add(gs);
                             return true;
@@ -1206,7 +1206,7 @@ namespace Ixtelin.GameScanner
                     string[] actualExe2 = GetComponents(defaultFolderExe);
                     if (actualExe2 != null)
                     {
-                        if (IsPathContainsComponsnts(path, actualExe2))
+                        if (IsPathContainsComponents(path, actualExe2))
                         {
                             result.Add(gs);
                             return true;

@@ -987,7 +987,7 @@ namespace Ixtelin.GameScanner
 
             return comp;
         }
-        private static bool IsPathContainsComponsnts(string path, string[] components)
+        private static bool IsPathContainsComponents(string path, string[] components)
         {
             if (string.IsNullOrEmpty(path) || components == null)
                 return false;
@@ -1013,7 +1013,7 @@ namespace Ixtelin.GameScanner
             }
             return false;
         }
-        private static bool IsPathEqeueComponsnts(string path, string[] components)
+        private static bool IsPathEqualsComponents(string path, string[] components)
         {
             if (string.IsNullOrEmpty(path) || components == null)
                 return false;
@@ -1032,7 +1032,7 @@ namespace Ixtelin.GameScanner
             if (string.IsNullOrEmpty(path) || components == null)
                 return false;
 
-            if (IsPathContainsComponsnts(path, components))
+            if (IsPathContainsComponents(path, components))
                 return true;
 
             foreach (string s in components)

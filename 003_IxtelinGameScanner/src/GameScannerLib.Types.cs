@@ -423,7 +423,7 @@ namespace Ixtelin.GameScanner
                 if (!found && !string.IsNullOrEmpty(signature.RunningExe))
                 {
                     string[] runningComponents = GetComponents(signature.RunningExe);
-                    if (runningComponents != null && IsPathContainsComponsnts(path, runningComponents))
+                    if (runningComponents != null && IsPathContainsComponents(path, runningComponents))
                     {
                         found = true;
                     }

@@ -161,25 +161,25 @@ namespace Ixtelin.GameScanner
             {
                 int index = 0;
                 string path = Path.GetFileName(directories[index]);
-                string[] strArray = path.Split(new char[] { '.' });
+                string[] versionParts = path.Split(new char[] { '.' });
                 // Folders before the first four-part name are skipped. If none qualifies, the
                 // result is empty.
-                while ((strArray.Length != 4) && (index < (directories.Length - 1)))
+                while ((versionParts.Length != 4) && (index < (directories.Length - 1)))
                 {
                     index++;
                     path = Path.GetFileName(directories[index]);
-                    strArray = path.Split(new char[] { '.' });
+                    versionParts = path.Split(new char[] { '.' });
                 }
-                if (strArray.Length != 4)
+                if (versionParts.Length != 4)
                 {
                     return string.Empty;
                 }
                 // Convert.ToInt16 throws on non-numeric parts or on values above 32767, for
                 // example "1.2.3.x".
-                int maxMajor = Convert.ToInt16(strArray[0]);
-                int maxMinor = Convert.ToInt16(strArray[1]);
-                int maxBuild = Convert.ToInt16(strArray[2]);
-                int maxRevision = Convert.ToInt16(strArray[3]);
+                int maxMajor = Convert.ToInt16(versionParts[0]);
+                int maxMinor = Convert.ToInt16(versionParts[1]);
+                int maxBuild = Convert.ToInt16(versionParts[2]);
+                int maxRevision = Convert.ToInt16(versionParts[3]);
                 if (index == directories.Length - 1)
                 {
                     return path;
@@ -188,10 +188,10 @@ namespace Ixtelin.GameScanner
                 for (int i = index + 1; i < directories.Length; i++)
                 {
                     path = Path.GetFileName(directories[i]);
-                    strArray = path.Split(new char[] { '.' });
+                    versionParts = path.Split(new char[] { '.' });
                     short major, minor, build, revision;
-                    if (strArray.Length != 4 || !short.TryParse(strArray[0], out major) || !short.TryParse(strArray[1], out minor) ||
-                        !short.TryParse(strArray[2], out build) || !short.TryParse(strArray[3], out revision))
+                    if (versionParts.Length != 4 || !short.TryParse(versionParts[0], out major) || !short.TryParse(versionParts[1], out minor) ||
+                        !short.TryParse(versionParts[2], out build) || !short.TryParse(versionParts[3], out revision))
                     {
                         continue;
                     }
