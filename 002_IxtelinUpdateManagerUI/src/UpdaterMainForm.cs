@@ -62,7 +62,7 @@ namespace Ixtelin.UpdateManagerUI
         /// </summary>
         public static UpdaterMainForm GetUpdaterWindow(IUpdateManagerUI ui, string windowTitle, Icon icon)
         {
-            var mainForm = new UpdaterMainForm(ixtelinStyle: true, o: ui, windowTitle : windowTitle, location : UpdaterLocation.BottomRight);
+            var mainForm = new UpdaterMainForm(ixtelinStyle: true, ui: ui, windowTitle : windowTitle, location : UpdaterLocation.BottomRight);
 
             mainForm.theWindow.mainWindowControl.labelCycleText.Visible = false;
             mainForm.theWindow.mainWindowControl.labelCycleText.Enabled = false;
@@ -81,7 +81,7 @@ namespace Ixtelin.UpdateManagerUI
         /// </summary>
         public static UpdaterMainForm GetSetupFactoryWindow(IUpdateManagerUI ui, string windowTitle, Icon icon, Image image)
         {
-            var mainForm = new UpdaterMainForm(ixtelinStyle: false, o: ui, windowTitle: windowTitle, location : UpdaterLocation.Center);
+            var mainForm = new UpdaterMainForm(ixtelinStyle: false, ui: ui, windowTitle: windowTitle, location : UpdaterLocation.Center);
 
             if (icon != null)
             {
@@ -118,7 +118,7 @@ namespace Ixtelin.UpdateManagerUI
         /// </summary>
         public static UpdaterMainForm GetInstallerWindow(IUpdateManagerUI ui, string windowTitle, Icon icon, Image image)
         {
-            var mainForm = new UpdaterMainForm(ixtelinStyle: true, o: ui, windowTitle: windowTitle, location : UpdaterLocation.Center);
+            var mainForm = new UpdaterMainForm(ixtelinStyle: true, ui: ui, windowTitle: windowTitle, location : UpdaterLocation.Center);
 
             if (icon != null)
             {
@@ -152,9 +152,9 @@ namespace Ixtelin.UpdateManagerUI
         }
         #endregion
 
-        private UpdaterMainForm(bool ixtelinStyle, IUpdateManagerUI o, string windowTitle, UpdaterLocation location)
+        private UpdaterMainForm(bool ixtelinStyle, IUpdateManagerUI ui, string windowTitle, UpdaterLocation location)
         {
-            Initialize(ixtelinStyle, o, windowTitle, location);
+            Initialize(ixtelinStyle, ui, windowTitle, location);
         }
 
         /// <summary>

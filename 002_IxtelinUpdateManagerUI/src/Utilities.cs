@@ -25,8 +25,7 @@ namespace Ixtelin.UpdateManagerUI
             try
             {
                 System.Reflection.Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
-                var va = new System.Drawing.Icon(assembly.GetManifestResourceStream("Ixtelin.UpdateManagerUI.Resources.Ixtelin_Application.ico"));
-                return va;
+                return new System.Drawing.Icon(assembly.GetManifestResourceStream("Ixtelin.UpdateManagerUI.Resources.Ixtelin_Application.ico"));
             }
             catch (Exception ex)
             {
