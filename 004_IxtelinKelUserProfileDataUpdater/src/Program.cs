@@ -80,16 +80,16 @@ namespace Ixtelin.Kel.UserProfileDataUpdater
                 // skipped. The LocalAppData block still runs.
                 ChangeUserHomeFolderBeforeCopy();
 
-                string RCProductUpdatesDirPD = Environment.ExpandEnvironmentVariables("%PROGRAMDATA%\\Ixtelin\\IxtelinCortex");
-                string GBProductUpdatesDirPD = Environment.ExpandEnvironmentVariables("%PROGRAMDATA%\\Ixtelin\\GameBooster2");
+                string RCDirPD = Environment.ExpandEnvironmentVariables("%PROGRAMDATA%\\Ixtelin\\IxtelinCortex");
+                string GBDirPD = Environment.ExpandEnvironmentVariables("%PROGRAMDATA%\\Ixtelin\\GameBooster2");
                 
-                if(Directory.Exists(GBProductUpdatesDirPD))
+                if(Directory.Exists(GBDirPD))
                 {
-                    CopyAllFilesToDestinationDirectoryExt(GBProductUpdatesDirPD, RCProductUpdatesDirPD);
+                    CopyAllFilesToDestinationDirectoryExt(GBDirPD, RCDirPD);
                 }        
                 // This runs even when the folder is absent, and the resulting exception is
                 // swallowed. If the copy throws, this line is not reached, so the source survives.
-                Directory.Delete(GBProductUpdatesDirPD, true);     
+                Directory.Delete(GBDirPD, true);     
             }
             catch
             {
@@ -98,14 +98,14 @@ namespace Ixtelin.Kel.UserProfileDataUpdater
 
             try
             {
-                string RCProductUpdatesDirLD = Environment.ExpandEnvironmentVariables("%LOCALAPPDATA%\\Ixtelin\\IxtelinCortex");
-                string GBProductUpdatesDirLD = Environment.ExpandEnvironmentVariables("%LOCALAPPDATA%\\Ixtelin\\GameBooster2");
+                string RCDirLD = Environment.ExpandEnvironmentVariables("%LOCALAPPDATA%\\Ixtelin\\IxtelinCortex");
+                string GBDirLD = Environment.ExpandEnvironmentVariables("%LOCALAPPDATA%\\Ixtelin\\GameBooster2");
 
-                if (Directory.Exists(GBProductUpdatesDirLD))
+                if (Directory.Exists(GBDirLD))
                 {
-                    CopyAllFilesToDestinationDirectoryExt(GBProductUpdatesDirLD, RCProductUpdatesDirLD);
+                    CopyAllFilesToDestinationDirectoryExt(GBDirLD, RCDirLD);
                 }
-                Directory.Delete(GBProductUpdatesDirLD, true);
+                Directory.Delete(GBDirLD, true);
             }
             catch
             {
@@ -164,8 +164,8 @@ namespace Ixtelin.Kel.UserProfileDataUpdater
             }
             foreach (DirectoryInfo originalChildDirInfo in originalDirInfo.EnumerateDirectories())
             {
-                string destFilePath = string.Format(@"{0}\{1}", destDir, originalChildDirInfo.Name);
-                CopyAllFilesToDestinationDirectoryExt(originalChildDirInfo.FullName, destFilePath);
+                string destDirPath = string.Format(@"{0}\{1}", destDir, originalChildDirInfo.Name);
+                CopyAllFilesToDestinationDirectoryExt(originalChildDirInfo.FullName, destDirPath);
             }
         }
 
@@ -195,8 +195,8 @@ namespace Ixtelin.Kel.UserProfileDataUpdater
             }
             foreach (DirectoryInfo originalChildDirInfo in originalDirInfo.EnumerateDirectories())
             {
-                string destFilePath = string.Format(@"{0}\{1}", destDir, originalChildDirInfo.Name);
-                CopyAllFilesToDestinationDirectory(originalChildDirInfo.FullName, destFilePath);
+                string destDirPath = string.Format(@"{0}\{1}", destDir, originalChildDirInfo.Name);
+                CopyAllFilesToDestinationDirectory(originalChildDirInfo.FullName, destDirPath);
             }
         }
     }
