@@ -37,7 +37,7 @@ namespace Ixtelin.Kel.GUI
         private LanguageType? _languageType;
         private ExceptionHandleWindow _exceptionHandleWindow;
 
-        private int _isHandingExceptionFlag;
+        private int _isHandlingExceptionFlag;
         private static int _isShuttingDownFlag;
         private bool _isStartWithWindows;
         private static bool _userExit;
@@ -432,7 +432,7 @@ namespace Ixtelin.Kel.GUI
             // fallback.
             var baseDir = AppDomain.CurrentDomain.RelativeSearchPath ?? AppDomain.CurrentDomain.BaseDirectory;
             var configPath = Path.Combine(baseDir, "log4net.config");
-            Singleton<Log4netLogger>.Instance.Configure((configPath));
+            Singleton<Log4netLogger>.Instance.Configure(configPath);
             Singleton<Log4netLogger>.Instance.CreateLogger("KelLoggerError");
         }
 
@@ -464,7 +464,7 @@ namespace Ixtelin.Kel.GUI
         private void InitExceptionHandleWindow(Exception exception, string logPath)
         {
             /// Prevent handling second exception
-            if (Interlocked.Exchange(ref _isHandingExceptionFlag, 1) == 1)
+            if (Interlocked.Exchange(ref _isHandlingExceptionFlag, 1) == 1)
             {
                 return;
             }
@@ -487,7 +487,7 @@ namespace Ixtelin.Kel.GUI
                 // afterwards, and every reported exception ends in ShutdownApp.
                 _exceptionHandleWindow.ShowDialog();
                 _exceptionHandleWindow = null;
-                Interlocked.Exchange(ref _isHandingExceptionFlag, 0);
+                Interlocked.Exchange(ref _isHandlingExceptionFlag, 0);
                 ShutdownApp();
             });
         }
@@ -564,20 +564,20 @@ namespace Ixtelin.Kel.GUI
             {
                 case 9:
                     // An int is boxed here, so SetValue writes the value as a REG_DWORD.
-                    SetBrowerEmulation(9999);
+                    SetBrowserEmulation(9999);
                     break;
                 case 10:
-                    SetBrowerEmulation(10001);
+                    SetBrowserEmulation(10001);
                     break;
                 case 11:
-                    SetBrowerEmulation(11001);
+                    SetBrowserEmulation(11001);
                     break;
                 default:
                     return;
             }
         }
 
-        private void SetBrowerEmulation(object ieVersion)
+        private void SetBrowserEmulation(object ieVersion)
         {
             try
             {

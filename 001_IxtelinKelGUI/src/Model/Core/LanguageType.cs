@@ -3,7 +3,7 @@ using System.Globalization;
 namespace Ixtelin.Kel.Model.Core
 {
     /// <summary>
-    /// One value a language dictionary in Resources\Langs: LangResource.{value}.xaml, and
+    /// One value per language dictionary in Resources\Langs: LangResource.{value}.xaml, and
     /// LangResource.zh_CHT.xaml for Cht.
     /// </summary>
     public enum LanguageType
