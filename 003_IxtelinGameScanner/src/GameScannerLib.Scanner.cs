@@ -45,12 +45,12 @@ namespace Ixtelin.GameScanner
                     this._UpdateCheckingThread.Join();
                 }
 
-                GS_LogMessage("GS_DisableUpdate", "GS_DisableUpdate - GS_SUCCESS", 0);
+                GS_LogMessage("GS_DisableUpdate", "GS_DisableUpdate - GS_SUCCESS", LogLevel.LOG_INFO);
                 return GameScannerErrorCode.GS_UPDATE_DISABLED;
             }
             else
             {
-                GS_LogMessage("GS_DisableUpdate", "GS_DisableUpdate - Already disabled", 0);
+                GS_LogMessage("GS_DisableUpdate", "GS_DisableUpdate - Already disabled", LogLevel.LOG_INFO);
             }
             return GameScannerErrorCode.GS_FAILED;
         }

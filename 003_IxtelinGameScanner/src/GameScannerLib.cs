@@ -182,14 +182,14 @@ namespace Ixtelin.GameScanner
 				keyExists = GSUtilsObj.RegistryKeyExists(gs.RegistryKey, gs.RegistryPathKeyName);
 			} catch {
 				keyExists = false;
-				GS_LogMessage("GS_Scanner", $"keyExist1 not available", 0);
+				GS_LogMessage("GS_Scanner", $"keyExist1 not available", LogLevel.LOG_INFO);
 			}
 
 			try {
 				realkeyexist = GSUtilsObj.RegistryKeyExists(modifyRegKey, gs.RegistryPathKeyName);
 			} catch {
 				realkeyexist = false;
-				GS_LogMessage("GS_Scanner", $"keyExist2 not available", 0);
+				GS_LogMessage("GS_Scanner", $"keyExist2 not available", LogLevel.LOG_INFO);
 			}
 
 			if ( !ret )
@@ -199,7 +199,7 @@ namespace Ixtelin.GameScanner
 					string keyPathValue = "Value_Not_Found";
 					try { keyPathValue = (string)Registry.GetValue(gs.RegistryKey, gs.RegistryPathKeyName, "Value_Not_Found"); } catch {
 						keyPathValue = "Value_Not_Found";
-						GS_LogMessage("GS_Scanner", $"Registry Detection not found.", 0);
+						GS_LogMessage("GS_Scanner", $"Registry Detection not found.", LogLevel.LOG_INFO);
 					}
 
 					try { // trying to get path value from multi string type too
@@ -212,7 +212,7 @@ namespace Ixtelin.GameScanner
 						}
 					} catch {
 						keyPathValue = "Value_Not_Found";
-						GS_LogMessage("GS_Scanner", $"Registry Detection not found..", 0);
+						GS_LogMessage("GS_Scanner", $"Registry Detection not found..", LogLevel.LOG_INFO);
 					}
 
 					var modifyPathValue = "Value_Not_Found";
@@ -228,7 +228,7 @@ namespace Ixtelin.GameScanner
 					if ( !string.IsNullOrEmpty(keyPathValue) && keyPathValue != "Value_Not_Found" ) keyPathValue_Modified = GSUtilsObj.ExpandPath(keyPathValue);
 					else if ( !string.IsNullOrEmpty(modifyPathValue) && modifyPathValue != "Value_Not_Found" ) keyPathValue_Modified = GSUtilsObj.ExpandPath(modifyPathValue);
 					else keyPathValue_Modified = "Value_Not_Found";
-					GS_LogMessage("GS_Scanner", $"keyPathValue: {keyPathValue_Modified}", 0);
+					GS_LogMessage("GS_Scanner", $"keyPathValue: {keyPathValue_Modified}", LogLevel.LOG_INFO);
 					char[] separator;
 					// A path that names an existing file counts only if its file name contains
 					// ".EXE".
@@ -290,7 +290,7 @@ namespace Ixtelin.GameScanner
 											validPath = gspath;
 										}
 									} catch ( Exception ) {
-										GS_LogMessage("GS_Scanner", $"Path.GetDirectoryName threw an exception - keyPathValue: {keyPathValue_Modified}", 0);
+										GS_LogMessage("GS_Scanner", $"Path.GetDirectoryName threw an exception - keyPathValue: {keyPathValue_Modified}", LogLevel.LOG_INFO);
 									}
 								}
 						}
@@ -346,7 +346,7 @@ namespace Ixtelin.GameScanner
 											ret = true;
 											gs.DetectingMethod = GameSignature.DetectMethod.REGISTRY;
 											validPath = fullTmpPath;
-											GS_LogMessage("GS_Scanner", $"Special case: {gs.DisplayName}", 0);
+											GS_LogMessage("GS_Scanner", $"Special case: {gs.DisplayName}", LogLevel.LOG_INFO);
 											break;
 										}
 									}
@@ -370,7 +370,7 @@ namespace Ixtelin.GameScanner
 									ret = true;
 									gs.DetectingMethod = GameSignature.DetectMethod.REGISTRY;
 									validPath = checkPath;
-									GS_LogMessage("GS_Scanner", $"Special case GameSignature.DetectMethod.REGISTRY: {gs.DisplayName}", 0);
+									GS_LogMessage("GS_Scanner", $"Special case GameSignature.DetectMethod.REGISTRY: {gs.DisplayName}", LogLevel.LOG_INFO);
 									break;
 								}
 						}
@@ -403,7 +403,7 @@ namespace Ixtelin.GameScanner
 									ret = true;
 									gs.DetectingMethod = GameSignature.DetectMethod.STEAM_EXE;
 									validPath = steamPathValue;
-									GS_LogMessage("GS_Scanner", $"Found steam game  GameSignature.DetectMethod.STEAM_EXE {gs.DisplayName}", 0);
+									GS_LogMessage("GS_Scanner", $"Found steam game  GameSignature.DetectMethod.STEAM_EXE {gs.DisplayName}", LogLevel.LOG_INFO);
 								}
 							}
 						}
@@ -426,7 +426,7 @@ namespace Ixtelin.GameScanner
 												gs.DefaultSteamID,
 														"Installed", "Value_Not_Found").ToString();
 							} catch {
-								GS_LogMessage("GS_Scanner", $"error getting key HKEY_CURRENT_USER", 0);
+								GS_LogMessage("GS_Scanner", $"error getting key HKEY_CURRENT_USER", LogLevel.LOG_INFO);
 							}
 
 							try {
@@ -436,7 +436,7 @@ namespace Ixtelin.GameScanner
 								if ( steamGameInstalled == "Value_Not_Found" && GSUtilsObj.RegistryKeyExists(modifyRegKey + gs.DefaultSteamID, "Installed") )
 									steamGameInstalled = Registry.GetValue(modifyRegKey + gs.DefaultSteamID, "Installed", "Value_Not_Found").ToString();
 							} catch {
-								GS_LogMessage("GS_Scanner", $"error getting key HKEY_USERS", 0);
+								GS_LogMessage("GS_Scanner", $"error getting key HKEY_USERS", LogLevel.LOG_INFO);
 							}
 
 							if ( steamGameInstalled == "1" )
@@ -453,7 +453,7 @@ namespace Ixtelin.GameScanner
 													ret = true;
 													gs.DetectingMethod = GameSignature.DetectMethod.STEAM_EXE;
 													validPath = steamPathValue;
-													GS_LogMessage("GS_Scanner", $"Found steam game 2  GameSignature.DetectMethod.STEAM_EXE {gs.DisplayName}", 0);
+													GS_LogMessage("GS_Scanner", $"Found steam game 2  GameSignature.DetectMethod.STEAM_EXE {gs.DisplayName}", LogLevel.LOG_INFO);
 												}
 											}
 										}
@@ -474,7 +474,7 @@ namespace Ixtelin.GameScanner
 							if ( !string.IsNullOrEmpty(regValueTmp) && Directory.Exists(regValueTmp) ) {
 								ret = true;
 								gs.DetectingMethod = GameSignature.DetectMethod.STEAM_ID;
-								GS_LogMessage("GS_Scanner", $"Found steam game  GameSignature.DetectMethod.STEAM_ID {gs.DisplayName}", 0);
+								GS_LogMessage("GS_Scanner", $"Found steam game  GameSignature.DetectMethod.STEAM_ID {gs.DisplayName}", LogLevel.LOG_INFO);
 							}
 						}
 
@@ -526,7 +526,7 @@ namespace Ixtelin.GameScanner
 																			gs.DetectingMethod =
 																					GameSignature.DetectMethod.DEEP_SEARCH;
 																			validPath = file;
-																			GS_LogMessage("GS_Scanner", $"Found steam game  GameSignature.DetectMethod.DEEP_SEARCH {gs.DisplayName}", 0);
+																			GS_LogMessage("GS_Scanner", $"Found steam game  GameSignature.DetectMethod.DEEP_SEARCH {gs.DisplayName}", LogLevel.LOG_INFO);
 																			break;
 																		}
 														if ( ret ) break;
@@ -550,14 +550,14 @@ namespace Ixtelin.GameScanner
 								ret = true;
 								gs.DetectingMethod = GameSignature.DetectMethod.REGISTRY_GAMEUX;
 								validPath = item.appExePath;
-								GS_LogMessage("GS_Scanner", $"Found UX game  GameSignature.DetectMethod.REGISTRY_GAMEUX {gs.DisplayName}", 0);
+								GS_LogMessage("GS_Scanner", $"Found UX game  GameSignature.DetectMethod.REGISTRY_GAMEUX {gs.DisplayName}", LogLevel.LOG_INFO);
 								break;
 							}
 							if ( !ret && item.configGDFBinaryPath.ToUpper().Contains(".EXE") && File.Exists(item.configGDFBinaryPath) ) {
 								ret = true;
 								gs.DetectingMethod = GameSignature.DetectMethod.REGISTRY_GAMEUX;
 								validPath = item.configGDFBinaryPath;
-								GS_LogMessage("GS_Scanner", $"Found UX game 2  GameSignature.DetectMethod.REGISTRY_GAMEUX {gs.DisplayName}", 0);
+								GS_LogMessage("GS_Scanner", $"Found UX game 2  GameSignature.DetectMethod.REGISTRY_GAMEUX {gs.DisplayName}", LogLevel.LOG_INFO);
 								break;
 							}
 						}
@@ -612,17 +612,17 @@ namespace Ixtelin.GameScanner
 							ret = true;
 							gs.DetectingMethod = GameSignature.DetectMethod.REGISTRY_UNINSTALL;
 							validPath = path1;
-							GS_LogMessage("GS_Scanner", $"Found game  GameSignature.DetectMethod.REGISTRY_UNINSTALL {gs.DisplayName}", 0);
+							GS_LogMessage("GS_Scanner", $"Found game  GameSignature.DetectMethod.REGISTRY_UNINSTALL {gs.DisplayName}", LogLevel.LOG_INFO);
 						} else if ( File.Exists(path2) ) {
 							ret = true;
 							gs.DetectingMethod = GameSignature.DetectMethod.REGISTRY_UNINSTALL;
 							validPath = path2;
-							GS_LogMessage("GS_Scanner", $"Found game 2  GameSignature.DetectMethod.REGISTRY_UNINSTALL {gs.DisplayName}", 0);
+							GS_LogMessage("GS_Scanner", $"Found game 2  GameSignature.DetectMethod.REGISTRY_UNINSTALL {gs.DisplayName}", LogLevel.LOG_INFO);
 						} else if ( File.Exists(path3) ) {
 							ret = true;
 							gs.DetectingMethod = GameSignature.DetectMethod.REGISTRY_UNINSTALL;
 							validPath = path3;
-							GS_LogMessage("GS_Scanner", $"Found game 3  GameSignature.DetectMethod.REGISTRY_UNINSTALL {gs.DisplayName}", 0);
+							GS_LogMessage("GS_Scanner", $"Found game 3  GameSignature.DetectMethod.REGISTRY_UNINSTALL {gs.DisplayName}", LogLevel.LOG_INFO);
 						}
 					}
 				}
@@ -652,7 +652,7 @@ namespace Ixtelin.GameScanner
 						ret = true;
 						gs.DetectingMethod = GameSignature.DetectMethod.EXE_PATH;
 						validPath = exeFullPath;
-						GS_LogMessage("GS_Scanner", $"Found game   GameSignature.DetectMethod.EXE_PATH {gs.DisplayName}", 0);
+						GS_LogMessage("GS_Scanner", $"Found game   GameSignature.DetectMethod.EXE_PATH {gs.DisplayName}", LogLevel.LOG_INFO);
 					} else {
 						// if the exe file does not exist with given path, then check if the granted logical drives are the ones wrong
 						var pathIndex = exeFullPath.IndexOf(":\\");
@@ -667,7 +667,7 @@ namespace Ixtelin.GameScanner
 								ret = true;
 								gs.DetectingMethod = GameSignature.DetectMethod.EXE_PATH;
 								validPath = exeCorrectedPath;
-								GS_LogMessage("GS_Scanner", $"Found game 2  GameSignature.DetectMethod.EXE_PATH {gs.DisplayName}", 0);
+								GS_LogMessage("GS_Scanner", $"Found game 2  GameSignature.DetectMethod.EXE_PATH {gs.DisplayName}", LogLevel.LOG_INFO);
 								break;
 							}
 						}
@@ -704,7 +704,7 @@ namespace Ixtelin.GameScanner
 										ret = true;
 										gs.DetectingMethod = GameSignature.DetectMethod.EXE_PATH;
 										validPath = exeFullPath;
-										GS_LogMessage("GS_Scanner", $"Found game   GameSignature.DetectMethod.EXE_PATH {gs.DisplayName}", 0);
+										GS_LogMessage("GS_Scanner", $"Found game   GameSignature.DetectMethod.EXE_PATH {gs.DisplayName}", LogLevel.LOG_INFO);
 										break;
 									}
 							}
@@ -722,7 +722,7 @@ namespace Ixtelin.GameScanner
 		private static string DetectLaunchHelper(string launchHelper, string validPath) {
 			string newLaunchHelper = null;
 			if ( !string.IsNullOrEmpty(launchHelper) ) {
-				GS_LogMessage("DetectLaunchHelper", $"launchHelper: {launchHelper}", 0);
+				GS_LogMessage("DetectLaunchHelper", $"launchHelper: {launchHelper}", LogLevel.LOG_INFO);
 				// Split on a single '|', so "a||b" yields an empty token, which goes to the adjust
 				// path.
 				char[] separator = { '|' }; //launchHelper is separated by 1 or more "|"

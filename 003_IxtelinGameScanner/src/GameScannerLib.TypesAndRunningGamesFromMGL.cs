@@ -379,7 +379,7 @@ namespace Ixtelin.GameScanner
                     string exe64Path = Path.Combine(GetAdjustedFolderName(exePath), signature.DefaultExe64);
                     if (AdjustedPathContains(upperPath, exe64Path.ToUpper()))
                     {
-                        GS_LogMessage("GetCurrentRunningGamesFromMGL: ", "altExe64Verified = " + path, 0);
+                        GS_LogMessage("GetCurrentRunningGamesFromMGL: ", "altExe64Verified = " + path, LogLevel.LOG_INFO);
                         altExe64Verified = true;
                     }
                 }
@@ -436,16 +436,16 @@ namespace Ixtelin.GameScanner
 
                 GameSignature foundGame = signature;
                 foundGame.LaunchExe = path;
-                GS_LogMessage("GetCurrentRunningGamesFromMGL: ", " found game LaunchExe = " + foundGame.LaunchExe, 0);
+                GS_LogMessage("GetCurrentRunningGamesFromMGL: ", " found game LaunchExe = " + foundGame.LaunchExe, LogLevel.LOG_INFO);
 
                 // Only a match that still exists on disk and is not blacklisted is recorded. Other
                 // matches fall through to the logging below and the scan continues.
                 if (File.Exists(foundGame.LaunchExe) && foundGame.BlackListOption != GameSignature.BlacklistOptions.IGNORED)
                 {
                     foundGame.DetectingMethod = GameSignature.DetectMethod.EXE_PATH_AUTODETECT;
-                    GS_LogMessage("GetCurrentRunningGamesFromMGL: ", "Add and Save " + foundGame.LaunchExe, 0);
-                    GS_LogMessage("GetCurrentRunningGamesFromMGL: ", "LGL Path =  " + localGameListSpec.FolderName, 0);
-                    GS_LogMessage("GS_AddDetectGetCurrentRunningGamesFromMGLedGameEx: ", "UGL Path =  " + userGameListSpec.FolderName, 0);
+                    GS_LogMessage("GetCurrentRunningGamesFromMGL: ", "Add and Save " + foundGame.LaunchExe, LogLevel.LOG_INFO);
+                    GS_LogMessage("GetCurrentRunningGamesFromMGL: ", "LGL Path =  " + localGameListSpec.FolderName, LogLevel.LOG_INFO);
+                    GS_LogMessage("GS_AddDetectGetCurrentRunningGamesFromMGLedGameEx: ", "UGL Path =  " + userGameListSpec.FolderName, LogLevel.LOG_INFO);
 
                     if (!string.IsNullOrEmpty(foundGame.LaunchExe))
                     {
@@ -481,7 +481,7 @@ namespace Ixtelin.GameScanner
                         {
                             foundGame.DefaultFolder = string.Empty;
                             foundGame.DefaultFolder32 = string.Empty;
-                            GS_LogMessage("GetCurrentRunningGamesFromMGL: ", "Path.GetDirectoryName threw an exception: LaunchExe = " + foundGame.LaunchExe, 0);
+                            GS_LogMessage("GetCurrentRunningGamesFromMGL: ", "Path.GetDirectoryName threw an exception: LaunchExe = " + foundGame.LaunchExe, LogLevel.LOG_INFO);
                         }
                     }
 
@@ -552,7 +552,7 @@ namespace Ixtelin.GameScanner
                         }
                         catch (Exception extractException)
                         {
-                            GS_LogMessage("GetCurrentRunningGamesFromMGL", "Exception = " + extractException.ToString(), 0);
+                            GS_LogMessage("GetCurrentRunningGamesFromMGL", "Exception = " + extractException.ToString(), LogLevel.LOG_INFO);
                             icon = null;
                         }
                         if (icon == null)
@@ -586,12 +586,12 @@ namespace Ixtelin.GameScanner
                         }
                         else
                         {
-                            GS_LogMessage("GetCurrentRunningGamesFromMGL", "No Icon is created", 0);
+                            GS_LogMessage("GetCurrentRunningGamesFromMGL", "No Icon is created", LogLevel.LOG_INFO);
                         }
                     }
                     catch (Exception iconException)
                     {
-                        GS_LogMessage("GetCurrentRunningGamesFromMGL", "Icon extract failed: [" + iconException.ToString() + "]", 0);
+                        GS_LogMessage("GetCurrentRunningGamesFromMGL", "Icon extract failed: [" + iconException.ToString() + "]", LogLevel.LOG_INFO);
                     }
 
                     // Runs after icon extraction, so the icon comes from the running exe even when
@@ -599,7 +599,7 @@ namespace Ixtelin.GameScanner
                     string correctExe = GS_GetCorrectExe(foundGame);
                     if (!string.IsNullOrEmpty(correctExe) && !string.IsNullOrEmpty(foundGame.LaunchExe) && foundGame.LaunchExe != correctExe)
                     {
-                        GS_LogMessage("GetCurrentRunningGamesFromMGL", "Current exe: " + foundGame.LaunchExe + " | Suggested exe: " + correctExe, 0);
+                        GS_LogMessage("GetCurrentRunningGamesFromMGL", "Current exe: " + foundGame.LaunchExe + " | Suggested exe: " + correctExe, LogLevel.LOG_INFO);
                         foundGame.LaunchExe = correctExe;
                     }
 
@@ -634,7 +634,7 @@ namespace Ixtelin.GameScanner
                         GS_SETTINGS_SetGameSettings(GameSignature.GameAttribute.ALL, newSettings, true, userID);
                     }
 
-                    GS_LogMessage("GetCurrentRunningGamesFromMGL: ", "Adding game to UGL " + foundGame.LaunchExe, 0);
+                    GS_LogMessage("GetCurrentRunningGamesFromMGL: ", "Adding game to UGL " + foundGame.LaunchExe, LogLevel.LOG_INFO);
                     GameSignatureList userGameList = LoadGameList(GameListType.USER_LIST, userID);
                     if (userGameList == null)
                     {
@@ -668,11 +668,11 @@ namespace Ixtelin.GameScanner
                 // These branches only log why a matched entry was not recorded.
                 if (signature.BlackListOption == GameSignature.BlacklistOptions.IGNORED)
                 {
-                    GS_LogMessage("GetCurrentRunningGamesFromMGL: ", "<Blacklisted> " + foundGame.LaunchExe, 0);
+                    GS_LogMessage("GetCurrentRunningGamesFromMGL: ", "<Blacklisted> " + foundGame.LaunchExe, LogLevel.LOG_INFO);
                 }
                 else if (!File.Exists(foundGame.LaunchExe))
                 {
-                    GS_LogMessage("GetCurrentRunningGamesFromMGL: ", "Game Found but path is invalid " + foundGame.LaunchExe, 0);
+                    GS_LogMessage("GetCurrentRunningGamesFromMGL: ", "Game Found but path is invalid " + foundGame.LaunchExe, LogLevel.LOG_INFO);
                 }
             }
 
