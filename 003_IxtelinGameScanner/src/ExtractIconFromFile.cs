@@ -40,7 +40,7 @@ namespace Ixtelin.GameScanner
             }
             catch (Exception ex)
             {
-                _logger.Error(ex, "Exception in ExtractIconFromExe", new object[0]);
+                _logger.Error(ex, "Exception in ExtractIconFromExe");
                 icon = null;
             }
             return icon;
@@ -77,27 +77,23 @@ namespace Ixtelin.GameScanner
             }
             catch (Exception ex)
             {
-                _logger.Error(ex, "Exception in ExtractIconFromExe", new object[0]);
+                _logger.Error(ex, "Exception in ExtractIconFromExe");
                 icon = null;
             }
             finally
             {
-                IntPtr[] ptrArray = hIconEx;
-                for (int i = 0; i < ptrArray.Length; i++)
+                foreach (IntPtr h in hIconEx)
                 {
-                    IntPtr h = ptrArray[i];
                     if (h != IntPtr.Zero)
                     {
                         DestroyIcon(h);
                     }
                 }
-                ptrArray = smIconEx;
-                for (int j = 0; j < ptrArray.Length; j++)
+                foreach (IntPtr h in smIconEx)
                 {
-                    IntPtr ptr2 = ptrArray[j];
-                    if (ptr2 != IntPtr.Zero)
+                    if (h != IntPtr.Zero)
                     {
-                        DestroyIcon(ptr2);
+                        DestroyIcon(h);
                     }
                 }
             }
@@ -157,15 +153,15 @@ namespace Ixtelin.GameScanner
                     strm.WriteByte((byte) (len >> 0x18));
                     // A fresh stream starts at position 0, while the original is left just past
                     // the patched length.
-                    using (MemoryStream stream3 = new MemoryStream(strm.ToArray()))
+                    using (MemoryStream iconStream = new MemoryStream(strm.ToArray()))
                     {
-                        icon = new System.Drawing.Icon(stream3);
+                        icon = new System.Drawing.Icon(iconStream);
                     }
                 }
             }
             catch (Exception ex)
             {
-                _logger.Error(ex, "Exception in iconFromBitmap", new object[0]);
+                _logger.Error(ex, "Exception in iconFromBitmap");
                 icon = null;
             }
             return icon;
@@ -187,7 +183,7 @@ namespace Ixtelin.GameScanner
             }
             catch (Exception ex)
             {
-                _logger.Error(ex, "Exception in ExtractIconFromImage", new object[0]);
+                _logger.Error(ex, "Exception in ExtractIconFromImage");
                 icon = null;
             }
             return icon;
