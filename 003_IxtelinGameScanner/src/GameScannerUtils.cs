@@ -203,7 +203,7 @@ namespace Ixtelin.GameScanner
                         maxRevision = revision;
                     }
                 }
-                path = string.Format("{0}.{1}.{2}.{3}", new object[] { maxMajor, maxMinor, maxBuild, maxRevision });
+                path = string.Format("{0}.{1}.{2}.{3}", maxMajor, maxMinor, maxBuild, maxRevision);
                 return path;
             }
             return string.Empty;
