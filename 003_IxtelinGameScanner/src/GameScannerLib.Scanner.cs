@@ -156,20 +156,20 @@ namespace Ixtelin.GameScanner
             List<GameSignature> knownGameList = new List<GameSignature>();
 
             // user game list - only obtain signatures for new games
-            GameSignatureList lGL = GetPerUserGameList(userID);
+            GameSignatureList currentUGL = GetPerUserGameList(userID);
 
             Dictionary<Guid, GameSignature> uglGameSignatures = new Dictionary<Guid, GameSignature>();
-            Dictionary<string, GameSignature> steamIdGameSignaturesInULG = new Dictionary<string, GameSignature>();
+            Dictionary<string, GameSignature> steamIdGameSignaturesInUGL = new Dictionary<string, GameSignature>();
 #region li
-            Dictionary<string, GameSignature> steamIdGameSignaturesInULGAndMgl = new Dictionary<string, GameSignature>();
-            if (lGL != null && lGL.SignatureList != null)
+            Dictionary<string, GameSignature> steamIdGameSignaturesInUGLAndMgl = new Dictionary<string, GameSignature>();
+            if (currentUGL != null && currentUGL.SignatureList != null)
             {
-                foreach (GameSignature uglSig in lGL.SignatureList)
+                foreach (GameSignature uglSig in currentUGL.SignatureList)
                 {
                     uglGameSignatures[uglSig.EntryGUID] = uglSig;
                     if (!String.IsNullOrEmpty(uglSig.DefaultSteamID))
                     {
-                        steamIdGameSignaturesInULG[uglSig.DefaultSteamID] = uglSig;
+                        steamIdGameSignaturesInUGL[uglSig.DefaultSteamID] = uglSig;
                     }
                 }
             }
@@ -541,7 +541,7 @@ namespace Ixtelin.GameScanner
                     // This is recorded before the blacklist-by-user-list checks below. Steam-ID
                     // lookups in the later Steam handlers therefore see every non-ignored master
                     // signature, whether or not it is detected here.
-                    steamIdGameSignaturesInULGAndMgl[sig.DefaultSteamID] = sig;
+                    steamIdGameSignaturesInUGLAndMgl[sig.DefaultSteamID] = sig;
                 }
 
 				#endregion
@@ -551,7 +551,7 @@ namespace Ixtelin.GameScanner
                 // A signature whose EntryGUID is already in the per-user game list is skipped
                 // completely. That list holds the user's own entry for the game, so adding the
                 // master-list copy would list the game twice.
-                if ((null != lGL) && (null != lGL.SignatureList) && sig.EntryGUID != Guid.Empty && uglGameSignatures.ContainsKey(sig.EntryGUID))
+                if ((null != currentUGL) && (null != currentUGL.SignatureList) && sig.EntryGUID != Guid.Empty && uglGameSignatures.ContainsKey(sig.EntryGUID))
 				{
 					GS_LogMessage("GS_Scanner", "Found in UGL (dont add): " + sig.EntryGUID);
                     continue;	// dont process signature
@@ -563,7 +563,7 @@ namespace Ixtelin.GameScanner
                 // Detection runs only when the signature has no Steam ID, or its Steam ID is not
                 // already claimed by a per-user list entry. Those Steam games are handled later
                 // from the user list, not from the master list.
-                if (!(!String.IsNullOrEmpty(sig.DefaultSteamID) && steamIdGameSignaturesInULG.ContainsKey(sig.DefaultSteamID)))
+                if (!(!String.IsNullOrEmpty(sig.DefaultSteamID) && steamIdGameSignaturesInUGL.ContainsKey(sig.DefaultSteamID)))
                 { 
                 
 					#region registry detection			
@@ -808,28 +808,28 @@ namespace Ixtelin.GameScanner
 
          
             GS_LogMessage("GS_Scanner", String.Format("begin  HandleScanWindowUXGames."));
-            HandleScanWindowUXGames(userID, windowsGameUXGameInfoList, lGL, knownGameList, nameGuidLookup, dateTimeNow, ref isUGLUpdated);
+            HandleScanWindowUXGames(userID, windowsGameUXGameInfoList, currentUGL, knownGameList, nameGuidLookup, dateTimeNow, ref isUGLUpdated);
             GS_LogMessage("GS_Scanner", String.Format("after  HandleScanWindowUXGames."));
 
             GS_LogMessage("GS_Scanner", String.Format("begin  HandleScanSteamGamesInRegistry."));
 
-            HandleScanSteamGamesInRegistry(userID, steamGameInfoList, lGL, steamIdGameSignaturesInULG, steamIdGameSignaturesInULGAndMgl, knownGameList, dateTimeNow, ref isUGLUpdated);
+            HandleScanSteamGamesInRegistry(userID, steamGameInfoList, currentUGL, steamIdGameSignaturesInUGL, steamIdGameSignaturesInUGLAndMgl, knownGameList, dateTimeNow, ref isUGLUpdated);
 
             GS_LogMessage("GS_Scanner", String.Format("after  HandleScanSteamGamesInRegistry."));
 
             GS_LogMessage("GS_Scanner", String.Format("begin  HandleScanSteamShortCut."));
 
-            HandleScanSteamShortCut(userID, steamPath, lGL, knownGameList, dateTimeNow, ref isUGLUpdated);
+            HandleScanSteamShortCut(userID, steamPath, currentUGL, knownGameList, dateTimeNow, ref isUGLUpdated);
 
             GS_LogMessage("GS_Scanner", String.Format("after  HandleScanSteamShortCut."));
 
 			bool isMetaDataUpdated = false;
             GS_LogMessage("GS_Scanner", String.Format("begin  HandleScanSteamLibraryMetaData."));
-            HandleScanSteamLibraryMetaData(userID, lGL, steamCmdProcessor, steamPath, knownGameList, dateTimeNow, steamIdGameSignaturesInULG, steamIdGameSignaturesInULGAndMgl, ref isUGLUpdated, ref isMetaDataUpdated);
+            HandleScanSteamLibraryMetaData(userID, currentUGL, steamCmdProcessor, steamPath, knownGameList, dateTimeNow, steamIdGameSignaturesInUGL, steamIdGameSignaturesInUGLAndMgl, ref isUGLUpdated, ref isMetaDataUpdated);
             GS_LogMessage("GS_Scanner", String.Format("after  HandleScanSteamLibraryMetaData."));
 
             GS_LogMessage("GS_Scanner", String.Format("begin  HandleScanBattleNetGames."));
-            HandleScanBattleNetGames(userID, lGL, knownGameList, dateTimeNow, ref isUGLUpdated);
+            HandleScanBattleNetGames(userID, currentUGL, knownGameList, dateTimeNow, ref isUGLUpdated);
             GS_LogMessage("GS_Scanner", String.Format("after  HandleScanBattleNetGames."));
 
             #region SAVE LOCAL GAME LIST AND NOTIFY
@@ -844,10 +844,10 @@ namespace Ixtelin.GameScanner
             if (isMetaDataUpdated)
             {
 
-                SetPerUserGameList(userID, lGL);
+                SetPerUserGameList(userID, currentUGL);
                 GS_LogMessage("GS_Scanner", "A UGL signature was updated so saving UGL");
 
-                Handle_UserGameListXMLUpdatedNotify(lGL, userID);
+                Handle_UserGameListXMLUpdatedNotify(currentUGL, userID);
 
             }
             
