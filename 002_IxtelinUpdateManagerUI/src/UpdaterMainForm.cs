@@ -345,7 +345,7 @@ namespace Ixtelin.UpdateManagerUI
             if (theWindow.InvokeRequired)
             {
                 var d = new doHideDelegate(Hide);
-                this.theWindow.Invoke(d, new object[] { });
+                this.theWindow.Invoke(d);
             }
             else
             {
@@ -358,7 +358,7 @@ namespace Ixtelin.UpdateManagerUI
             if (theWindow.InvokeRequired)
             {
                 var d = new doCloseDelegate(Close);
-                this.theWindow.Invoke(d, new object[] { });
+                this.theWindow.Invoke(d);
             }
             else
             {
@@ -380,7 +380,7 @@ namespace Ixtelin.UpdateManagerUI
             if (theWindow.InvokeRequired)
             {
                 doGetWindowTitleDelegate d = GetWindowTitle;
-                ret = (string)this.theWindow.Invoke(d, new object[] { });
+                ret = (string)this.theWindow.Invoke(d);
             }
             else
             {
